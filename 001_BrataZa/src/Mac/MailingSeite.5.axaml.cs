@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace BrataZa.Mac;
+
+public partial class MailingSeite : UserControl
+{
+}
