@@ -1,9 +1,9 @@
 using System.Windows;
 using System.Windows.Controls;
-using BrataZa.Core.Fachwissen;
+using BrataZa.Core.Dienste;
 using BrataZa.Core.Lizenz;
 using BrataZa.Core.Modelle;
-using BrataZa.Core.Verschluesselung;
+using BrataZa.Core.Lizenz;
 
 namespace BrataZa.App;
 
@@ -80,62 +80,41 @@ public partial class AboAnmeldungFenster : Window
     {
         // Any error from the previous attempt is cleared first.
         FehlerText.Text = "";
-        var firma = App.Db.HoleFirma();
-        var kunde = new Kunde
-        {
-            FirmenName = firma.Name, Strasse = firma.Strasse, PLZ = firma.PLZ,
-            Ort = firma.Ort, Email = firma.Email, Telefon = firma.Telefon,
-        };
-        // The company data is loaded into the contact form and validated there, so gaps are
+        // The contact form holds the company data; the order is validated as a whole, so gaps are
         // reported before the order goes out.
-        Kontakt.Zeigen(kunde);
-        var fehler = Kontakt.Pruefen();
-        if (fehler != null) { FehlerText.Text = fehler; return; }
-        if (Kontoinhaber.Text.Trim().Length < 2)
-        { FehlerText.Text = "Bitte den Kontoinhaber angeben."; return; }
-
-        // The cleaned IBAN is the one that is validated and the one that is stored.
-        var iban = Zahlungsdaten.BereinigeIban(Iban.Text);
-        var ibanFehler = Zahlungsdaten.PruefeIban(iban);
-        if (ibanFehler != null) { FehlerText.Text = ibanFehler; return; }
-
-        if (MandatCheck.IsChecked != true)
-        { FehlerText.Text = "Bitte die SEPA-Einzugsermächtigung bestätigen."; return; }
-        if (AgbCheck.IsChecked != true)
-        { FehlerText.Text = "Bitte die AGB / Allgemeinen Geschäftsbedingungen bestätigen, bevor Sie bestellen."; return; }
-
-        var anmeldung = new Anmeldung
+        var tarif = _tarife.FirstOrDefault(r => r.IsChecked == true)?.Tag as Tarif;
+        var anmeldung = Kontakt.Fuellen(new Anmeldung
         {
-            Tarif = _tarife.First(r => r.IsChecked == true).Tag is Tarif t
-                ? t.Schluessel : Anbieter.Tarif.Schluessel,
-            Required = 1, // Zustimmung vorhanden
-            AgbZugestimmt = 1,
-            FirmenName = kunde.FirmenName ?? "", Strasse = kunde.Strasse ?? "",
-            PLZ = kunde.PLZ ?? "", Ort = kunde.Ort ?? "",
-            Email = kunde.Email ?? "", Telefon = kunde.Telefon ?? "",
-            ZahlungsartId = "RCUR",
-            Kontoinhaber = Kontoinhaber.Text.Trim(), Iban = iban,
-            Mandatsdatum = DateOnly.FromDateTime(DateTime.Today),
-        };
+            Art = Anmeldung.ArtAbo,
+            Wunsch = tarif?.Edition ?? Edition.Handwerk,
+            Jaehrlich = tarif?.Jaehrlich ?? false,
+            Goldschmiede = tarif?.Edition == Edition.Goldschmiede,
+            Kontoinhaber = Kontoinhaber.Text.Trim(), Iban = Iban.Text,
+            MandatAm = MandatCheck.IsChecked == true ? DateTime.Now : null,
+            AgbAm = AgbCheck.IsChecked == true ? DateTime.Now : null,
+        });
+        var fehler = anmeldung.Pruefen();
+        if (fehler.Count > 0) { FehlerText.Text = string.Join("\n", fehler); return; }
+
+        var dienst = new LizenzDienst(App.Db);
+        // The order is stored before sending, so a failed send goes out on a later start.
+        dienst.AboAnmelden(dienst.Vorbereiten(anmeldung, App.Version));
         // Disabled while the request is running so a second click cannot send a second
         // registration.
         BestellenKnopf.IsEnabled = false;
         BestellenKnopf.Content = "Wird gesendet …";
+        bool zugestellt;
         try
         {
-            await Lizenzanbieter.AnmeldenAsync(anmeldung);
-            // The form is hidden before the confirmation opens so only one dialog is visible. The
-            // confirmation's result then becomes this window's result for the caller.
-            Hide();
-            DialogResult = new AboBestaetigungFenster(anmeldung) { Owner = Owner }.ShowDialog() == true;
+            zugestellt = await dienst.AusstehendeSendenAsync(new BrataZaServer()) && App.Db.HoleEinstellungen().AboAusstehend == "";
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {
-            // Only on failure is the button restored, so the customer can correct the data and
-            // send again.
-            BestellenKnopf.IsEnabled = true;
-            BestellenKnopf.Content = "Kostenpflichtig bestellen";
-            FehlerText.Text = ex.Message;
+            zugestellt = false;
         }
+        Meldung.Info(zugestellt
+            ? "Vielen Dank! Ihre Bestellung ist bei BrataZa angekommen. Sobald sie bearbeitet ist, schaltet sich Ihr Programm beim nächsten Start automatisch frei."
+            : "Vielen Dank! Ihre Bestellung ist gespeichert und wird gesendet, sobald eine Internetverbindung besteht.");
+        DialogResult = true;
     }
 }

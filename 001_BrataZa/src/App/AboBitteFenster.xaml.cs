@@ -1,5 +1,5 @@
 using System.Windows;
-using BrataZa.Core.Fachwissen;
+using BrataZa.Core.Dienste;
 using BrataZa.Core.Lizenz;
 
 namespace BrataZa.App;

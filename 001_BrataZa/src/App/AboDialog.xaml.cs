@@ -27,7 +27,7 @@ public partial class AboDialog : Window
         new(6, "halbjährlich"), new(12, "jährlich"),
     ];
 
-    public AboDialog(int? neuesAboId)
+    public AboDialog(int? neuesAboId = null)
     {
         InitializeComponent();
         Fensterplatz.Begleiten(this, "Abos");

@@ -1,3 +1,5 @@
+using System.Windows;
+using System.Windows.Controls;
 using BrataZa.Core.Modelle;
 
 namespace BrataZa.App;
@@ -23,7 +25,7 @@ public partial class BestellAuswahlDialog : Window
         // Zuletzt bestelltes (und in welcher Menge) je Artikel – die Erinnerung beim Nachbestellen
         var zuletzt = App.Db.Belegpositionen
             .Where(p => p.ArtikelId != null && ids.Contains(p.ArtikelId.Value))
-            .Join(App.Db.Belege.Where(b => b.Art == BelegArt.Bestellung && b.KundeId == lieferant.Id),
+            .Join(App.Db.Belege.Where(b => b.Art == Belegart.Bestellung && b.KundeId == lieferant.Id),
                 p => p.BelegId, b => b.Id,
                 (p, b) => new { ArtikelId = p.ArtikelId!.Value, b.Datum, p.Menge })
             .AsEnumerable()

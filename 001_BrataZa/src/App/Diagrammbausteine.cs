@@ -1,3 +1,5 @@
+using System.Windows;
+using System.Windows.Media;
 using System.Windows.Documents;
 using FlowDirection = System.Windows.FlowDirection;
 

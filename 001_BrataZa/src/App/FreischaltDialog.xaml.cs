@@ -19,8 +19,8 @@ public partial class FreischaltDialog : Window
         new(Edition.Handwerk, "Handwerk (Abo)", 12),
         new(Edition.Goldschmiede, "Handwerk mit Goldschmiede-Funktionen (Abo)", 12),
         new(Edition.Beta, "Beta-Tester (kostenlos, 2 Jahre)", 24),
-        new(Edition.Demo, "Test verlängern", 1),
-        new(Edition.Frei, "Kostenlos (z. B. Sperre aufheben)", 120),
+        new(Edition.Test, "Test verlängern", 1),
+        new(Edition.Kostenlos, "Kostenlos (z. B. Sperre aufheben)", 120),
     ];
 
     public Edition Edition { get; private set; }

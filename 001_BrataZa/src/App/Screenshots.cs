@@ -291,7 +291,7 @@ public static class Screenshots
             foreach (var (art, thema, liste, einzeln) in new[]
             {
                 (Belegart.Angebot, "05 Angebote", "Angebote", "Angebot"),
-                (Belegart.Auftrag, "06 Aufträge", "Aufträge", "Auftragsbestätigung"),
+                (Belegart.Auftragsbestaetigung, "06 Aufträge", "Aufträge", "Auftragsbestätigung"),
                 (Belegart.Lieferschein, "07 Lieferscheine", "Lieferscheine", "Lieferschein"),
                 (Belegart.Bestellung, "09 Bestellungen", "Bestellungen", "Bestellung"),
             })
@@ -893,16 +893,16 @@ public static class Screenshots
                 });
             }
 
-            await eingangsbeleg(Belegquelle.EMail, _ => true, "E-Rechnung gelesen", "E-Rechnung lesbar");
+            await eingangsbeleg(Belegquelle.ERechnung, _ => true, "E-Rechnung gelesen", "E-Rechnung lesbar");
             // Picks the receipt of the "Tanken" type.
-            await eingangsbeleg(Belegquelle.Kassenzettel, b => b.Art == "Tanken", "Kassenzettel erfasst", null);
+            await eingangsbeleg(Belegquelle.Papierbeleg, b => b.Art == "Tanken", "Kassenzettel erfasst", null);
             // Crops the receipt that is currently selected.
             await MitDialog(() => Klick(Aktive<Seiten.BelegeingangSeite>(), "Zuschneiden …"), async w =>
             {
                 await foto("24 Belegeingang", "Foto zuschneiden und aufhellen", () => { });
                 w.Close();
             });
-            await eingangsbeleg(Belegquelle.Kassenzettel, b => b.IstBewirtung, "Bewirtung", "Bewirtungsbeleg");
+            await eingangsbeleg(Belegquelle.Papierbeleg, b => b.IstBewirtung, "Bewirtung", "Bewirtungsbeleg");
             await eingangsbeleg(Belegquelle.Eigenbeleg, _ => true, "Eigenbeleg", "Eigenbeleg drucken");
 
             h.Oeffne("Belegeingang");

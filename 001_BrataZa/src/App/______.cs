@@ -207,7 +207,7 @@ public partial class HauptFenster : Window
             "Kalkulation" => new Seiten.KalkulationSeite(),
 
             "Angebote" => new Seiten.BelegSeite(Belegart.Angebot),
-            "Auftraege" => new Seiten.BelegSeite(Belegart.Auftrag),
+            "Auftraege" => new Seiten.BelegSeite(Belegart.Auftragsbestaetigung),
             "Lieferscheine" => new Seiten.BelegSeite(Belegart.Lieferschein),
             "Rechnungen" => new Seiten.BelegSeite(Belegart.Rechnung),
             "Bestellungen" => new Seiten.BelegSeite(Belegart.Bestellung),
@@ -375,7 +375,7 @@ public partial class HauptFenster : Window
         string ziel = b.Art switch
         {
             Belegart.Angebot => "Angebote",
-            Belegart.Auftrag => "Auftraege",
+            Belegart.Auftragsbestaetigung => "Auftraege",
             Belegart.Lieferschein => "Lieferscheine",
             Belegart.Bestellung => "Bestellungen",
             _ => "Rechnungen"

@@ -6,7 +6,7 @@ using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
-using BrataZa.Core.Datenbank;
+using BrataZa.Core.Daten;
 using BrataZa.Core.Dienste;
 using BrataZa.Core.Druck;
 using BrataZa.Core.Modelle;

@@ -1,3 +1,10 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Media;
+using Avalonia.Platform.Storage;
+using Avalonia.Threading;
 using Microsoft.EntityFrameworkCore;
 using BrataZa.Core.Dienste;
 using BrataZa.Core.Modelle;
@@ -190,6 +197,13 @@ public partial class AdressenSeite : UserControl
         _kunde.Ansprechpartner.Remove(p);
         _partner.Remove(p);
     }
+
+    /// <summary>Ein gewählter Vorgang öffnet seinen Beleg oder Brief.</summary>
+    private Action<Vorgang> VorgangGewaehlt => v =>
+    {
+        if (v.BelegId is int beleg) BelegOeffnen?.Invoke(beleg);
+        else if (v.BriefId is int brief) BriefOeffnen?.Invoke(brief);
+    };
 
     private async void Vorgang_Tapped(object? sender, TappedEventArgs e)
     {

@@ -4,8 +4,8 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.Interactivity;
-using BrataZa.Core.Datenbank;
-using BrataZa.Core.Datenmodell;
+using BrataZa.Core.Daten;
+using BrataZa.Core.Modelle;
 using BrataZa.Core.Dienste;
 
 namespace BrataZa.Mac;

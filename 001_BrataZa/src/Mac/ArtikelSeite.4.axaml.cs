@@ -177,6 +177,17 @@ public partial class ArtikelSeite : UserControl
     }
     private const int MaxFotos = 6;
 
+    /// <summary>Liest ein Foto im Hintergrund ein und hängt es an; ein unlesbares Bild wird gemeldet.</summary>
+    private async Task<bool> FotoAus(Func<byte[]> lesen)
+    {
+        try { return FotoSetzen(await Task.Run(lesen)); }
+        catch (Exception ex) when (ex is NotSupportedException or InvalidOperationException or IOException)
+        {
+            await Meldung.Info("Das Bild ließ sich nicht lesen: " + ex.Message, "BrataZa");
+            return false;
+        }
+    }
+
     /// <summary>Hängt ein neues Foto hinten an die Liste an und zeigt es.</summary>
     private bool FotoSetzen(byte[] daten)
     {

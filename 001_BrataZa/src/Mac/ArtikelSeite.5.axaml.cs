@@ -6,8 +6,8 @@ using Avalonia.Interactivity;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
-using BrataZa.Core.Models;
-using BrataZa.Core.Services;
+using BrataZa.Core.Modelle;
+using BrataZa.Core.Dienste;
 
 namespace BrataZa.Mac;
 
@@ -17,7 +17,7 @@ namespace BrataZa.Mac;
 public partial class ArtikelSeite : UserControl
 {
     /// <summary>
-    /// A fixed culture keeps amounts independent of the system locale, e.g. GeldText(1234.5m) gives
+    /// A fixed culture keeps amounts independent of the system locale, e.g. Geld(1234.5m) gives
     /// "1.234,50".
     /// </summary>
     private static readonly CultureInfo De = new("de-DE");
@@ -75,7 +75,7 @@ public partial class ArtikelSeite : UserControl
     /// <summary>
     /// Das Geld, wie das Geschäft es zeigt: zwei Nachkommastellen, deutsches Komma.
     /// </summary>
-    internal static string GeldText(decimal d) => d.ToString("N2", De);
+    internal static string Geld(decimal d) => d.ToString("N2", De);
 
     /// <summary>
     /// Was im Feld steht — leer heißt leer, nicht Null. Unlesbares wird als Fehler vermerkt.
@@ -103,4 +103,10 @@ public partial class ArtikelSeite : UserControl
         BezeichnungFeld.Focus();
         BezeichnungFeld.SelectAll();
     }
+}
+
+/// <summary>Die bei einer Prüfung der Eingaben gesammelten Fehler.</summary>
+internal struct Pruefsatz
+{
+    public List<string> fehler;
 }

@@ -136,7 +136,7 @@ public partial class BelegSeite : UserControl
         if (SteuerAuswahl.SelectedItem is not AuswahlEintrag eintrag
             || eintrag.Wert is not Steuerfall fall || fall == _beleg.Steuerfall) return;
         _beleg.Steuerfall = fall;
-        if (fall != Steuerfall.InlandSteuerpflichtig && fall != Steuerfall.KleinunternehmerInland)
+        if (fall != Steuerfall.Inland && fall != Steuerfall.Kleinunternehmer)
             BelegDienst.PreismodusSetzen(_beleg, false);      // Brutto-Netto nur bei Inland sinnvoll
         // Rows are refreshed because their shown amounts follow the tax case.
         foreach (var z in _zeilen) z.Aktualisieren();

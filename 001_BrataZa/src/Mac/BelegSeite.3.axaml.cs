@@ -297,7 +297,7 @@ public partial class BelegSeite : UserControl
         if (_beleg!.Aenderbar && (HatAenderungen() || _beleg.Id == 0) && !Speichern())
             return;
         // Nur Artikel aus dem Stamm haben einen Bestand, alle Freitext-Zeilen werden übergangen
-        var anzahl = _beleg.Positionen.Count(p => p.ArtikelId != null && p.Typ != Positionstyp.Artikelkommentar && p.Menge != 0m);
+        var anzahl = _beleg.Positionen.Count(p => p.ArtikelId != null && p.Typ != Positionstyp.Text && p.Menge != 0m);
         if (anzahl == 0)
         {
             await Meldung.Info(

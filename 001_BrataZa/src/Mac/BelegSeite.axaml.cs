@@ -30,7 +30,7 @@ public partial class BelegSeite : UserControl
     public static string Listentitel(BrataZa.Core.Modelle.Belegart art) => art switch
     {
         BrataZa.Core.Modelle.Belegart.Angebot => "Angebote",
-        BrataZa.Core.Modelle.Belegart.Auftrag => "Aufträge",
+        BrataZa.Core.Modelle.Belegart.Auftragsbestaetigung => "Aufträge",
         BrataZa.Core.Modelle.Belegart.Lieferschein => "Lieferscheine",
         BrataZa.Core.Modelle.Belegart.Bestellung => "Bestellungen",
         _ => "Rechnungen",
@@ -76,7 +76,7 @@ public partial class BelegSeite : UserControl
         {
             BrataZa.Core.Modelle.Belegart.Bestellung => "+ Neue Bestellung",
             BrataZa.Core.Modelle.Belegart.Angebot => "+ Neues Angebot",
-            BrataZa.Core.Modelle.Belegart.Auftrag => "+ Neuer Auftrag",
+            BrataZa.Core.Modelle.Belegart.Auftragsbestaetigung => "+ Neuer Auftrag",
             BrataZa.Core.Modelle.Belegart.Lieferschein => "+ Neuer Lieferschein",
             _ => "+ Neue Rechnung",
         };

@@ -375,8 +375,8 @@ public partial class BelegSeite : UserControl
         VerwerfenKnopf.IsVisible = offen;
         FestschreibenKnopf.IsVisible = offen && b.Art == Belegart.Rechnung;
         WeiterAbKnopf.IsVisible = b.Art == Belegart.Angebot;
-        WeiterLsKnopf.IsVisible = b.Art is Belegart.Angebot or Belegart.Auftrag;
-        WeiterReKnopf.IsVisible = b.Art is Belegart.Angebot or Belegart.Auftrag or Belegart.Lieferschein;
+        WeiterLsKnopf.IsVisible = b.Art is Belegart.Angebot or Belegart.Auftragsbestaetigung;
+        WeiterReKnopf.IsVisible = b.Art is Belegart.Angebot or Belegart.Auftragsbestaetigung or Belegart.Lieferschein;
         KorrigierenKnopf.IsVisible = b.Art == Belegart.Rechnung && b.Status == Belegstatus.Festgeschrieben;
         StornierenKnopf.IsVisible = b.Art == Belegart.Rechnung && b.Status == Belegstatus.Festgeschrieben;
         KopierenKnopf.IsVisible = b.Id != 0 && b.Art != Belegart.Stornorechnung;

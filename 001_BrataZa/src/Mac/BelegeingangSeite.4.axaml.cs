@@ -13,9 +13,6 @@ namespace BrataZa.Mac;
 
 public partial class BelegeingangSeite : UserControl
 {
-    private Eingangsbeleg? _beleg;
-    private bool _laedt;
-    private string _grundAnfang = Gruende[0];
 
     /// <summary>Zeigt einen Beleg; ein Wechsel zu einem anderen Beleg während der Bearbeitung muss erst
     /// bestätigt werden.</summary>

@@ -67,7 +67,7 @@ public partial class BelegeingangSeite : UserControl
         Eingangsbeleg? papier = null;
         if (sonstige.Count > 0)
         {
-            papier = _dienst.Neu(Belegquelle.Papier, NeuesDatum());
+            papier = _dienst.Neu(Belegquelle.Papierbeleg, NeuesDatum());
             foreach (var d in sonstige)
                 await DateiAnhaengen(papier, d, BelegeingangBilder.IstBild(d) ? Dateirolle.Foto : Dateirolle.Scan);
         }
@@ -143,10 +143,10 @@ public partial class BelegeingangSeite : UserControl
         // Oeffnen may leave _bearbeiten false. The second check then drops the image instead of
         // adding it to no receipt.
         if (!_bearbeiten)
-            await Oeffnen(_dienst.Neu(Belegquelle.Papier, NeuesDatum()));
+            await Oeffnen(_dienst.Neu(Belegquelle.Papierbeleg, NeuesDatum()));
         if (!_bearbeiten)
             return;
-        var rolle = _beleg.Quelle == Belegquelle.Papier ? Dateirolle.Foto : Dateirolle.Ausdruck;
+        var rolle = _beleg.Quelle == Belegquelle.Papierbeleg ? Dateirolle.Foto : Dateirolle.Ausdruck;
         var d = _dienst.DateiHinzufuegen(_beleg, jpeg, ".jpg", rolle,
             rolle == Dateirolle.Foto ? $"Foto {_beleg.Dateien.Count(x => x.IstBild) + 1}" : $"Bild {_beleg.Dateien.Count + 1}");
         NummerZeigen();
@@ -441,7 +441,7 @@ public partial class BelegeingangSeite : UserControl
                      + (_beleg.Lieferant != "" ? _beleg.Lieferant : _beleg.Art)).Trim();
         var fenster = new BelegHandyFotoFenster(titel, foto =>
         {
-            var rolle = _beleg.Quelle == Belegquelle.Papier ? Dateirolle.Foto : Dateirolle.Ausdruck;
+            var rolle = _beleg.Quelle == Belegquelle.Papierbeleg ? Dateirolle.Foto : Dateirolle.Ausdruck;
             var d = _dienst.DateiHinzufuegen(_beleg, foto, ".jpg", rolle,
                 $"Foto {_beleg.Dateien.Count(x => x.IstBild) + 1}");
             AutomatischAufbereiten(d);
@@ -459,7 +459,7 @@ public partial class BelegeingangSeite : UserControl
         {
             var rolle = _beleg.Quelle switch
             {
-                Belegquelle.Papier => BelegeingangBilder.IstBild(pfad) ? Dateirolle.Foto
+                Belegquelle.Papierbeleg => BelegeingangBilder.IstBild(pfad) ? Dateirolle.Foto
                    : _beleg.Dateien.Count == 0 ? Dateirolle.Scan : Dateirolle.Ausdruck,
                 Belegquelle.Kontoauszug => Dateirolle.Scan,
                 _ => Dateirolle.Ausdruck,

@@ -83,7 +83,7 @@ public class BestellAuswahlDialog : Window
         // Articles never ordered have no entry and show an empty column.
         var zuletzt = App.Db.Belegpositionen
             .Where(p => p.ArtikelId != null && artikelIds.Contains(p.ArtikelId.Value))
-            .Join(App.Db.Belege.Where(b => b.Art == BelegArt.Bestellung && b.KundeId == lieferant.Id),
+            .Join(App.Db.Belege.Where(b => b.Art == Belegart.Bestellung && b.KundeId == lieferant.Id),
                 p => p.BelegId, b => b.Id, (p, b) => new { p.ArtikelId, b.Datum, p.Menge })
             .AsEnumerable()
             .GroupBy(x => x.ArtikelId!.Value)

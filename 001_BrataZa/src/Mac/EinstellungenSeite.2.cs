@@ -23,16 +23,7 @@ namespace BrataZa.Mac
     /// </summary>
     public partial class EinstellungenSeite : UserControl
     {
-        /// <summary>
-        /// This is only valid once the control is attached to a window, which holds while its
-        /// buttons can be clicked.
-        /// </summary>
-        private TopLevel Oben => TopLevel.GetTopLevel(this)!;
-
         // ----------------------------------------------------------- Briefköphe
-
-        /// <summary>Welche Briefkopfart gepflegt wird, wie die Datei heißt und wie das Feld.</summary>
-        private static readonly string[] BriefkopfArten = { "Deckblatt", "Folgeseite" };
 
         private void BriefkopfZeigen()
         {
@@ -237,7 +228,7 @@ namespace BrataZa.Mac
                 Briefanrede = geschaeftskunde ? "Sehr geehrte Damen und Herren," : "Sehr geehrte Frau Mustermann,",
                 Kopftext = einstellungen.KopftextRechnung, Fusstext = einstellungen.FusstextRechnung,
                 Bruttopreise = !geschaeftskunde, ZahlungszielTage = einstellungen.StandardZahlungszielTage,
-                Steuerfall = _db.HoleFirma().Kleinunternehmer ? Steuerfall.Kleinunternehmer : Steuerfall.Normal,
+                Steuerfall = _db.HoleFirma().Kleinunternehmer ? Steuerfall.Kleinunternehmer : Steuerfall.Inland,
             };
             // Menge = i and Einzelpreis = 49.5 × i make the line totals grow fast. Example:
             // position 22 gives 22 × 1089 = 23958.

@@ -187,3 +187,17 @@ public partial class EinstellungenSeite : UserControl
     private static System.Reflection.PropertyInfo BriefkopfFeld(string art) =>
         typeof(Einstellungen).GetProperty("Briefkopf" + art)!;
 }
+
+/// <summary>Ein Zahlenfeld der Einstellungen: Feld, Name für Fehlermeldungen, Lesen und Setzen der
+/// Einstellung, Anzeigeformat; ganz = nur ganze Zahlen, leerErlaubt = leer heißt null.</summary>
+internal sealed class ZahlFeld(TextBox feld, string name, Func<Einstellungen, decimal?> lesen,
+    Action<Einstellungen, decimal?> setzen, string format, bool ganz = false, bool leerErlaubt = false)
+{
+    public TextBox Feld { get; } = feld;
+    public string Name { get; } = name;
+    public Func<Einstellungen, decimal?> Lesen { get; } = lesen;
+    public Action<Einstellungen, decimal?> Setzen { get; } = setzen;
+    public string Format { get; } = format;
+    public bool Ganz { get; } = ganz;
+    public bool LeerErlaubt { get; } = leerErlaubt;
+}

@@ -1,17 +1,15 @@
 using Avalonia; using Avalonia.Controls; using Avalonia.Controls.Primitives; using Avalonia.Controls.Shapes;
 using Avalonia.Data.Converters; using Avalonia.Interactivity; using Avalonia.Layout; using Avalonia.Markup.Xaml; using Avalonia.Media; using Avalonia.Media.Imaging;
-using BrataZa.Core.Dienste; using BrataZa.Core.Modelle; using BrataZa.Core.Pdf;
+using BrataZa.Core.Dienste; using BrataZa.Core.Modelle; using BrataZa.Core.Druck;
 using System; using System.Collections.Generic; using System.Globalization; using System.IO; using System.Linq;
 using System.Diagnostics; using System.Threading.Tasks;
-using BrataZa.Mac.Models;
+using BrataZa.Mac;
 namespace BrataZa.Mac;
 
 /// <summary>Wertgutachten: Übersicht → Bearbeiten.
 /// Pro Schmuckstück eine eigene Karte.</summary>
 public partial class GutachtenSeite : UserControl
 {
-    private static readonly CultureInfo De = CultureInfo.GetCultureInfo("de-DE");
-
     private async void Email_Click(object sender, RoutedEventArgs e)
     {
         var v = await Pdf(true);

@@ -223,6 +223,17 @@ public partial class GutachtenSeite : UserControl
         return true;
     }
 
+    /// <summary>Liest ein Foto im Hintergrund ein und hängt es an; ein unlesbares Bild wird gemeldet.</summary>
+    private async Task<bool> FotoAus(Func<byte[]> lesen)
+    {
+        try { return FotoSetzen(await Task.Run(lesen)); }
+        catch (Exception ex) when (ex is NotSupportedException or InvalidOperationException or IOException)
+        {
+            await Meldung.Info("Das Bild ließ sich nicht lesen: " + ex.Message, "BrataZa");
+            return false;
+        }
+    }
+
     /// <summary>Ein Foto dem Stück als letztes anhängen und anzeigen.</summary>
     private bool FotoSetzen(byte[] daten)
     {

@@ -344,7 +344,7 @@ InitializeComponent();
     private static readonly Dictionary<string, BrataZa.Core.Modelle.Belegart> BelegTags = new()
     {
         ["Angebote"] = BrataZa.Core.Modelle.Belegart.Angebot,
-        ["Auftraege"] = BrataZa.Core.Modelle.Belegart.Auftrag,
+        ["Auftraege"] = BrataZa.Core.Modelle.Belegart.Auftragsbestaetigung,
         ["Lieferscheine"] = BrataZa.Core.Modelle.Belegart.Lieferschein,
         ["Rechnungen"] = BrataZa.Core.Modelle.Belegart.Rechnung,
         ["Bestellungen"] = BrataZa.Core.Modelle.Belegart.Bestellung
@@ -355,7 +355,7 @@ InitializeComponent();
     /// First throw InvalidOperationException.
     /// </summary>
     private static string TagFuer(BrataZa.Core.Modelle.Belegart art)
-        => art == BrataZa.Core.Modelle.Belegart.Gutschrift
+        => art == BrataZa.Core.Modelle.Belegart.Stornorechnung
             ? "Rechnungen"
             : BelegTags.First(t => t.Value == art).Key;
 

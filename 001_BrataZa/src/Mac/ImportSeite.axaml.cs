@@ -6,7 +6,7 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using SkiaSharp;
-using BrataZa.Core.Data;
+using BrataZa.Core.Daten;
 using BrataZa.Core.Dienste;
 using BrataZa.Core.Import;
 using BrataZa.Core.Modelle;

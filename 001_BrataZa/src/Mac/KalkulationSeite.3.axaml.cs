@@ -5,7 +5,7 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
 using BrataZa.Core.Modelle;
-using BrataZa.Core.WaWi;
+using BrataZa.Core.Dienste;
 
 namespace BrataZa.Mac;
 

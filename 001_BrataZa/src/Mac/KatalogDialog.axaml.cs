@@ -1,7 +1,7 @@
 using System.ComponentModel;
 using Avalonia.Controls;
 using BrataZa.Core.Modelle;
-using BrataZa.Core.Services;
+using BrataZa.Core.Dienste;
 
 namespace BrataZa.Mac;
 

@@ -70,7 +70,7 @@ public static class LizenzMac
                 if (!await SperrFensterMac.Zeigen(fenster)) fenster.SofortBeenden();
                 return;
             }
-            if (neu is { Edition: Edition.SuspendiertWildeLieferung })
+            if (neu is { Edition: Edition.Gesperrt })
                 await Meldung.Info(
                     "BrataZa ist zurzeit gesperrt, weil eine Zahlung für Ihr Abo offen ist. Neue Rechnungen, Angebote, Aufträge, Lieferscheine, Bestellungen, Briefe und Kalkulationen lassen sich deshalb nicht anlegen oder ändern.\n\n" +
                     "Alle bisherigen Daten können Sie weiter ansehen, drucken, als PDF speichern und sichern. Sobald die Zahlung eingegangen ist, schaltet sich BrataZa automatisch wieder frei. Die Kontaktdaten finden Sie auf beispiel-anbieter.example.", "BrataZa");

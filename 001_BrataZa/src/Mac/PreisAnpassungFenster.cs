@@ -6,7 +6,7 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
-using BrataZa.Core.Datenbank;
+using BrataZa.Core.Daten;
 using BrataZa.Core.Dienste;
 using BrataZa.Core.Modelle;
 

@@ -59,7 +59,7 @@ public partial class SuchSeite : UserControl
         var belege = new BelegDienst(App.Db);
         // Invoices and quotes are merged, newest date first; on equal dates the higher Id comes
         // first.
-        var belegTreffer = belege.Liste(Belegart.Ausgangsrechnung, text)
+        var belegTreffer = belege.Liste(Belegart.Rechnung, text)
             .Concat(belege.Liste(Belegart.Angebot, text))
             .OrderByDescending(b => b.Datum).ThenByDescending(b => b.Id)
             .Select(b => new SuchBelegZeile(b.Id, ArtText(b.Art),
@@ -87,8 +87,8 @@ public partial class SuchSeite : UserControl
 
     private static string ArtText(Belegart art) => art switch
     {
-        Belegart.Ausgangsrechnung => "Rechnung",
-        Belegart.Storno => "Storno",
+        Belegart.Rechnung => "Rechnung",
+        Belegart.Stornorechnung => "Storno",
         Belegart.Angebot => "Angebot",
         _ => art.ToString()
     };

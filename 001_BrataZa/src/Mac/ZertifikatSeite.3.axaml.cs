@@ -3,7 +3,7 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
-using BrataZa.Core.Models;
+using BrataZa.Core.Modelle;
 
 namespace BrataZa.Mac;
 

@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Interactivity;
@@ -10,16 +11,14 @@ using Avalonia.Media;
 namespace BrataZa.Mac;
 public partial class ZertifikatSeite : UserControl
 {
-    private void InitializeComponent() => AvaloniaXamlLoader.Load(this);
-
     /// <summary>
     /// Both lambda arguments are ignored. Each row's bindings resolve against the row's
     /// DataContext, which Avalonia sets to the stone.
     /// </summary>
-    public FuncDataTemplate<Gemmologie.ZertifikatStein> SteinVorlage =>
-        new FuncDataTemplate<Gemmologie.ZertifikatStein>((stein, scope) => SteinZeileErstellen());
+    public FuncDataTemplate<ZertifikatSteinZeile> SteinVorlage =>
+        new FuncDataTemplate<ZertifikatSteinZeile>((stein, scope) => SteinZeileAufbauen());
 
-    private Control SteinZeileErstellen()
+    private Control SteinZeileAufbauen()
     {
         var raster = new Grid
         {
@@ -28,14 +27,14 @@ public partial class ZertifikatSeite : UserControl
         };
 
         var anzahl = new TextBox { Classes = { "Zahl" } };
-        anzahl.Bind(TextBox.TextProperty, new Binding("Anzahl"));
+        anzahl.Bind(TextBox.TextProperty, new Binding("AnzahlText"));
         raster.Children.Add(Spalte(0, 0, "Anzahl", anzahl));
 
-        raster.Children.Add(Spalte(0, 1, "Edelstein", Auswahl("Edelsteine", "Edelstein")));
+        raster.Children.Add(Spalte(0, 1, "Edelstein", Auswahl("Steinarten", "Steinart")));
         raster.Children.Add(Spalte(0, 2, "Schliff", Auswahl("Schliffe", "Schliff")));
 
         var karat = new TextBox { Classes = { "Zahl" } };
-        karat.Bind(TextBox.TextProperty, new Binding("Karat"));
+        karat.Bind(TextBox.TextProperty, new Binding("KaratText"));
         ToolTip.SetTip(karat, "Bei mehreren Steinen das Gesamtgewicht");
         raster.Children.Add(Spalte(0, 3, "Karat (ct)", karat));
 
@@ -73,6 +72,43 @@ public partial class ZertifikatSeite : UserControl
         };
     }
 
+    /// <summary>Eine Edelmetallzeile: Metall, Legierung, Gewicht und Entfernen.</summary>
+    private Control MetallZeileAufbauen()
+    {
+        var raster = new Grid
+        {
+            ColumnDefinitions = new ColumnDefinitions("120,170,120,Auto,*"),
+            Margin = new Thickness(0, 0, 0, 6)
+        };
+
+        var metall = new ComboBox { HorizontalAlignment = HorizontalAlignment.Stretch };
+        metall.Bind(ItemsControl.ItemsSourceProperty, new Binding("Metalle"));
+        metall.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("Metall"));
+        raster.Children.Add(Spalte(0, 0, "Metall", metall));
+
+        var legierung = new ComboBox { HorizontalAlignment = HorizontalAlignment.Stretch };
+        legierung.Bind(ItemsControl.ItemsSourceProperty, new Binding("Legierungen"));
+        legierung.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("Legierung"));
+        raster.Children.Add(Spalte(0, 1, "Legierung", legierung));
+
+        var gewicht = new TextBox { Classes = { "Zahl" } };
+        gewicht.Bind(TextBox.TextProperty, new Binding("GewichtText"));
+        raster.Children.Add(Spalte(0, 2, "Gewicht (g, optional)", gewicht));
+
+        var entfernen = new Button
+        {
+            Classes = { "Link" },
+            Content = "✕",
+            VerticalAlignment = VerticalAlignment.Bottom,
+            Margin = new Thickness(0, 0, 0, 6)
+        };
+        entfernen.Click += MetallEntfernen_Click;
+        ToolTip.SetTip(entfernen, "Zeile entfernen");
+        Grid.SetColumn(entfernen, 3);
+        raster.Children.Add(entfernen);
+        return raster;
+    }
+
     private static StackPanel Spalte(int zeile, int spalte, string titel, Control feld)
     {
         var panel = new StackPanel
@@ -100,14 +136,5 @@ public partial class ZertifikatSeite : UserControl
         // property.
         auswahl.Bind(ComboBox.TextProperty, new Binding(wert));
         return auswahl;
-    }
-
-    private void SteinEntfernen_Click(object? sender, RoutedEventArgs e)
-    {
-        // The button inherits the stone as its DataContext from the row, while the page's
-        // DataContext must be the view model. If either type does not match, the click does
-        // nothing.
-        if (sender is Button b && b.DataContext is Gemmologie.ZertifikatStein s && DataContext is ViewModels.GemmologieViewModel vm)
-            vm.SteinEntfernen(s);
     }
 }

@@ -543,7 +543,7 @@ public static class DemoDaten
         if (eingelesen is not null) { eingelesen.Beleg.Art = "Material / Wareneinkauf"; eingelesen.Beleg.Zahlart = "Überweisung"; belegeEingang.Speichern(eingelesen.Beleg); }
         try { File.Delete(ausgepackt); } catch (IOException) { }
         // Tankbeleg als Handyfoto, dazu die aufbereitete Fassung
-        var tanken = belegeEingang.Neu(Belegquelle.Papier, Am(12));
+        var tanken = belegeEingang.Neu(Belegquelle.Papierbeleg, Am(12));
         tanken.Art = "Tanken"; tanken.Lieferant = "Tankstelle Mustermann";
         // The gross amount of 71.32 matches the bank entry on day 12 and the line on the
         // statement.
@@ -555,7 +555,7 @@ public static class DemoDaten
         belegeEingang.FotoBearbeitet(tankFoto, Bild("kassenzettel-tanken-handyfoto"), Bild("kassenzettel-tanken-aufbereitet"),
             "0|0.3392,0.2204;0.6749,0.2288;0.7196,0.7714;0.3427,0.7658|1");
         // Bewirtung mit Anlass und Teilnehmern
-        var bewirtung = belegeEingang.Neu(Belegquelle.Papier, Am(21));
+        var bewirtung = belegeEingang.Neu(Belegquelle.Papierbeleg, Am(21));
         bewirtung.Art = "Bewirtung"; bewirtung.Lieferant = "Gasthof zur Linde"; bewirtung.Rechnungsnummer = "2026-1184";
         bewirtung.Betrag = 79.70m; bewirtung.Umsatzsteuer = 6.79m; bewirtung.Zahlart = "Karte";
         bewirtung.Anlass = "Besprechung Anfertigung Trauringe";
@@ -571,7 +571,7 @@ public static class DemoDaten
         belegeEingang.Speichern(internet);
         belegeEingang.DateiHinzufuegen(internet, Bild("screenshot-bestellung"), ".jpg", Dateirolle.Anhang, "Screenshot Bestellung");
         // der Kontoauszug der Bank
-        var auszug = belegeEingang.Neu(Belegquelle.EMail, monat.AddMonths(1).AddDays(-1));
+        var auszug = belegeEingang.Neu(Belegquelle.Kontoauszug, monat.AddMonths(1).AddDays(-1));
         auszug.Lieferant = "Musterbank";
         auszug.Bemerkung = $"Kontoauszug {monat:MM}/{monat:yyyy} mit Bankgebühren";
         // Set to false so this statement is not excluded from what goes to the tax adviser.

@@ -540,6 +540,9 @@ public class AnkaufDienst
     /// <summary>Der Steuersatz auf das Weißmetall in Prozent; Gold bleibt außen vor.</summary>
     public const decimal MwStSatzWeissmetall = 19m;
 
+    /// <summary>Derselbe Steuersatz als Anteil (0,19).</summary>
+    public const decimal MwstSatz = MwStSatzWeissmetall / 100m;
+
     public string AnkaufbuchCsv(DateOnly von, DateOnly bis)
     {
         CultureInfo de = CultureInfo.GetCultureInfo("de-DE");

@@ -54,7 +54,7 @@ public class AuswertungDienst
             "",
             hits.Sum(p => p.Netto),
             hits.Sum(p => p.Menge),
-            hits.FirstOrDefault()?.Pos.Einheit ?? "", Anzahl: anzahl, ArtikelId: artikelId);
+            hits.FirstOrDefault()?.Pos.Einheit ?? "", Anzahl: anzahl, Id: artikelId);
     }
 
     public (int Anzahl, decimal Netto, decimal Brutto) KundeImJahr(int kundeId, int jahr)

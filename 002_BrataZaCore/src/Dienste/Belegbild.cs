@@ -414,7 +414,7 @@ public static class Belegbild
                 var i = (y * w + x) * 3;
                 // A floor of 60 limits the gain to 255 / 60, about 4.25, so dark background areas
                 // are not stretched into noise.
-                var fond = Math.Max(60, hg[y * w + x]);
+                var fond = Math.Max(60, (int)hg[y * w + x]);
                 if (modus == Bildmodus.Verbessert)
                     for (var k = 0; k < 3; k++) ziel.Bgr[i + k] = Kurve(q.Bgr[i + k] * 255.0 / fond);
                 else

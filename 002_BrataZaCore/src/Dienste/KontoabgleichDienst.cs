@@ -2,6 +2,7 @@
 	using BrataZa.Core.Daten;
 	using BrataZa.Core.Import;
 	using BrataZa.Core.Modelle;
+	using Microsoft.EntityFrameworkCore;
 
 	namespace BrataZa.Core.Dienste;
 
@@ -135,7 +136,7 @@
 
 			// Ankäufe gehören dazu: deren Gutschrift wird direkt aufs Konto überwiesen.
 			var ankaeufe = _db.Ankaeufe
-				.Where( a => a.Status == AnkaufStatus.Bestaetigt && a.Auszahlung == Auszahlung.Ueberweisung
+				.Where( a => a.Status == AnkaufStatus.Bestaetigt && a.Auszahlung == AnkaufAuszahlung.Ueberweisung
 					&& a.Betrag > 0 )
 				.AsEnumerable()
 				.Where( a => ( a.GutschriftDatum ?? a.Datum ) >= belegVon

@@ -1,8 +1,8 @@
 namespace BrataZa.Core.Dienste;
 
-using Daten;
+using BrataZa.Core.Daten;
 using Microsoft.EntityFrameworkCore;
-using Modelle;
+using BrataZa.Core.Modelle;
 
 /// <summary>
 /// Eine Zeile des Rechnungsausgangs: Rechnungen und Stornorechnungen außerhalb des Entwurfs, eine je
@@ -54,7 +54,7 @@ public class RechnungsausgangDienst(BrataZaDb db)
                     s.Steuer.Where(z => z.Satz == 7m).Sum(z => z.Steuer),
                     s.Brutto,
                     BelegDienst.ZahlungsartText(b.Zahlungsart),
-                    b.Steuerfall == Steuerfall.Regulaer ? "" : BelegDienst.SteuerfallText(b.Steuerfall),
+                    b.Steuerfall == Steuerfall.Inland ? "" : BelegDienst.SteuerfallText(b.Steuerfall),
                     bezug,
                     b.Kategorie);
             })];

@@ -1,7 +1,7 @@
 namespace BrataZa.Core.Dienste;
 
-using Daten;
-using Modelle;
+using BrataZa.Core.Daten;
+using BrataZa.Core.Modelle;
 
 /// <summary>
 /// Empfängerauswahl einer Rund-E-Mail: die Empfänger, dazu die Zahl der Kunden, die ohne

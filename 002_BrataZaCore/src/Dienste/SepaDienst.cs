@@ -18,7 +18,7 @@ public class SepaDienst
         _db = db;
     }
 
-    /// <summary>Alle offenen Lastschriften: gebuchte Aufträge mit Zahlungsart Einzug, die noch in keinem Lauf stehen; Raten bis <see cref="RatenVorlaufTage"/> Tage im Voraus.</summary>
+    /// <summary>Alle offenen Lastschriften: festgeschriebene Rechnungen mit Zahlungsart Lastschrift, die noch in keinem Lauf stehen; Raten bis <see cref="RatenVorlaufTage"/> Tage im Voraus.</summary>
     public List<Lastschrift> Offene(DateOnly? heute = null)
     {
         var tag = heute ?? DateOnly.FromDateTime(DateTime.Today);
@@ -29,11 +29,11 @@ public class SepaDienst
         // Every mandate reference that appears in any run; a reference found here makes all new
         // collections for it RCUR.
         var genutzteMandate = _db.SepaLaufPosten.Select(p => p.Mandatsreferenz).Distinct().ToHashSet();
-        // Nur gebuchte Aufträge mit Zahlungsart Einzug, die nicht aus einem Import stammen.
+        // Nur festgeschriebene Rechnungen mit Zahlungsart Lastschrift, die nicht aus einem Import stammen.
         var belege = _db.Belege.AsNoTracking()
-            .Where(b => b.Art == BelegArt.Auftrag
-                     && b.Status == BelegStatus.Gebucht
-                     && b.Zahlungsart == Zahlungsart.Einzug
+            .Where(b => b.Art == Belegart.Rechnung
+                     && b.Status == Belegstatus.Festgeschrieben
+                     && b.Zahlungsart == Zahlungsart.Lastschrift
                      && b.ImportLaufId == null)
             .Include(b => b.Positionen)
             .OrderBy(b => b.Datum).ThenBy(b => b.Nummer)

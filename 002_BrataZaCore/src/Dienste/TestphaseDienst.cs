@@ -81,6 +81,9 @@ public partial class TestphaseDienst
     private static readonly Belegart[] Arten =
     [Belegart.Rechnung, Belegart.Stornorechnung, Belegart.Lieferschein];
 
+    /// <summary>Die Belege der Testphase: Rechnungen, Stornos und Lieferscheine, ohne importierte.</summary>
+    private IQueryable<Beleg> Betroffen => _db.Belege.Where(b => b.ImportLaufId == null && Arten.Contains(b.Art));
+
     public TestphaseUmfang Umfang()
     {
         // Umfang counts the same documents that Beenden would delete, for display before

@@ -33,7 +33,7 @@ public class BelegAusgabe(BrataZaDb db, string datenordner)
 
     /// <summary>Die fortlaufend nummerierten Rechnungsarten werden nach dem Festschreiben aufbewahrt.</summary>
     public static bool WirdArchiviert(Beleg b)
-        => b.IstRechnungsart && b.Status != Belegstatus.Offen;
+        => b.IstRechnungsart && b.Status != Belegstatus.Entwurf;
 
     public string Pdf(Beleg b)
     {

@@ -1,7 +1,7 @@
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Shapes;
-using MigraDoc.DocumentObjectModel.Tables;
-using MigraDoc.Rendering;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Shapes;
+using MigraDocCore.DocumentObjectModel.Tables;
+using MigraDocCore.Rendering;
 using PdfSharp.Pdf;
 using BrataZa.Core.Dienste;
 using BrataZa.Core.Modelle;
@@ -203,13 +203,13 @@ public static partial class BelegPdf
         // AtLeast with bottom alignment leaves at least 20 mm of space to sign above the line and
         // lets a larger signature image grow the row.
         ur.HeightRule = RowHeightRule.AtLeast;
-        ur.VerticalAlignment = MigraDoc.DocumentObjectModel.Tables.VerticalAlignment.Bottom;
+        ur.VerticalAlignment = MigraDocCore.DocumentObjectModel.Tables.VerticalAlignment.Bottom;
         if (a.UnterschriebenAm is DateTime dat)
             ur.Cells[0].AddParagraph((f.Ort.Trim() != "" ? f.Ort.Trim() + ", " : "")
                 + dat.ToString("dd.MM.yyyy", De));
         if (a.Unterschrift is { Length: > 0 } sig)
         {
-            var bild = ur.Cells[2].AddParagraph().AddImage("base64:" + Convert.ToBase64String(sig));
+            var bild = ur.Cells[2].AddParagraph().AddImage(Bild(sig));
             var (bw, bh) = BildGroesse(sig);
             // Breite aus dem Seitenverhältnis für etwa 22 mm Höhe, höchstens 70 mm
             double mm = Math.Min(70, 22.0 * bw / Math.Max(1, bh));
@@ -227,7 +227,7 @@ public static partial class BelegPdf
         linien.Cells[0].AddParagraph("Ort, Datum");
         linien.Cells[2].AddParagraph($"Unterschrift {empfaenger.Kundenname}".Trim());
 
-        var renderer = new PdfDocumentRenderer { Document = doc };
+        var renderer = new PdfDocumentRenderer(true) { Document = doc };
         renderer.RenderDocument();
         var pdf = renderer.PdfDocument;
         pdf.Info.Title = $"Auswahllieferschein {a.Nummer}".Trim();
@@ -326,7 +326,7 @@ public static partial class BelegPdf
         optionen ??= new Optionen();
         Schriften.Einrichten();
         var doc = Aufbauen(b, f, e, kunde, optionen);
-        var renderer = new PdfDocumentRenderer { Document = doc };
+        var renderer = new PdfDocumentRenderer(true) { Document = doc };
         // Whether to embed is decided before rendering, and a draft never gets the e-invoice even
         // when XML is supplied, so a draft cannot pass as a valid electronic invoice.
         var mitZugferd = optionen.ERechnungXml != null && !optionen.AlsEntwurf;
@@ -395,7 +395,7 @@ public static partial class BelegPdf
         }
         GrussSetzen(sec, f, br.Duzen);
 
-        var renderer = new PdfDocumentRenderer { Document = doc };
+        var renderer = new PdfDocumentRenderer(true) { Document = doc };
         renderer.RenderDocument();
         var pdf = renderer.PdfDocument;
         pdf.Info.Title = br.Betreff;

@@ -1,7 +1,8 @@
 using BrataZa.Core.Modelle;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Shapes;
-using MigraDoc.DocumentObjectModel.Tables;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Shapes;
+using MigraDocCore.DocumentObjectModel.Tables;
+using MigraDocCore.DocumentObjectModel.MigraDoc.DocumentObjectModel.Shapes;
 
 namespace BrataZa.Core.Druck;
 
@@ -85,7 +86,7 @@ public static partial class BelegPdf
             t.AddColumn(Unit.FromMillimeter(75)); t.AddColumn(Unit.FromMillimeter(breiteMm - 75));
             var row = t.AddRow();
             row.VerticalAlignment = VerticalAlignment.Center;
-            var bild = row.Cells[0].AddParagraph().AddImage("base64:" + Convert.ToBase64String(logo));
+            var bild = row.Cells[0].AddParagraph().AddImage(Bild(logo));
             bild.LockAspectRatio = true;
             bild.Height = Unit.FromMillimeter(logoMm);
             Firmenkopf(row.Cells[1].AddParagraph(), row.Cells[1].AddParagraph(), f);
@@ -218,7 +219,7 @@ public static partial class BelegPdf
             Zeile(b.LeistungBis is not null ? "Leistungszeitraum" : "Liefer-/Leistungsdatum", Leistung(b));
         if (b.Art == Belegart.Angebot && b.GueltigBis is { } gb) Zeile("gültig bis", gb.ToString("dd.MM.yyyy", De));
         // USt-IdNr. des Kunden nur bei EU- und Drittlandsfällen
-        if (b.KundeUstIdNr != "" && b.Steuerfall is Steuerfall.Eu or Steuerfall.Drittland)
+        if (b.KundeUstIdNr != "" && b.Steuerfall is Steuerfall.EuLieferung or Steuerfall.EuLeistung or Steuerfall.Drittland)
             Zeile("Ihre USt-IdNr.", b.KundeUstIdNr);
     }
 
@@ -360,11 +361,15 @@ public static partial class BelegPdf
         }
     }
 
+    /// <summary>Bilddaten als Bildquelle für MigraDocCore.</summary>
+    private static ImageSource.IImageSource Bild(byte[] daten) =>
+        ImageSource.FromBinary("base64:" + Convert.ToBase64String(daten), () => daten);
+
     /// <summary>Artikelfoto in einen Absatz setzen; die längere Bildseite bekommt das Maß mm,
     /// das Seitenverhältnis bleibt erhalten.</summary>
     internal static void FotoEinfuegen(Paragraph absatz, byte[] foto, double mm)
     {
-        var bild = absatz.AddImage("base64:" + Convert.ToBase64String(foto));
+        var bild = absatz.AddImage(Bild(foto));
         var (breite, hoehe) = BildGroesse(foto);
         // The longer side gets mm; square images are sized by width. With the (1, 1) fallback for
         // unreadable data that also means width.

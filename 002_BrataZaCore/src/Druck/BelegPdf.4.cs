@@ -1,16 +1,16 @@
 namespace BrataZa.Core.Druck;
 
-using Dienste;
-using MigraDoc.DocumentObjectModel;
-using Modelle;
-using PdfSharp.Drawing;
-using PdfSharp.Pdf;
+using BrataZa.Core.Dienste;
+using MigraDocCore.DocumentObjectModel;
+using BrataZa.Core.Modelle;
+using PdfSharpCore.Drawing;
+using PdfSharpCore.Pdf;
 
 /// <summary>Dokumente im Vordruck: Briefkopf als Hintergrund, schlicht in Tinte gesetzt.</summary>
 public static partial class BelegPdf
 {
     /// <summary>Hinweise zur Umsatzsteuer und zur Zahlung, deutsch im Duz- oder Siezton je nach Modus.</summary>
-    private static void Hinweise(MigraDoc.DocumentObjectModel.Section sec, Beleg b,
+    private static void Hinweise(MigraDocCore.DocumentObjectModel.Section sec, Beleg b,
         Firma f, Einstellungen e, Kunde? kunde)
     {
         var hinweise = new List<string>();
@@ -40,7 +40,7 @@ public static partial class BelegPdf
     }
 
     /// <summary>Ratenplan in bis zu drei Spalten, bei laufenden Zinsen in bis zu zwei Spalten mit Zinsanteil.</summary>
-    private static void Ratenplan(MigraDoc.DocumentObjectModel.Section sec, Beleg b)
+    private static void Ratenplan(MigraDocCore.DocumentObjectModel.Section sec, Beleg b)
     {
         var raten = RatenDienst.Plan(b);
         // An empty plan adds no heading and no table.
@@ -216,7 +216,7 @@ public static partial class BelegPdf
     /// <summary>Diagonales „ENTWURF" über jede Seite — in Zinnober, aber blass.</summary>
     private static void Entwurfsvermerk(PdfDocument pdf)
     {
-        var font = new XFont("Archivo", 64, XFontStyleEx.Bold);
+        var font = new XFont("Archivo", 64, XFontStyle.Bold);
         // Alpha 40 of 255 keeps the mark faint over the text.
         var brush = new XSolidBrush(XColor.FromArgb(40, 179, 38, 30));
         foreach (var page in pdf.Pages)
@@ -231,7 +231,7 @@ public static partial class BelegPdf
     }
 
     /// <summary>Schlichte A4-Vorlage mit Fußzeile, Schrift IBM Plex Sans.</summary>
-    private static (Document Doc, MigraDoc.DocumentObjectModel.Section Sec) Schlicht(string titel, bool quer = false)
+    private static (Document Doc, MigraDocCore.DocumentObjectModel.Section Sec) Schlicht(string titel, bool quer = false)
     {
         // Fonts are set up before any style names IBM Plex Sans, so rendering can find it.
         Schriften.Einrichten();
@@ -268,7 +268,7 @@ public static partial class BelegPdf
     /// <summary>Dokument rendern und als PDF-Bytes liefern.</summary>
     private static byte[] Fertig(Document doc, string titel, string autor)
     {
-        var r = new MigraDoc.Rendering.PdfDocumentRenderer { Document = doc };
+        var r = new MigraDocCore.Rendering.PdfDocumentRenderer(true) { Document = doc };
         r.RenderDocument();
         var result = r.PdfDocument;
         // Title and author are set again on the rendered PDF, since the metadata saved is what the
@@ -282,7 +282,7 @@ public static partial class BelegPdf
         return mem.ToArray();
     }
 
-    private static MigraDoc.DocumentObjectModel.Paragraph Ueberschrift(MigraDoc.DocumentObjectModel.Section sec,
+    private static MigraDocCore.DocumentObjectModel.Paragraph Ueberschrift(MigraDocCore.DocumentObjectModel.Section sec,
         string text, double groesse = 15)
     {
         var h = sec.AddParagraph(text);
@@ -292,7 +292,7 @@ public static partial class BelegPdf
         return h;
     }
 
-    private static void Kennzeile(MigraDoc.DocumentObjectModel.Section sec, string text)
+    private static void Kennzeile(MigraDocCore.DocumentObjectModel.Section sec, string text)
     {
         var p = sec.AddParagraph(text);
         p.Format.Font.Size = 8.5;
@@ -303,7 +303,7 @@ public static partial class BelegPdf
         p.Format.Borders.DistanceFromBottom = Unit.FromPoint(3);
     }
 
-    private static MigraDoc.DocumentObjectModel.Tables.Table Angaben(MigraDoc.DocumentObjectModel.Section sec,
+    private static MigraDocCore.DocumentObjectModel.Tables.Table Angaben(MigraDocCore.DocumentObjectModel.Section sec,
         double linksMm, double rechtsMm)
     {
         var t = sec.AddTable();
@@ -312,7 +312,7 @@ public static partial class BelegPdf
         return t;
     }
 
-    private static void Angabe(MigraDoc.DocumentObjectModel.Tables.Table t, string name, string wert, bool fett = false)
+    private static void Angabe(MigraDocCore.DocumentObjectModel.Tables.Table t, string name, string wert, bool fett = false)
     {
         // Empty or blank values add no row, so a table may end up without rows.
         if (string.IsNullOrWhiteSpace(wert)) return;

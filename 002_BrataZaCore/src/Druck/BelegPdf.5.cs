@@ -1,7 +1,7 @@
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Shapes;
-using MigraDoc.DocumentObjectModel.Tables;
-using MigraDoc.Rendering;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Shapes;
+using MigraDocCore.DocumentObjectModel.Tables;
+using MigraDocCore.Rendering;
 using PdfSharp.Fonts;
 using BrataZa.Core.Modelle;
 
@@ -73,7 +73,7 @@ public static partial class BelegPdf
             // guards against zero or bad sizes. Example: 2000×3000 px into 172×245 → min(0.086,
             // 0.0817) = 0.0817, width ≈ 163 mm.
             double f = Math.Min(ziel / Math.Max(1, w), hoehe / Math.Max(1, h));
-            var img = p.AddImage("base64:" + Convert.ToBase64String(bilder[i]));
+            var img = p.AddImage(Bild(bilder[i]));
             img.LockAspectRatio = true;
             // Only the width is set; because the aspect ratio is locked, the height follows from
             // it.

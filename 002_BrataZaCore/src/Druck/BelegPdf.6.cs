@@ -1,7 +1,7 @@
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Shapes;
-using MigraDoc.DocumentObjectModel.Tables;
-using MigraDoc.Rendering;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Shapes;
+using MigraDocCore.DocumentObjectModel.Tables;
+using MigraDocCore.Rendering;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.Advanced;
 using PdfSharp.Pdf.IO;
@@ -135,8 +135,8 @@ public static partial class BelegPdf
         grund.Format.SpaceBefore = Unit.FromMillimeter(9);
         grund.Format.Font.Bold = true;
         grund.Format.KeepWithNext = true;
-        var kurse = GutachtenDienst.Metalle.Where(m => g.Kurse.ContainsKey(m))
-            .Select(m => GutachtenDienst.MetallName(m) + " " + Euro(g.Kurse[m])).ToList();
+        var kurse = GutachtenDienst.Metalle.Where(m => GutachtenDienst.Kurs(g, m) > 0)
+            .Select(m => m + " " + Euro(GutachtenDienst.Kurs(g, m))).ToList();
         if (kurse.Count > 0)
             Begleitabsatz("Edelmetallkurse je Gramm Feinmetall am Stichtag: "
                           + string.Join(", ", kurse)
@@ -173,7 +173,7 @@ public static partial class BelegPdf
         unterschrift.Cells[2].AddParagraph("Unterschrift und Stempel"
                                            + (sachverstaendiger != "" ? " (" + sachverstaendiger + ")" : ""));
 
-        var pdf = new PdfDocumentRenderer { Document = doc };
+        var pdf = new PdfDocumentRenderer(true) { Document = doc };
         pdf.RenderDocument();
         var d = pdf.PdfDocument;
         d.Info.Title = ("Wertgutachten " + g.Nummer).Trim();

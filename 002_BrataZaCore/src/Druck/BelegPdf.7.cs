@@ -1,6 +1,6 @@
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
-using MigraDoc.Rendering;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Tables;
+using MigraDocCore.Rendering;
 using PdfSharp.Pdf;
 using BrataZa.Core.Dienste;
 using BrataZa.Core.Modelle;
@@ -117,7 +117,7 @@ public static partial class BelegPdf
             w.Format.Font.Size = 8.5;
         }
 
-        var renderer = new PdfDocumentRenderer { Document = doc };
+        var renderer = new PdfDocumentRenderer(true) { Document = doc };
         renderer.RenderDocument();
         var pdf = renderer.PdfDocument;
         pdf.Info.Title = titel;
@@ -272,7 +272,7 @@ public static partial class BelegPdf
         hinweis.Format.Font.Size = 8;
         hinweis.Format.Font.Color = Leise;
 
-        var renderer = new PdfDocumentRenderer { Document = doc };
+        var renderer = new PdfDocumentRenderer(true) { Document = doc };
         renderer.RenderDocument();
         var pdf = renderer.PdfDocument;
         pdf.Info.Title = k.Titel;
@@ -290,14 +290,14 @@ public static partial class BelegPdf
     public static byte[] ZertifikatErstellen(Modelle.Zertifikat z, Firma f, Optionen optionen)
     {
         Schriften.Einrichten();
-        PdfSharp.Pdf.PdfDocument? pdf = null;
+        PdfSharpCore.Pdf.PdfDocument? pdf = null;
         // Größe verkleinern, falls der Inhalt nicht auf eine Seite passt
         foreach (var (groesseMm, einzeilen) in new[] {
             (85.0, true), (75.0, true), (66.0, true), (58.0, true), (50.0, true), (42.0, true),
             (60.0, false), (50.0, false), (40.0, false), (32.0, false) })
         {
             var doc = ZertifikatDokument(z, f, optionen, groesseMm, einzeilen);
-            var renderer = new PdfDocumentRenderer { Document = doc };
+            var renderer = new PdfDocumentRenderer(true) { Document = doc };
             renderer.RenderDocument();
             pdf = renderer.PdfDocument;
             if (pdf.PageCount <= 1) break;

@@ -1,7 +1,7 @@
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Shapes;
-using MigraDoc.DocumentObjectModel.Tables;
-using MigraDoc.Rendering;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Shapes;
+using MigraDocCore.DocumentObjectModel.Tables;
+using MigraDocCore.Rendering;
 using PdfSharp.Pdf;
 using BrataZa.Core.Dienste;
 using BrataZa.Core.Modelle;
@@ -272,7 +272,7 @@ public static partial class BelegPdf
             ? ("Unterschrift " + a.Name + " (Betrag in bar erhalten)").Trim()
             : $"Unterschrift {a.Name}".Trim());
 
-        var renderer = new PdfDocumentRenderer { Document = doc };
+        var renderer = new PdfDocumentRenderer(true) { Document = doc };
         renderer.RenderDocument();
         var pdf = renderer.PdfDocument;
         pdf.Info.Title = titel;

@@ -38,7 +38,7 @@ public static class ERechnung
         var hinweise = new List<string>();
         // Pruefen only collects messages, and an empty list means nothing is missing. Erstellen
         // does not call it, so output is produced regardless of this list.
-        if (!b.IstRechnungsart || b.Status == BelegStatus.Entwurf)
+        if (!b.IstRechnungsart || b.Status == Belegstatus.Entwurf)
             hinweise.Add("Nur festgeschriebene Rechnungen können als E-Rechnung ausgegeben werden.");
 
         if (f.Strasse == "" || f.Plz == "" || f.Ort == "")
@@ -70,9 +70,9 @@ public static class ERechnung
                 hinweise.Add("In den Einstellungen fehlt Ihre Telefonnummer (Pflicht in der XRechnung).");
             if (f.Email == "")
                 hinweise.Add("In den Einstellungen fehlt Ihre E-Mail-Adresse (Pflicht in der XRechnung).");
-            // Keine and Vorauskasse end up as SEPA transfer ("58") in Zahlungsmittel, which shows
+            // Ueberweisung and Vorauskasse end up as SEPA transfer ("58") in Zahlungsmittel, which shows
             // the seller's IBAN.
-            if ((b.Zahlungsart == Zahlungsart.Keine || b.Zahlungsart == Zahlungsart.Vorauskasse) && f.Iban == "")
+            if ((b.Zahlungsart == Zahlungsart.Ueberweisung || b.Zahlungsart == Zahlungsart.Vorauskasse) && f.Iban == "")
                 hinweise.Add("In den Einstellungen fehlt Ihre IBAN.");
         }
         return hinweise;
@@ -207,12 +207,12 @@ public static class ERechnung
         var storno = b.Art == Belegart.Stornorechnung;
         var vorzeichen = storno ? -1m : 1m;
         // The grand total is taken from the reference calculation, not rebuilt from the sums
-        // below. In the next statement the pattern binds before &&. Abschlag or Sonstiges outside
+        // below. In the next statement the pattern binds before &&. Bar or EcKarte outside
         // a cancellation count as fully prepaid, which makes DuePayableAmount 0.
         var brutto = BelegDienst.Berechnen(b).Brutto * vorzeichen;
 
         // Diese Zahlungsarten gelten als bereits beglichen
-        var vorausbezahlt = b.Zahlungsart is Zahlungsart.Abschlag or Zahlungsart.Sonstiges && !storno ? brutto : 0m;
+        var vorausbezahlt = b.Zahlungsart is Zahlungsart.Bar or Zahlungsart.EcKarte && !storno ? brutto : 0m;
 
         var context = new XElement(Rsm + "ExchangedDocumentContext");
         // The business process parameter is written only for XRechnung.
@@ -316,7 +316,7 @@ public static class ERechnung
                 new XElement(Ram + "Description", Zahlungsbedingung(b, f, e, k)));
             // The prepaid types get no due date. Direct debit is due after LastschriftTage,
             // everything else after the invoice's payment term.
-            if (b.Zahlungsart is not (Zahlungsart.Abschlag or Zahlungsart.Sonstiges))
+            if (b.Zahlungsart is not (Zahlungsart.Bar or Zahlungsart.EcKarte))
                 zahlung.Add(new XElement(Ram + "DueDateDateTime", Datum(b.Zahlungsart == Zahlungsart.Lastschrift
                     ? b.Datum.AddDays(e.LastschriftTage) : b.Datum.AddDays(b.ZahlungszielTage))));
             if (b.Zahlungsart == Zahlungsart.Lastschrift && k?.Mandatsreferenz is { Length: > 0 } m)
@@ -502,9 +502,9 @@ public static class ERechnung
     private static string Zahlungsbedingung(Beleg b, Firma f, Einstellungen e, Kunde? k)
     {
         var text = BelegPdf.Zahlungstext(b, f, e, k);
-        // Skonto is appended as a structured line in invariant number format, only for Keine and
+        // Skonto is appended as a structured line in invariant number format, only for Ueberweisung and
         // Vorauskasse. For example, 2 % within 10 days gives "#SKONTO#TAGE=10#PROZENT=2.00#".
-        if (b.Skonto is { } prozent && prozent > 0 && b.Zahlungsart is Zahlungsart.Keine or Zahlungsart.Vorauskasse)
+        if (b.Skonto is { } prozent && prozent > 0 && b.Zahlungsart is Zahlungsart.Ueberweisung or Zahlungsart.Vorauskasse)
             text += $"\n#SKONTO#TAGE={b.SkontoTage}#PROZENT={prozent.ToString("0.00", CultureInfo.InvariantCulture)}#\n";
         return text;
     }

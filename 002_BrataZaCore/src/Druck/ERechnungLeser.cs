@@ -292,13 +292,13 @@ public static class ERechnungLeser
             // it stands alone.
             if ( zusatz.Length > 0 && zusatz != bez ) bez = bez == "" ? zusatz : bez + "\n" + zusatz;
             ( r.Zeilen ).Add( new GeleseneZeile(
-                nummer: T( erzeugnis, "SellerAssignedID" ) is { Length: > 0 } n ? n : T( erzeugnis, "GlobalID" ),
-                bezeichnung: bez,
-                menge: decimal.TryParse( menge?.Value.Trim(), NumberStyles.Number, Inv, out var m ) ? m : 0m,
-                einheit: Einheit( menge?.Attribute( "unitCode" )?.Value ?? "" ),
-                einzelpreis: preis,
-                betrag: Z( abrech, "SpecifiedTradeSettlementLineMonetarySummation", "LineTotalAmount" ) ?? 0m,
-                steuer: Z( abrech, "ApplicableTradeTax", "RateApplicablePercent" ) ) );
+                Nummer: T( erzeugnis, "SellerAssignedID" ) is { Length: > 0 } n ? n : T( erzeugnis, "GlobalID" ),
+                Bezeichnung: bez,
+                Menge: decimal.TryParse( menge?.Value.Trim(), NumberStyles.Number, Inv, out var m ) ? m : 0m,
+                Einheit: Einheit( menge?.Attribute( "unitCode" )?.Value ?? "" ),
+                Einzelpreis: preis,
+                Betrag: Z( abrech, "SpecifiedTradeSettlementLineMonetarySummation", "LineTotalAmount" ) ?? 0m,
+                Satz: Z( abrech, "ApplicableTradeTax", "RateApplicablePercent" ) ) );
         }
         return r;
     }
@@ -397,13 +397,13 @@ public static class ERechnungLeser
             // Der Preis gilt für die Basismenge — auf eine Einheit umrechnen.
             if ( preis.HasValue && basis is { } b && b > 0 && b != 1 ) preis = Math.Round( preis.Value / b, 4 );
             ( r.Zeilen ).Add( new GeleseneZeile(
-                nummer: T( postenware, "SellersItemIdentification", "ID" ),
-                bezeichnung: bez,
-                menge: decimal.TryParse( menge?.Value.Trim(), NumberStyles.Number, Inv, out var m ) ? m : 0m,
-                einheit: Einheit( menge?.Attribute( "unitCode" )?.Value ?? "" ),
-                einzelpreis: preis,
-                betrag: Z( p, "LineExtensionAmount" ) ?? 0m,
-                steuer: Z( postenware, "ClassifiedTaxCategory", "Percent" ) ) );
+                Nummer: T( postenware, "SellersItemIdentification", "ID" ),
+                Bezeichnung: bez,
+                Menge: decimal.TryParse( menge?.Value.Trim(), NumberStyles.Number, Inv, out var m ) ? m : 0m,
+                Einheit: Einheit( menge?.Attribute( "unitCode" )?.Value ?? "" ),
+                Einzelpreis: preis,
+                Betrag: Z( p, "LineExtensionAmount" ) ?? 0m,
+                Satz: Z( postenware, "ClassifiedTaxCategory", "Percent" ) ) );
         }
         return r;
     }

@@ -1,5 +1,8 @@
 namespace BrataZa.Core.Druck;
 
+/// <summary>
+/// Ein Element auf der Zeichnung eines Etiketten-Layouts, mit Position von der linken oberen Ecke.
+/// </summary>
 public abstract record class EtikettElement(int X, int Y)
 {
 }

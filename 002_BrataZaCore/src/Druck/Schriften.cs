@@ -1,5 +1,8 @@
 using System.Reflection;
+using MigraDocCore.DocumentObjectModel.MigraDoc.DocumentObjectModel.Shapes;
 using PdfSharp.Fonts;
+using PdfSharpCore.Utils;
+using SixLabors.ImageSharp.PixelFormats;
 
 namespace BrataZa.Core.Druck;
 
@@ -8,7 +11,7 @@ namespace BrataZa.Core.Druck;
 /// PDFsharp findet Schriften nur über einen Schriftsucher; der wird einmal
 /// gesetzt.
 /// </summary>
-public sealed class Schriften : IFontResolver
+public sealed class Schriften : IFontResolver, PdfSharpCore.Fonts.IFontResolver
 {
     /// <summary>
     /// These family names must be passed to MigraDoc or PDFsharp. Any other name falls through to
@@ -29,7 +32,11 @@ public sealed class Schriften : IFontResolver
             {
                 return;
             }
-            GlobalFontSettings.FontResolver = new Schriften();
+            var schriften = new Schriften();
+            GlobalFontSettings.FontResolver = schriften;
+            // MigraDocCore renders through PdfSharpCore, which has its own resolver and image loader.
+            PdfSharpCore.Fonts.GlobalFontSettings.FontResolver = schriften;
+            ImageSource.ImageSourceImpl = new ImageSharpImageSource<Rgba32>();
         }
     }
 
@@ -46,6 +53,14 @@ public sealed class Schriften : IFontResolver
         // the embedded resource names used in GetFont.
         return new FontResolverInfo(isBold ? "IBMPlexSans-600" : "IBMPlexSans-400", false, kursiv);
     }
+
+    PdfSharpCore.Fonts.FontResolverInfo PdfSharpCore.Fonts.IFontResolver.ResolveTypeface(string familyName, bool isBold, bool isItalic)
+    {
+        var info = ResolveTypeface(familyName, isBold, isItalic);
+        return new PdfSharpCore.Fonts.FontResolverInfo(info.FaceName, info.MustSimulateBold, info.MustSimulateItalic);
+    }
+
+    string PdfSharpCore.Fonts.IFontResolver.DefaultFontName => Text;
 
     public byte[] GetFont(string faceName)
     {

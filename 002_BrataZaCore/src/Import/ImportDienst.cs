@@ -1,9 +1,7 @@
-using BrataZa.Core.Branche;
+using BrataZa.Core.Dienste;
 using BrataZa.Core.Daten;
 using BrataZa.Core.Import;
 using BrataZa.Core.Modelle;
-using BrataZa.Core.Preise;
-using BrataZa.Core.Werkzeuge;
 
 namespace BrataZa.Core.Import;
 

@@ -84,7 +84,7 @@ public class Beleg
     /// </summary>
     public DateOnly Faellig => Datum.AddDays(ZahlungszielTage);
     /// <summary>
-    /// Only a Rechnung counts as paid in instalments. A Zweitrechnung with RatenAnzahl above zero
+    /// Only a Rechnung counts as paid in instalments. A Stornorechnung with RatenAnzahl above zero
     /// does not.
     /// </summary>
     public bool MitRaten => Art == Belegart.Rechnung && RatenAnzahl > 0;
@@ -92,7 +92,7 @@ public class Beleg
     /// Any import run id marks the document as a legacy document.
     /// </summary>
     public bool IstAltbeleg => ImportLaufId != null;
-    public bool IstRechnungsart => Art is Belegart.Rechnung or Belegart.Zweitrechnung;
+    public bool IstRechnungsart => Art is Belegart.Rechnung or Belegart.Stornorechnung;
 
     /// <summary>
     /// Only drafts may be edited. Any other status locks the document.

@@ -74,7 +74,7 @@ public class Kunde
     /// Rechnungsadresse, fällt die leer, die allgemeine. Alles andere geht an Email.
     /// </summary>
     public string EmailFuer(Belegart art) =>
-        art is Belegart.Rechnung or Belegart.Gutschrift ? RechnungsEmail : Email.Trim();
+        art is Belegart.Rechnung or Belegart.Stornorechnung ? RechnungsEmail : Email.Trim();
 
     public string LieferName { get; set; } = "";
     public string LieferStrasse { get; set; } = "";

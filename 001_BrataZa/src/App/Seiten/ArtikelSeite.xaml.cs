@@ -7,7 +7,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using Microsoft.EntityFrameworkCore;
-using BrataZa.App.Dienste;
+using BrataZa.App;
 using BrataZa.Core.Dienste;
 using BrataZa.Core.Druck;
 using BrataZa.Core.Modelle;

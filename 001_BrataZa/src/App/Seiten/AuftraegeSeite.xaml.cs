@@ -1,7 +1,7 @@
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using BrataZa.App.Dialoge;
+using BrataZa.App;
 using BrataZa.Core.Dienste;
 using BrataZa.Core.Modelle;
 

@@ -1,7 +1,7 @@
 using System.IO;
 using System.Windows;
 using System.Windows.Media.Imaging;
-using BrataZa.App.Formulare;
+using BrataZa.App;
 using BrataZa.Core.Daten;
 using Microsoft.EntityFrameworkCore;
 using BrataZa.Core.Dienste;

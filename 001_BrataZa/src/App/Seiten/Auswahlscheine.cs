@@ -2,9 +2,9 @@ using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.EntityFrameworkCore;
-using BrataZa.App.Dienste;
-using BrataZa.App.Fenster;
-using BrataZa.Core.Data;
+using BrataZa.Core.Dienste;
+using BrataZa.App;
+using BrataZa.Core.Daten;
 using BrataZa.Core.Modelle;
 
 namespace BrataZa.App.Seiten;

@@ -85,7 +85,7 @@ public partial class AuswertungSeite : UserControl
 
     /// <summary>Jahresanfang der ältesten Rechnung, ersatzweise der des laufenden Jahres, wenn noch keine vorliegt.</summary>
     private static DateOnly ErstesRechnungsdatum(DateOnly heute)
-        => new((App.Db.Belege.Where(b => b.Art == BelegArt.Rechnung).Select(b => (DateOnly?)b.Datum).Min() ?? heute).Year, 1, 1);
+        => new((App.Db.Belege.Where(b => b.Art == Belegart.Rechnung).Select(b => (DateOnly?)b.Datum).Min() ?? heute).Year, 1, 1);
 
     private void Aktualisieren()
     {

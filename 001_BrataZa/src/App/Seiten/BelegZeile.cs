@@ -18,6 +18,6 @@ public record BelegZeile(Beleg Beleg, string? StatusAnders = null)
     /// <summary>
     /// A provisional document that already has a number shows no status.
     /// </summary>
-    public string Status => StatusAnders ?? (Beleg.Status == Belegstatus.Vorlaeufig && Beleg.Nummer != "" ? ""
+    public string Status => StatusAnders ?? (Beleg.Status == Belegstatus.Entwurf && Beleg.Nummer != "" ? ""
                                              : BelegDienst.StatusText(Beleg));
 }

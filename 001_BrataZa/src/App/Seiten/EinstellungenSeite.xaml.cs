@@ -1,6 +1,9 @@
 #pragma warning disable WPF0081
 using System.Globalization;
-using BrataZa.App.Dialoge;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using BrataZa.App;
 using BrataZa.Core.Daten;
 using BrataZa.Core.Dienste;
 using BrataZa.Core.Druck;

@@ -2,10 +2,10 @@ using System.ComponentModel;
 using Microsoft.Win32;
 using System.Windows;
 using System.Windows.Controls;
-using BrataZa.App.ImportExport;
+using BrataZa.App;
 using BrataZa.Core.Daten;
-using BrataZa.Core.Importieren;
-using BrataZa.Core.Katalog;
+using BrataZa.Core.Import;
+using BrataZa.Core.Modelle;
 
 namespace BrataZa.App.Seiten;
 

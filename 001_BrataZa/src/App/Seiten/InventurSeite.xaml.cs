@@ -2,7 +2,7 @@ using Microsoft.Win32;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using BrataZa.App.Klassen;
+using BrataZa.App;
 using BrataZa.Core.Dienste;
 using BrataZa.Core.Modelle;
 

@@ -730,16 +730,3 @@ public partial class KalkulationSeite : UserControl, IVerlassbar
         VorlagenLaden();
     }
 }
-
-/// <summary>Eine Zeile der Kalkulationsliste.</summary>
-public class KalkZeile(Kalkulation k)
-{
-    public Kalkulation Kalk { get; } = k;
-    public string Titel => Kalk.Titel.ToListenText();
-    /// <summary>
-    /// Id 0 marks a Kalkulation that was never saved.
-    /// </summary>
-    public string Kurz => Kalk.Id == 0
-        ? "Entwurf"
-        : $"Kalk. {Kalk.Id}, {Kalk.Datum:dd.MM.yyyy}";
-}

@@ -498,7 +498,7 @@ public partial class KundenSeite : UserControl, IVerlassbar
         Fenster?.NeuerBeleg((string?)((Button)sender).Tag switch
         {
             "Angebot" => Belegart.Angebot,
-            "Bestellung" => Belegart.LieferantenBestellung, // an den Lieferanten
+            "Bestellung" => Belegart.Bestellung, // an den Lieferanten
             _ => Belegart.Rechnung,
         }, _kunde);
     }

@@ -4,7 +4,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using BrataZa.App.Dialoge;
+using BrataZa.App;
 using BrataZa.Core.Dienste;
 using BrataZa.Core.Lizenz;
 using BrataZa.Core.Modelle;

@@ -5,7 +5,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Win32;
-using BrataZa.App.Hilfe;
+using BrataZa.App;
 using BrataZa.Core.Dienste;
 
 namespace BrataZa.App.Seiten;
