@@ -851,14 +851,14 @@ public static class Screenshots
             h.Oeffne("Ankauf");
             await Warten();
             await foto("23 Edelmetallankauf", "Übersicht der Ankäufe", () => { });
-            var ankaufAngebot = db.Ankaeufe.First(a => a.Status == Ankaufstatus.Angebot);
+            var ankaufAngebot = db.Ankaeufe.First(a => a.Status == AnkaufStatus.OffenesAngebot);
             await foto("23 Edelmetallankauf", "Ankauf eintragen", () => Aktive<Seiten.AnkaufSeite>().Auswaehlen(ankaufAngebot.Id));
             await MitDialog(() => Klick(Aktive<Seiten.AnkaufSeite>().VorschauKnopf), async w =>
             {
                 await foto("23 Edelmetallankauf", "Ankaufangebot", () => { });
                 w.Close();
             });
-            var gutschrift = db.Ankaeufe.First(a => a.Status == Ankaufstatus.Gutschrift);
+            var gutschrift = db.Ankaeufe.First(a => a.Status == AnkaufStatus.Gutschrift);
             await foto("23 Edelmetallankauf", "Endgültige Gutschrift mit Analyse", () => Aktive<Seiten.AnkaufSeite>().Auswaehlen(gutschrift.Id));
             await MitDialog(() => Klick(Aktive<Seiten.AnkaufSeite>().VorschauKnopf), async w =>
             {

@@ -28,13 +28,13 @@ public partial class AdressenSeite : UserControl
     /// <summary>
     /// Each enum value is paired with its German display label.
     /// </summary>
-    private static readonly (Kundentyp, string)[] Kundentypen =
+    private static readonly (Kundentyp Wert, string Text)[] Kundentypen =
     [
         (Kundentyp.Endkunde, "Endkunde (privat)"),
         (Kundentyp.Geschaeftskunde, "Geschäftskunde / Wiederverkäufer"),
     ];
 
-    private static readonly (Zahlungsart, string)[] Zahlungsarten =
+    private static readonly (Zahlungsart Wert, string Text)[] Zahlungsarten =
     [
         (Zahlungsart.Ueberweisung, "Überweisung"),
         (Zahlungsart.Lastschrift, "Lastschrift"),
@@ -44,7 +44,7 @@ public partial class AdressenSeite : UserControl
         (Zahlungsart.Bar, "Bar"),
     ];
 
-    private static readonly (Mandatsart, string)[] Mandatsarten =
+    private static readonly (Mandatsart Wert, string Text)[] Mandatsarten =
     [
         (Mandatsart.Basis, "Basis-Lastschrift (privat)"),
         (Mandatsart.Firmen, "Firmen-Lastschrift"),

@@ -163,7 +163,7 @@ public partial class AdressenSeite : UserControl
         bool geaendert = konto != _ibanGeladen;
         if (BankVerzeichnis.AusIban(konto) is { } b)
         {
-            if (geaendert || string.IsNullOrWhiteSpace(_kunde.Bank)) _kunde.Bank = b.Name;
+            if (geaendert || string.IsNullOrWhiteSpace(_kunde.Bank)) _kunde.Bank = b.Bank;
             if (geaendert || string.IsNullOrWhiteSpace(_kunde.Bic)) _kunde.Bic = b.Bic;
         }
         if (string.IsNullOrWhiteSpace(_kunde.Kontoinhaber))

@@ -2,6 +2,7 @@ using System;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data;
+using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
@@ -18,13 +19,13 @@ namespace BrataZa.Mac;
 
 public partial class AnkaufSeite : UserControl
 {
-    private async void OnNeu()
+    private async void Neu_Click(object? sender, RoutedEventArgs e)
     {
         // While an entry is being edited, DarfWechseln must agree before a new one replaces it; a
         // refusal keeps the current entry untouched.
         if (_bearbeiten && !await DarfWechseln()) return;
         Anzeigen(_dienst.Neu());
-        Modus(neu: true);
+        Modus(bearbeiten: true);
         // Focus is queued rather than set directly, so it runs after this handler has displayed
         // the new entry and switched the mode.
         Dispatcher.UIThread.Post(() => NameFeld.Focus(), Avalonia.Threading.DispatcherPriority.Input);

@@ -80,3 +80,6 @@ public sealed class AnkaufZeile : INotifyPropertyChanged
     private void Melden(string name) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
     public event PropertyChangedEventHandler? PropertyChanged;
 }
+
+/// <summary>Eine Zeile der Ankauf-Übersicht.</summary>
+public sealed record AnkaufListenZeile(Ankauf Ankauf, string Nummer, string Datum, string Verkaeufer, string Stand, string Gutschrift);

@@ -453,14 +453,14 @@ public partial class AnkaufSeite : UserControl
             GridLinesVisibility = DataGridGridLinesVisibility.Horizontal,
             Background = Ressource("Karte") as IBrush
         }, "Tabelle");
-        // The cell content comes from MaterialZelle. Both template arguments are ignored, so every
+        // The cell content comes from EintragVorlage. Both template arguments are ignored, so every
         // row gets a freshly built cell.
         Tabelle.Columns.Add(new DataGridTemplateColumn
         {
             Header = "Material",
             Width = new DataGridLength(190),
             IsReadOnly = true,
-            CellTemplate = new FuncDataTemplate<AnkaufZeile>((_, _) => MaterialZelle())
+            CellTemplate = new FuncDataTemplate<AnkaufZeile>((_, _) => EintragVorlage("Material", "Zusatz"))
         });
         // Weight and description are the only editable columns, and they are bound TwoWay so edits
         // are written back to the row object. Feingehalt and Gutschrift are read-only and only

@@ -89,7 +89,7 @@ public partial class ArtikelSeite : UserControl
     {
         var l = Etiketten.LayoutFuer(a, e);
         var texte = Etiketten.Texte(a, l, EtikettDruckMac.Kontext(a, e));
-        return EtikettDruckMac.Drucken(e, l, texte, Strichcode.Fuer(a, e.EtikettBarcode).Inhalt, 1);
+        return EtikettDruckMac.Drucken(e, l, texte, Strichcode.Fuer(a, e.EtikettBarcode).Code, 1);
     }
 
     private async void MarkierteNeuAuszeichnen_Click(object? sender, RoutedEventArgs e)

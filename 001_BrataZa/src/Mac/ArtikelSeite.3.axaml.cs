@@ -249,7 +249,7 @@ public partial class ArtikelSeite : UserControl
     private async void Kopieren_Click(object sender, RoutedEventArgs e)
     {
         if (!await DarfVerlassen()) return;
-        Anzeigen(_dienst.Verdoppeln(_artikel));
+        Anzeigen(StammdatenDienst.Kopie(_artikel));
         BezeichnungFeld.Focus();
     }
 

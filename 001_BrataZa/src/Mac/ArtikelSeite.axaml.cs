@@ -103,7 +103,7 @@ public partial class ArtikelSeite : UserControl
             // The timer fires once per pause. If focus has already left the field, the tick does
             // nothing.
             _endkundeTimer.Stop();
-            if (EndkundeFeld.IsKeyboardFocusWithin) EndkundeUebernehmen(sofort: true);
+            if (EndkundeFeld.IsKeyboardFocusWithin) EndkundeUebernehmen(beimTippen: true);
         };
         EndkundeFeld.TextChanged += (_, _) =>
         {

@@ -251,7 +251,7 @@ public partial class AuswahlSeite : UserControl
     // ── Die Auswahlliste ──────────────────────────────────────────────────────────
 
     /// <summary>Die Auswahlliste nennt die Auswahlen ihres Filters.</summary>
-    private void ListeLaden(int? auswahl)
+    private void ListeLaden(int? auswahl = null)
     {
         var altes = _laedt;
         _laedt = true;

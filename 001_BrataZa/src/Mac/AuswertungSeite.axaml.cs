@@ -128,8 +128,8 @@ public partial class AuswertungSeite : UserControl
 	/// Der erste Januar des Jahres der ersten Rechnung; ohne Rechnung gilt das laufende Jahr.
 	/// </summary>
 	private static DateOnly ErstesRechnungsdatum(DateOnly heute) =>
-		new((App.Db.Belege.Where(b => b.Art == DokumentArt.Rechnung)
-			.Select(b => b.Datum).Min() ?? heute).Year, 1, 1);
+		new((App.Db.Belege.Where(b => b.Art == Belegart.Rechnung)
+			.Select(b => (DateOnly?)b.Datum).Min() ?? heute).Year, 1, 1);
 
 	/// <summary>
 	/// Schreibt alle Zahlen und Diagramme neu; der aktuelle Zeitraum und das aktuelle Raster bestimmen, was gefragt wird.

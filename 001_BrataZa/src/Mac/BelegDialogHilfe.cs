@@ -108,7 +108,7 @@ internal static class BelegDialogHilfe
             GridLinesVisibility = DataGridGridLinesVisibility.Horizontal,
             Background = Pinsel("Karte"),
         };
-        // The right-alignment style lives on this grid only. Columns marked by Spalte(zahl: true)
+        // The right-alignment style lives on this grid only. Columns marked by Spalte(rechts: true)
         // are right-aligned only inside a grid built here.
         g.Styles.Add(new Style(x => x.OfType<DataGridCell>().Class("Zahl"))
         { Setters = { new Setter(ContentControl.HorizontalContentAlignmentProperty, HorizontalAlignment.Right) } });
@@ -116,16 +116,16 @@ internal static class BelegDialogHilfe
     }
 
     public static DataGridTextColumn Spalte(DataGrid g, string kopf, string pfad, double breite = 0,
-        bool zahl = false, string? format = null, bool nurLesen = true, double stern = 1)
+        bool rechts = false, string? format = null, bool nurLesen = true, double breit = 1)
     {
         var c = new DataGridTextColumn
         {
             Header = kopf,
             Binding = new Avalonia.Data.Binding(pfad) { StringFormat = format, Mode = nurLesen ? Avalonia.Data.BindingMode.OneWay : Avalonia.Data.BindingMode.TwoWay },
             IsReadOnly = nurLesen,
-            Width = breite > 0 ? new DataGridLength(breite) : new DataGridLength(stern, DataGridLengthUnitType.Star),
+            Width = breite > 0 ? new DataGridLength(breite) : new DataGridLength(breit, DataGridLengthUnitType.Star),
         };
-        if (zahl) c.CellStyleClasses.Add("Zahl");
+        if (rechts) c.CellStyleClasses.Add("Zahl");
         g.Columns.Add(c);
         return c;
     }

@@ -115,7 +115,7 @@ public partial class BelegPaketDialog : Window
             var (von, bis) = Zeitraum();
             _ergebnis = _dienst.PaketErstellen(von, bis, zielOrdner,
                 sammelPdf: SammelFeld.IsChecked == true,
-                ausgangsrechnungen: AusgangFeld.IsChecked == true);
+                mitAusgang: AusgangFeld.IsChecked == true);
         }
         catch (Exception ex)
         {
@@ -172,7 +172,7 @@ public partial class BelegPaketDialog : Window
         await MailFenster.MitDateiSenden(this, "", "Belege " + monatsname + " – " + firma.Name,
             "Guten Tag,\n\nanbei die Belege für " + monatsname + ": Ausgangsrechnungen, Eingangsrechnungen, Belege " +
                 "und Kontoauszüge mit Übersichtsliste.\n\n" + Gruss.Email(firma),
-            _ergebnis.Zip);
+            [_ergebnis.Zip]);
     }
 
     void Schliessen_Click(object? sender, RoutedEventArgs e) => Close();

@@ -12,7 +12,7 @@ namespace BrataZa.Mac;
 
 public partial class BelegSeite : UserControl
 {
-    private async void XRechnungExportieren()
+    private async void XRechnung_Click(object? sender, RoutedEventArgs e)
     {
         byte[] daten;
         try

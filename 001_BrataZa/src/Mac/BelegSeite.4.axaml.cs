@@ -299,11 +299,11 @@ public partial class BelegSeite : UserControl
             Children =
             {
                 KopfKartenAufbauen(),
-                new StackPanel { Children = { Feldname("Betreff"), BetreffFeld = Benannt(Textfeld(Kopf_Changed), "BetreffFeld") } },
+                new StackPanel { Children = { Feldname("Betreff"), (BetreffFeld = Benannt(Textfeld(Kopf_Changed), "BetreffFeld")) } },
                 ZahlungAufbauen(),
                 RatenAufbauen(),
                 SteuerAufbauen(),
-                new StackPanel { Children = { Feldname("Einleitungstext"), KopftextFeld = Benannt(MehrzeiligesFeld(Kopf_Changed), "KopftextFeld") } },
+                new StackPanel { Children = { Feldname("Einleitungstext"), (KopftextFeld = Benannt(MehrzeiligesFeld(Kopf_Changed), "KopftextFeld")) } },
                 PositionenAufbauen(),
                 BeschreibungAufbauen(),
                 SchlussAufbauen()

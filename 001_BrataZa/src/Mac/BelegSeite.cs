@@ -426,7 +426,7 @@ public partial class BelegSeite : UserControl
         SteuerHinweis.IsVisible = SteuerHinweis.Text != "";
     }
 
-    private void FehlerZeigen(IEnumerable<string> fehler)
+    private void FehlerZeigen(params IEnumerable<string> fehler)
     {
         // Blank messages are dropped. An empty list hides the band, which is how Anzeigen clears
         // old errors.

@@ -18,12 +18,12 @@ public partial class BelegSeite : UserControl
     /// <summary>
     /// A null id returns null without querying. An unknown id also yields null.
     /// </summary>
-    internal static string? BelegNummer(int? id)
+    internal static string? BelegNachNr(int? id)
         => id is { } i
             ? App.Db.Belege.Where(x => x.Id == i).Select(x => x.Nummer).FirstOrDefault()
             : null;
 
-    private void Summenzeile(string text, decimal betrag, bool fett = false)
+    private void Summe(string text, decimal betrag, bool fett = false)
     {
         // Read the count before adding the row, so it is the new row's index: with two rows
         // present, this row gets index 2.

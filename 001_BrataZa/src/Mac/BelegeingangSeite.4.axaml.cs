@@ -16,7 +16,7 @@ public partial class BelegeingangSeite : UserControl
 
     /// <summary>Zeigt einen Beleg; ein Wechsel zu einem anderen Beleg während der Bearbeitung muss erst
     /// bestätigt werden.</summary>
-    public async Task LadeAsync(Eingangsbeleg b)
+    public async Task Oeffnen(Eingangsbeleg b)
     {
         // Switching to another receipt while editing needs confirmation; reloading the same
         // receipt skips the prompt. If it is refused, the current receipt and fields stay

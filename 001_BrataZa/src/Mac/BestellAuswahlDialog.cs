@@ -57,7 +57,7 @@ public class BestellAuswahlDialog : Window
     private BestellAuswahlDialog(Kunde lieferant)
     {
         BelegDialogHilfe.Einrichten(this, "Artikel des Lieferanten",
-            breite: 860, hoehe: 600, mindBreite: 560, mindHoehe: 380);
+            breite: 860, hoehe: 600, minBreite: 560, minHoehe: 380);
         ToolTip.SetTip(_suche, "Bezeichnung oder Nummer");
         // Posted at background priority so the count is taken after the edit event has finished
         // and the new Menge has been written.
@@ -117,7 +117,7 @@ public class BestellAuswahlDialog : Window
             (BelegDialogHilfe.Leise("Tragen Sie bei den Artikeln, die Sie bestellen möchten, die Menge ein. " +
                 "Artikel ohne Menge werden nicht übernommen.", new Thickness(0, 0, 0, 10)), Dock.Top),
             (_suche, Dock.Top),
-            (BelegDialogHilfe.Fuss([], uebernehmen, abbrechen), Dock.Bottom),
+            (BelegDialogHilfe.Fuss([], [uebernehmen, abbrechen]), Dock.Bottom),
             (_anzahl, Dock.Bottom),
             (_liste, null));
         Laden();

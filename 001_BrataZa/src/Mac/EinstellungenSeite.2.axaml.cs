@@ -231,7 +231,7 @@ public partial class EinstellungenSeite : UserControl
     {
         // Outside a HauptFenster the check is skipped and nothing is shown.
         if (TopLevel.GetTopLevel(this) is not HauptFenster fenster) return;
-        await LizenzMac.ServerAbgleich(fenster, sofort: true);
+        await LizenzMac.ServerAbgleich(fenster, erzwingen: true);
         LizenzZeigen();
     }
 }

@@ -47,7 +47,7 @@ public partial class EtikettEinstellungenFenster : Window
 		StandardAuswahl.DisplayMemberBinding = new Binding("Name");
 		JustierAuswahl.ItemsSource = Etiketten.Layouts;
 		JustierAuswahl.DisplayMemberBinding = new Binding("Name");
-		BarcodeAuswahl.ItemsSource = Strichcode.Arten.Select(a => new EtikettBarcodeWahl(a.Schluessel, a.Name)).ToList();
+		BarcodeAuswahl.ItemsSource = Strichcode.Arten.Select(a => new EtikettBarcodeWahl(a.Art, a.Worte)).ToList();
 		DruckerAuswahl.PropertyChanged += (_, a) =>
 		{
 			if (a.Property == ComboBox.TextProperty) ModellZeigen();

@@ -388,7 +388,7 @@ public partial class EtikettenFenster : Window
     }
 
     /// <summary>Alle Artikel der Liste mit ihrer Anzahl, jeder mit seinem eigenen Etikett: Faltetikett für den Schmuck, Steinetikett fürs Döschen.</summary>
-    async void AlleDrucken_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    async void AlleDrucken_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs args)
     {
         if (Anzahl() is not {} anzahl)
             return;

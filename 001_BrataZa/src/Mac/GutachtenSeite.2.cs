@@ -47,7 +47,7 @@ public partial class GutachtenSeite : UserControl
         NameFeld.Focus();
     }
 
-    internal static decimal Betrag(TextBox t)
+    internal static decimal Wert(TextBox t)
     {
         // A missing or negative number counts as 0, so "-5" gives 0 and the amount is never below
         // zero.

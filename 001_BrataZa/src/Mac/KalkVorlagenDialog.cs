@@ -276,7 +276,7 @@ public class KalkVorlagenDialog : Window
                 Menge = a.Einheit is "Std" or "Min" or "g" ? 0 : 1, Einheit = a.Einheit,
                 Einzelpreis = KalkulationDienst.Kosten(a, einst),
             });
-        }, einzeln: false);
+        }, einkauf: false);
     }
 
     private void Frei()

@@ -126,7 +126,7 @@ public partial class KalkulationSeite : UserControl
         if (_geaendert) return true;
         // An unsaved new calculation counts as changed only once it has a title or an item that is
         // not Frei, so a blank one can be left without asking.
-        if (_kalk.Id == 0) return _kalk.Titel != "" || _kalk.Posten.Any(p => p.Status != KalkPostenStatus.Frei);
+        if (_kalk.Id == 0) return _kalk.Titel != "" || _kalk.Posten.Any(p => p.Status != PostenStatus.Frei);
 
         // Refreshes entry states so that property edits made in the grid are seen as Modified.
         App.Db.ChangeTracker.DetectChanges();

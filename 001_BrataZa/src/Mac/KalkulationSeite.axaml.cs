@@ -371,7 +371,7 @@ public partial class KalkulationSeite : UserControl
     {
         // The entry with a null type is the trigger for creating a category and always stays last.
         _ausweisWerte = BrataZa.Core.Dienste.KalkulationDienst.AusweisListe(App.Db.HoleEinstellungen())
-            .Select(a => new KalkAusweisEintrag(a.art, a.titel))
+            .Select(a => new KalkAusweisEintrag(a.Art, a.Name))
             .Append(new KalkAusweisEintrag(null, "+ Neue Kategorie …"))
             .ToList();
         // Existing rows get the new list as well, so every row offers the same choices.

@@ -913,5 +913,31 @@ namespace BrataZa.Mac
             NameScope.SetNameScope(this, namen);
             namen.Complete();
         }
+
+        /// <summary>Statuszelle eines Postens: „Ja“ und „Entfällt“ als Knöpfe.</summary>
+        private Control BaueStatusZelle(KalkPostenZeile? zeile)
+        {
+            var ja = new Button { Content = "Ja", Classes = { "Klein" } };
+            ja.Click += Ja_Click;
+            var entfaellt = new Button { Content = "Entfällt", Classes = { "Klein" } };
+            entfaellt.Click += Entfaellt_Click;
+            return new StackPanel
+            {
+                Orientation = Orientation.Horizontal,
+                Spacing = 4,
+                VerticalAlignment = VerticalAlignment.Center,
+                Children = { ja, entfaellt },
+            };
+        }
+
+        /// <summary>Ausweiszelle eines Postens: die Auswahl aus der Liste der Ausweiskategorien.</summary>
+        private Control BaueAusweisZelle(KalkPostenZeile? zeile)
+        {
+            var auswahl = new ComboBox { HorizontalAlignment = HorizontalAlignment.Stretch };
+            auswahl.Bind(ItemsControl.ItemsSourceProperty, new Binding(nameof(KalkPostenZeile.AusweisListe)));
+            auswahl.Bind(SelectingItemsControl.SelectedItemProperty,
+                new Binding(nameof(KalkPostenZeile.AusweisGewaehlt)) { Mode = BindingMode.TwoWay });
+            return auswahl;
+        }
     }
 }

@@ -26,7 +26,7 @@ public class LastschriftDialog : Window
     private readonly Button _erstellen = BelegDialogHilfe.Knopf(
         "Lastschriftdatei erstellen …",
         "Erstellt die SEPA-Datei für Ihr Onlinebanking. Bitte die Datei dort hochladen, sonst wird nichts eingezogen.",
-        optisch: true);
+        messing: true);
     private readonly Border _fehlerBand;
     private readonly TextBlock _fehlerText;
     private List<Zeile> _zeilen = [];
@@ -60,7 +60,7 @@ public class LastschriftDialog : Window
                 + "BrataZa erstellt daraus eine Datei, die Sie im Online-Banking hochladen (meist unter „Datei-Upload“ oder "
                 + "„SEPA-Sammellastschrift“). Der Einzugstermin ist der, den die Rechnung angekündigt hat."), Dock.Top),
             (_fehlerBand, Dock.Top),
-            (BelegDialogHilfe.Fuss(fruehere, _erstellen, zu), Dock.Bottom),
+            (BelegDialogHilfe.Fuss([fruehere], [_erstellen, zu]), Dock.Bottom),
             (_summe, Dock.Bottom),
             (_liste, null));
 

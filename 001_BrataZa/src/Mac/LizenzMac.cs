@@ -134,10 +134,10 @@ public static class LizenzMac
         else Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
     }
 
-    internal static TextBlock Text(string text, string? klasse = null, double groesse = 0, Thickness? rand = null)
+    internal static TextBlock Text(string text, string? klasse = null, double groesse = 0, Thickness? margin = null)
     {
         // No margin given means zero margin.
-        var t = new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap, Margin = rand ?? default };
+        var t = new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap, Margin = margin ?? default };
         if (klasse is not null) t.Classes.Add(klasse);
         // A size of 0 or less keeps the inherited font size.
         if (groesse > 0) t.FontSize = groesse;

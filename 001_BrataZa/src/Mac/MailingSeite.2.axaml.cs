@@ -307,7 +307,7 @@ public partial class MailingSeite : UserControl
         return s;
     }
 
-    private TextBox Textfeld(string wert, Action<string> setzen, bool mehrzeilig)
+    private TextBox Textfeld(string wert, Action<string> setzen, bool mehrzeilig = false)
     {
         var t = new TextBox { Text = wert };
         if (mehrzeilig) { t.AcceptsReturn = true; t.TextWrapping = TextWrapping.Wrap; t.MinHeight = 90; t.VerticalContentAlignment = Avalonia.Layout.VerticalAlignment.Top; }

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Avalonia.Controls;
+using Avalonia.Platform.Storage;
 using BrataZa.Core;
 using BrataZa.Core.Dienste;
 using BrataZa.Core.Modelle;
@@ -232,7 +233,7 @@ public partial class MailingSeite : UserControl
     }
 
     /// <summary>Text und (bei Mails mit Bildern) HTML der Mail für einen Kunden.</summary>
-    private (string, string) Inhalt(Mailing m, Kunde k, bool mac, string link)
+    private (string Text, string Html) Inhalt(Mailing m, Kunde k, bool mac, string link)
     {
         MailAbsender absender = MailAbsender.Von(m, _firma);
         // Plain mails have no HTML part; null signals that to the sender.

@@ -46,9 +46,9 @@ public partial class MailingSeite : UserControl
         var inhalte = kunden.Select((k, i) =>
             Inhalt(mailing, k, RundmailDienst.NurMacVormerkung(k), links[i])).ToList();
         var mails = kunden.Select((k, i) =>
-            (k.Email.Trim(), betreff, inhalte[i].Html)).ToList();
+            (k.Email.Trim(), betreff, inhalte[i].Text)).ToList();
         // Without images, cids and bildDaten are null.
-        var cids = mailing.MitBildern ? inhalte.Select(x => x.Cid).ToList() : null;
+        var cids = mailing.MitBildern ? inhalte.Select(x => x.Html).ToList() : null;
         var bildDaten = mailing.MitBildern
             ? MailGestaltung.Bilder(_bausteine, _firma) : null;
         var kreise = KreiseText();

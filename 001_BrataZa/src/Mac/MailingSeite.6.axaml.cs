@@ -123,7 +123,7 @@ public partial class MailingSeite : UserControl
     }
 
     /// <summary>Speichert den Entwurf oder die Vorlage; ein Entwurf braucht einen Betreff.</summary>
-    private async Task<bool> EntwurfSpeichern()
+    private async Task<bool> Speichern()
     {
         // Templates may be saved without a subject.
         if (T(BetreffFeld).Trim() == "" && _mailing.Art == MailingArt.Entwurf)

@@ -15,8 +15,8 @@ public static class Meldung
     public static Task Info(string text, string titel = "BrataZa") => Zeigen(text, titel, ("OK", true));
 
     /// <summary>Nur der Ja-Knopf gibt true; Nein und Schließen des Fensters geben false.</summary>
-    public static async Task<bool> Frage(string text, string ja, string nein = "Abbrechen", string titel = "BrataZa")
-        => await Zeigen(text, titel, (nein, false), (ja, true)) == true;
+    public static async Task<bool> Frage(string text, string ja, string nein = "Abbrechen", string ueberschrift = "BrataZa")
+        => await Zeigen(text, ueberschrift, (nein, false), (ja, true)) == true;
 
     /// <summary>null = Abbrechen, true = Speichern, false = Verwerfen.</summary>
     public static Task<bool?> SpeichernFrage() => Zeigen("Sie haben Änderungen noch nicht gespeichert. Jetzt speichern?",

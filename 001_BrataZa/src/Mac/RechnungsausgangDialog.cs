@@ -112,7 +112,7 @@ public class RechnungsausgangDialog : Window
                 "Alle festgeschriebenen Rechnungen und Stornorechnungen im Zeitraum, z. B. für den Steuerberater. Die Datei öffnet sich in Excel oder Numbers."),
              Dock.Top),
             (zeitraum, Dock.Top),
-            (BelegDialogHilfe.Fuss([], speichern, schliessen), Dock.Bottom),
+            (BelegDialogHilfe.Fuss([], [speichern, schliessen]), Dock.Bottom),
             (_summe, Dock.Bottom),
             (_liste, null)
         ]);

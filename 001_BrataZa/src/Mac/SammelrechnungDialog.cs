@@ -56,7 +56,7 @@ public class SammelrechnungDialog : Window
         BelegDialogHilfe.Spalte(_liste, "Kunde", "Kunde");
         BelegDialogHilfe.Spalte(_liste, "Betreff", "Betreff");
         // Sorts by the decimal amount, not by its formatted text.
-        BelegDialogHilfe.Spalte(_liste, "Brutto", "BetragText", width: 110, rechts: true).SortMemberPath = "Betrag";
+        BelegDialogHilfe.Spalte(_liste, "Brutto", "BetragText", breite: 110, rechts: true).SortMemberPath = "Betrag";
 
         _laedt = true;
         // Every open delivery note gets its own row. Ticking a row refreshes the summary through

@@ -66,7 +66,7 @@ public sealed class TortenDiagramm : AuswertungDiagramm
             a = b;
         }
         // Summe in der Mitte.
-        var mw = Schrift(Kurz(summe), 13, Text, bold: true);
+        var mw = Schrift(Kurz(summe), 13, Text, fett: true);
         dc.DrawText(mw, new Point(_mitte.X - mw.Width / 2, _mitte.Y - mw.Height / 2));
         // Legende rechts.
         double x = _mitte.X + _radius + 20;

@@ -145,7 +145,7 @@ public class KalkulationDienst
 
     /// <summary>Legt eine neue Kalkulation an, mit den Posten der Vorlage als offene Posten. Fehlt einer
     /// Vorlagenposition der Artikel, wird er angelegt und der Position zugeordnet.</summary>
-    public Kalkulation Neu(KalkVorlage? vorlage)
+    public Kalkulation Neu(KalkVorlage? vorlage = null)
     {
         var e = _db.HoleEinstellungen();
         var k = new Kalkulation

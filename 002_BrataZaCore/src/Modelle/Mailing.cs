@@ -18,7 +18,7 @@ public class Mailing
     public string Impressum { get; set; } = "";
     public string AntwortAn { get; set; } = "";
     public bool MitBildern { get; set; }
-    public byte[] AnhangDaten { get; set; } = null!;
+    public byte[]? AnhangDaten { get; set; }
     public string AnhangName { get; set; } = "";
     public DateTime GeaendertAm { get; set; } = DateTime.Now;
 

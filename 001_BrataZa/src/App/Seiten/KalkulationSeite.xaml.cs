@@ -334,6 +334,13 @@ public partial class KalkulationSeite : UserControl, IVerlassbar
         ErgebnisZeigen();
     }
 
+    /// <summary>Das nächste Element vom Typ T über <paramref name="d"/> im Fensterbaum, oder null.</summary>
+    private static T? FindeEltern<T>(DependencyObject? d) where T : DependencyObject
+    {
+        while (d is not null and not T) d = System.Windows.Media.VisualTreeHelper.GetParent(d);
+        return d as T;
+    }
+
     /// <summary>Doppelklick auf eine Artikelnummer oder einen Kostenposten öffnet den Artikel.</summary>
     private void Posten_DoppelKlick(object sender, MouseButtonEventArgs e)
     {

@@ -363,6 +363,13 @@ public partial class KundenSeite : UserControl, IVerlassbar
     private KundenDokument? GewaehltesDokument =>
         DokumentListe.SelectedItem as KundenDokument;
 
+    /// <summary>Das nächste Element vom Typ T über <paramref name="d"/> im Fensterbaum, oder null.</summary>
+    private static T? FindeVorfahr<T>(DependencyObject? d) where T : DependencyObject
+    {
+        while (d is not null and not T) d = System.Windows.Media.VisualTreeHelper.GetParent(d);
+        return d as T;
+    }
+
     private void Dokument_DoubleClick(object sender, MouseButtonEventArgs e)
     {
         // A double-click that lands inside the date picker of a row is ignored.
