@@ -24,11 +24,11 @@ public class InventurTests
         belege.Speichern(bestellung);
         var lager = new LagerDienst(t.Db);
         var heute = DateOnly.FromDateTime(DateTime.Today);
-        Assert.Equal(1, lager.WareneingangBuchen(bestellung, heute));
+        Assert.Equal(1, lager.WareneingangBuchen(bestellung, heute.AddDays(1)));
         Assert.Throws<InvalidOperationException>(() => lager.WareneingangBuchen(bestellung, heute));
         Assert.Equal(15m, ring.Bestand);
 
-        var stichtag = heute.AddDays(-1);
+        var stichtag = heute;
         Assert.Equal(2, lager.Inventur(stichtag, alleArtikel: true).Count);
         var zeilen = lager.Inventur(stichtag);
         var z = Assert.Single(zeilen);

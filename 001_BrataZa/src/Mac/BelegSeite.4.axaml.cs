@@ -154,8 +154,8 @@ public partial class BelegSeite : UserControl
         // Sorting uses the underlying value through SortMemberPath rather than the shown text, so
         // the row objects must expose Beleg.Datum, Beleg.SummeNetto and Beleg.SummeBrutto. As
         // text, "10,00" would sort before "9,50"; by value it sorts after.
-        Liste.Columns.Add(Spalte("Datum", "Datum", Px(112), sortierung: "Beleg.Datum"));
-        Liste.Columns.Add(Spalte("Kd.-Nr.", "KundenNummer", Px(85)));
+        Liste.Columns.Add(Spalte("Datum", "DatumText", Px(112), sortierung: "Beleg.Datum"));
+        Liste.Columns.Add(Spalte("Kd.-Nr.", "Kundennummer", Px(85)));
         Liste.Columns.Add(Spalte("Kunde", "Kunde", Stern(3), minBreite: 180));
         Liste.Columns.Add(Spalte("Ort", "Ort", Stern(1.3), minBreite: 100));
         Liste.Columns.Add(Spalte("Betreff", "Betreff", Stern(2), minBreite: 120));
@@ -572,8 +572,8 @@ public partial class BelegSeite : UserControl
         Positionen.CellEditEnding += Positionen_CellEditEnding;
         // Pos., Art.-Nr. and Gesamt are read-only. Gesamt is a derived amount, and the other two
         // identify the line.
-        Positionen.Columns.Add(Spalte("Pos.", "Pos", Px(66), nurLesen: true));
-        Positionen.Columns.Add(Spalte("Art.-Nr.", "ArtikelNummer", Px(110), nurLesen: true));
+        Positionen.Columns.Add(Spalte("Pos.", "Nr", Px(66), nurLesen: true));
+        Positionen.Columns.Add(Spalte("Art.-Nr.", "Artikelnummer", Px(110), nurLesen: true));
         Positionen.Columns.Add(Spalte("Bezeichnung", "Bezeichnung", Stern(1), minBreite: 200));
         Positionen.Columns.Add(Spalte("Menge", "Menge", Px(80), zahl: true));
         Positionen.Columns.Add(Spalte("Einheit", "Einheit", Px(90)));

@@ -213,7 +213,7 @@ namespace BrataZa.Mac
                 {
                     new DataGridTextColumn { Header = "Titel", Binding = new Binding("Titel"), Width = new DataGridLength(1, DataGridLengthUnitType.Star) },
                     new DataGridTextColumn { Header = "Kunde", Binding = new Binding("Kunde"), Width = new DataGridLength(80) },
-                    new DataGridTextColumn { Header = "Endpreis", Binding = new Binding("Endpreis"), Width = new DataGridLength(82) },
+                    new DataGridTextColumn { Header = "Endpreis", Binding = new Binding("Brutto"), Width = new DataGridLength(82) },
                 },
             };
             Liste.SelectionChanged += Liste_SelectionChanged;
@@ -402,7 +402,7 @@ namespace BrataZa.Mac
                     new DataGridTextColumn
                     {
                         Header = "Art.-Nr.",
-                        Binding = new Binding("ArtikelNr"),
+                        Binding = new Binding("Artikelnummer"),
                         IsReadOnly = true,
                         Width = new DataGridLength(96),
                         MinWidth = 96,
@@ -430,7 +430,7 @@ namespace BrataZa.Mac
                     },
                     new DataGridTextColumn
                     {
-                        Binding = new Binding("EkNetto"),
+                        Binding = new Binding("Einzelpreis"),
                         Width = new DataGridLength(96),
                         MinWidth = 96,
                         Header = new TextBlock
@@ -441,7 +441,7 @@ namespace BrataZa.Mac
                     },
                     new DataGridTextColumn
                     {
-                        Binding = new Binding("SummeEk"),
+                        Binding = new Binding("Vorschlag"),
                         IsReadOnly = true,
                         Width = new DataGridLength(104),
                         MinWidth = 104,

@@ -149,11 +149,11 @@ public partial class ZertifikatSeite : UserControl
         ZertifikatTabelle.DoubleTapped += ZertifikatTabelle_DoubleTapped;
         ZertifikatTabelle.KeyDown += ZertifikatTabelle_KeyDown;
         ToolTip.SetTip(ZertifikatTabelle, "Doppelklick öffnet das Zertifikat");
-        ZertifikatTabelle.Columns.Add(Spalte("Zertifikat Nr.", "Nr", new DataGridLength(140)));
+        ZertifikatTabelle.Columns.Add(Spalte("Zertifikat Nr.", "Nummer", new DataGridLength(140)));
         ZertifikatTabelle.Columns.Add(Spalte("Datum", "Datum", new DataGridLength(110)));
         ZertifikatTabelle.Columns.Add(Spalte("Schmuckstück", "Bezeichnung", new DataGridLength(1, DataGridLengthUnitType.Star)));
         ZertifikatTabelle.Columns.Add(Spalte("Material", "Material", new DataGridLength(200)));
-        ZertifikatTabelle.Columns.Add(Spalte("Ausgestellt für", "AusgestelltFuer", new DataGridLength(200)));
+        ZertifikatTabelle.Columns.Add(Spalte("Ausgestellt für", "Name", new DataGridLength(200)));
         ZertifikatTabelle.Columns.Add(Spalte("Rechnung", "Rechnung", new DataGridLength(130)));
 
         UebersichtBereich = Benannt(new DockPanel

@@ -18,7 +18,7 @@ namespace BrataZa.App.Seiten
         public ZertifikatMetallZeile(ZertifikatMetall m, Action geaendert) : base(geaendert)
         {
             Modell = m;
-            _gewichtText = m.Gewicht > 0 ? m.Gewicht.ToString("0.###", Kultur) : "";
+            _gewichtText = m.Gewicht > 0 ? m.Gewicht.ToString("0.###", De) : "";
         }
 
         public ZertifikatMetall Modell { get; }
