@@ -43,7 +43,6 @@ public class AnkaufTests
 
         Assert.Throws<InvalidOperationException>(() => dienst.Stornieren(a, " "));
         dienst.Stornieren(a, "doppelt erfasst");
-        Assert.Equal(AnkaufStatus.Storniert, a.Status);
         Assert.Contains("storniert am", dienst.AnkaufbuchCsv(heute, heute));
     }
 

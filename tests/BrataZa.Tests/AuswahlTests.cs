@@ -74,7 +74,6 @@ public class AuswahlTests
         Assert.False(a.Bruttopreise);
         Assert.Equal(40m, a.Posten.Single().Preis);
 
-        // Nichts verkauft: die Auswahl ist zurückgegeben, eine Rechnung entsteht nicht.
         Assert.Null(dienst.Abrechnen(a));
         Assert.Equal("zurückgegeben", AuswahlDienst.StatusText(a, a.Datum));
     }

@@ -28,6 +28,9 @@ public class GutachtenTests
             Fotos = [new() { Daten = StammdatenTests.Foto() }],
         });
         Assert.Equal(951m, GutachtenDienst.Gesamtwert(g));
+        g.Stuecke[0].Arbeitswert = -1m;
+        Assert.Throws<InvalidOperationException>(() => dienst.Speichern(g));
+        g.Stuecke[0].Arbeitswert = 100m;
         var id = dienst.Speichern(g);
         Assert.Equal($"WG-{g.Datum.Year}-001", g.Nummer);
 
@@ -37,14 +40,8 @@ public class GutachtenTests
         Assert.Equal("Gold 585 (K14)", GutachtenDienst.LegierungText(stueck.Metalle[0]));
         Assert.Equal(951m, GutachtenDienst.Gesamtwert(geladen));
         Assert.True(StammdatenTests.PdfSeiten(new BelegAusgabe(t.Db, t.Ordner).GutachtenPdf(geladen)) >= 1);
-
-        var kopie = dienst.Kopie(geladen);
-        kopie.Stuecke[0].Metalle[0].Gewicht = -1m;
-        Assert.Throws<InvalidOperationException>(() => dienst.Speichern(kopie));
-        kopie.Stuecke[0].Metalle[0].Gewicht = 5m;
-        dienst.Speichern(kopie);
-        Assert.Equal($"WG-{g.Datum.Year}-002", kopie.Nummer);
-        Assert.Equal(2, dienst.Liste().Count);
+        dienst.Speichern(dienst.Kopie(geladen));
+        Assert.Equal([$"WG-{g.Datum.Year}-002", g.Nummer], dienst.Liste().Select(x => x.Nummer));
     }
 
     [Fact]

@@ -42,7 +42,9 @@ public class MailingTests
         File.WriteAllBytes(papier, pdf);
         t.Db.HoleEinstellungen().BriefkopfEndkunde = ausgabe.BriefkopfUebernehmen(papier, "Endkunde");
         t.Db.SaveChanges();
-        Assert.Equal(1, FesteRechnung.Seiten(File.ReadAllBytes(ausgabe.BriefPdf(brief, fuerEmail: true))));
+        var mitKopf = File.ReadAllBytes(ausgabe.BriefPdf(brief, fuerEmail: true));
+        Assert.Equal(1, FesteRechnung.Seiten(mitKopf));
+        Assert.True(mitKopf.Length > pdf.Length);
         File.WriteAllText(papier, "kein PDF");
         Assert.Throws<InvalidOperationException>(() => ausgabe.BriefkopfUebernehmen(papier, "Endkunde"));
 

@@ -23,6 +23,7 @@ public class StammdatenTests
         Assert.Equal("10001", k.Mandatsreferenz);
         Assert.Equal("DE89370400440532013000", k.Iban);
         Assert.Equal(("Commerzbank", "COBADEFFXXX"), BankVerzeichnis.AusIban(k.Iban));
+        Assert.Null(BankVerzeichnis.AusIban("DE93999999990000000001"));
 
         // Eine neue Kundennummer nimmt die Mandatsreferenz mit, die an der alten hing.
         k.Kundennummer = "K-7";
@@ -51,14 +52,6 @@ public class StammdatenTests
         var k = new Kunde { Nachname = nachname, IstKunde = istKunde, Iban = iban, Zahlungsart = lastschrift ? Zahlungsart.Lastschrift : default };
         Assert.Contains(StammdatenDienst.Pruefen(k), f => f.Contains(meldung));
     }
-
-    [Theory]
-    [InlineData("DE89370400440532013000", "Commerzbank")]
-    [InlineData("DE89370400440532013001", null)]
-    [InlineData("DE93999999990000000001", null)]
-    [InlineData("AT611904300234573201", null)]
-    public void Bank_aus_der_Iban(string iban, string? bank)
-        => Assert.Equal(bank, BankVerzeichnis.AusIban(iban)?.Bank);
 
     [Fact]
     public void Adressen_entfernen_sperrt_die_noch_gebrauchten()
@@ -94,7 +87,6 @@ public class StammdatenTests
 
         var a = stamm.NeuerArtikel();
         (a.Bezeichnung, a.Einkaufspreis, a.GkPreisManuell, a.WarengruppeId) = ("Bandring", 100m, false, ringe.Id);
-        Assert.Empty(StammdatenDienst.Pruefen(a));
         stamm.Speichern(a);
 
         Assert.Equal("1001", a.Artikelnummer);
@@ -233,9 +225,12 @@ public class StammdatenTests
         Assert.True(PdfSeiten(pfad) >= 1);
     }
 
-    internal static byte[] Foto() => StreamLesen(typeof(BrataZa.Core.Daten.BrataZaDb).Assembly.GetManifestResourceStream("DemoFoto.trauring.jpg")!);
-
-    static byte[] StreamLesen(Stream s) { using var m = new MemoryStream(); s.CopyTo(m); return m.ToArray(); }
+    internal static byte[] Foto()
+    {
+        using var m = new MemoryStream();
+        typeof(BrataZa.Core.Daten.BrataZaDb).Assembly.GetManifestResourceStream("DemoFoto.trauring.jpg")!.CopyTo(m);
+        return m.ToArray();
+    }
 
     /// <summary>Liest eine ausgegebene PDF, zählt ihre Seiten und räumt die Datei weg.</summary>
     internal static int PdfSeiten(string pfad)

@@ -143,7 +143,7 @@ public partial class App : Application
         {
             var db = BrataZaDb.Oeffnen(daten);
             var ordner = Path.GetDirectoryName(daten)!;
-            DemoDaten.Anlegen(db, ordner: ordner);
+            DemoDaten.Anlegen(db, datenordner: ordner);
             return db;
         }
         // Old data is moved before the database is opened, so the database that gets opened is the

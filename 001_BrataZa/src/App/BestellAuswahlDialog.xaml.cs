@@ -103,7 +103,7 @@ public partial class BestellAuswahlDialog : Window
             Artikel = artikel;
             // Uses the first supplier entry's order number, or an empty string when there is none,
             // so the search's Contains never gets null.
-            Bestellnummer = artikel.Lieferanten.FirstOrDefault()?.Bestellnummer ?? "";
+            Bestellnummer = artikel.LieferantenArtikelnummer;
             Zuletzt = zuletzt;
         }
     }

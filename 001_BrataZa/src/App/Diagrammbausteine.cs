@@ -1,4 +1,5 @@
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Documents;
 using FlowDirection = System.Windows.FlowDirection;

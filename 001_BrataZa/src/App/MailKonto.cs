@@ -64,7 +64,7 @@ public static class MailKonto
         // The settings decide whether a copy is sent to oneself and whether the mail is filed in
         // the Sent folder.
         return MailVersand.SendenAsync(Zugang(einst), App.Db.HoleFirma().Name, Absender(), an2, betreff2, text2, anhaenge2,
-            kopieAnMich: einst.MailKopieAnMich, ablegen: einst.MailInGesendetAblegen);
+            kopieAnMich: einst.MailKopieAnMich, inGesendetAblegen: einst.MailInGesendetAblegen);
     }
 
     /// <summary>
@@ -76,7 +76,7 @@ public static class MailKonto
     {
         var einst = App.Db.HoleEinstellungen();
         return MailVersand.SendenAsync(Zugang(einst), absenderName ?? App.Db.HoleFirma().Name, Absender(), an, betreff, text, anhaenge,
-            kopieAnMich: false, ablegen: false, default, html: html, bilder: bilder, antwortAn: antwortAn);
+            kopieAnMich: false, inGesendetAblegen: false, default, html: html, bilder: bilder, antwortAn: antwortAn);
     }
 
     /// <summary>

@@ -137,7 +137,7 @@ public partial class PaketDialog : Window
             // errors from PaketErstellen.
             Mouse.OverrideCursor = Cursors.Wait;
             _ergebnis = _dienst.PaketErstellen(von, bis, ziel,
-                mitSammelPdf: SammelFeld.IsChecked == true,
+                sammelPdf: SammelFeld.IsChecked == true,
                 mitAusgang: AusgangFeld.IsChecked == true,
                 mitUebersicht: UebersichtFeld.IsChecked == true);
         }

@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -1267,6 +1268,9 @@ public partial class ArtikelSeite : UserControl, IVerlassbar
         if (_fotoIndex >= fotos.Count) _fotoIndex = fotos.Count - 1;
         FotoZeigen();
     }
+
+    /// <summary>Bringt das Ziehen ein Bild mit, das sich als Foto lesen lässt?</summary>
+    private static bool BildDabei(DragEventArgs e) => Fotos.Lesbar(e.Data, false) is not null;
 
     private void Foto_DragOver(object sender, DragEventArgs e)
     {

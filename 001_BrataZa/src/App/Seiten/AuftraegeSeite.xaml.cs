@@ -25,7 +25,7 @@ public partial class AuftraegeSeite : Page
         // The term is trimmed and lower-cased once; an empty term keeps every order. The number is
         // matched on its raw value, so a draft is found only by customer or town, not by the word
         // "Entwurf" shown in its row.
-        Liste.ItemsSource = new BelegDienst().Verzeichnis(BelegTyp.Auftrag)
+        Liste.ItemsSource = new BelegDienst(App.Db).Liste(Belegart.Auftragsbestaetigung, "").Select(b => new BelegZeile(b))
             .Where(z =>
                 such.Length == 0
                 || z.Beleg.Nummer.ToLowerInvariant().Contains(such)
@@ -42,57 +42,54 @@ public partial class AuftraegeSeite : Page
     private void Neu_Klick(object sender, RoutedEventArgs e)
     {
         // Outside a MainWindow host the click does nothing.
-        if (NavigationService?.Content is not MainWindow m) return;
-        m.AufAuftrag(new BelegDienst().Anlegen(BelegTyp.Auftrag));
+        if (Window.GetWindow(this) is not HauptFenster m) return;
+        m.Oeffne("Auftraege");
+        (m.Inhalt.Content as BelegSeite)?.NeuFuer(null);
     }
 
     private void Oeffnen()
     {
         if (Liste.SelectedItem is not BelegZeile z) return;
-        if (NavigationService?.Content is MainWindow m) m.AufAuftrag(z.Beleg);
+        if (Window.GetWindow(this) is HauptFenster m) m.ZeigeBeleg(z.Beleg);
     }
 
     private void Duplizieren_Klick(object sender, RoutedEventArgs e)
     {
         if (Liste.SelectedItem is not BelegZeile z) return;
-        if (NavigationService?.Content is MainWindow m)
-            m.AufAuftrag(BelegDienst.AlsKopie(z.Beleg, BelegTyp.Auftrag));
+        if (Window.GetWindow(this) is HauptFenster m)
+            m.ZeigeBeleg(new BelegDienst(App.Db).Weiterfuehren(z.Beleg, Belegart.Auftragsbestaetigung));
     }
 
     private void ZumKunden_Klick(object sender, RoutedEventArgs e)
     {
         if (Liste.SelectedItem is not BelegZeile z) return;
-        if (NavigationService?.Content is MainWindow m) m.AufKunde(z.Beleg.KundenId);
+        if (Window.GetWindow(this) is HauptFenster m && z.Beleg.KundeId is { } id) m.ZeigeKunde(id);
     }
 
     private void Umwandeln_Klick(object sender, RoutedEventArgs e)
     {
         if (Liste.SelectedItem is not BelegZeile z) return;
-        if (DialogFenster.Frage(Window.GetWindow(this), "In Auftragsbestätigung umwandeln",
-            "Diesen Auftrag als Auftragsbestätigung führen? Die Nummer bleibt, der Typ wechselt.")
-            != true) return;
+        if (!Meldung.Frage("Diesen Auftrag als Auftragsbestätigung führen? Die Nummer bleibt, der Typ wechselt.")) return;
 
         // The row's own Beleg is changed in place, so number and Id stay and only the type
         // differs.
         var beleg = z.Beleg;
-        beleg.Typ = BelegTyp.Auftragsbestaetigung;
-        var (ok, fehler) = new BelegDienst().Speichern(beleg);
-        if (!ok)
+        beleg.Art = Belegart.Auftragsbestaetigung;
+        try { new BelegDienst(App.Db).Speichern(beleg); }
+        catch (InvalidOperationException fehler)
         {
-            DialogFenster.Pruefen(Window.GetWindow(this), "AB", fehler);
+            Meldung.Fehler(fehler.Message);
             return;
         }
         // Navigation happens only after a successful save.
-        if (NavigationService?.Content is MainWindow m) m.AufAuftragsbestaetigung(beleg);
+        if (Window.GetWindow(this) is HauptFenster m) m.ZeigeBeleg(beleg);
     }
 
     private void Loeschen_Klick(object sender, RoutedEventArgs e)
     {
         if (Liste.SelectedItem is not BelegZeile z) return;
-        if (DialogFenster.Frage(Window.GetWindow(this), "Auftrag löschen",
-            $"Auftrag „{z.Beleg.Nummer}“ wirklich löschen? (Bei bereits buchhalterisch erfassten Daten nur vorerfasst: Storno.)")
-            != true) return;
-        new BelegDienst().Loeschen(z.Beleg.Id);
+        if (!Meldung.Frage($"Auftrag „{z.Beleg.Nummer}“ wirklich löschen? (Bei bereits buchhalterisch erfassten Daten nur vorerfasst: Storno.)")) return;
+        new BelegDienst(App.Db).Loeschen(z.Beleg);
         // Reloads with the current search term so the deleted row disappears.
         Laden();
     }

@@ -70,7 +70,7 @@ public partial class BelegSeite : UserControl, IVerlassbar
     }
 
     /// <summary>Legt einen neuen Beleg dieser Art für den Kunden an; gespeichert wird er erst mit „Speichern“.</summary>
-    public void NeuFuer(Kunde k)
+    public void NeuFuer(Kunde? k)
     {
         if (App.Gesperrt()) return;
         Anzeigen(_dienst.Neu(_art, k));

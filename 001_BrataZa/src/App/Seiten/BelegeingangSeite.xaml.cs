@@ -6,6 +6,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using Microsoft.Win32;
 using BrataZa.Core.Dienste;
+using BrataZa.Core.Druck;
 using BrataZa.Core.Modelle;
 
 namespace BrataZa.App.Seiten;
@@ -263,20 +264,14 @@ public partial class BelegeingangSeite : UserControl, IVerlassbar
         {
             foreach (var pfad in dateien)
             {
-                if (ERechnungLeser.Lesen(pfad) is { } rechnung)
+                // The service reads the e-invoice, files it as original and reports a duplicate
+                // instead of creating it twice; the loop continues with the remaining files.
+                if (_dienst.ERechnungEinlesen(pfad) is { } erkannt)
                 {
-                    try
-                    {
-                        var beleg = _dienst.AusErechnung(rechnung);
-                        DateiAnhaengen(beleg, pfad, Dateirolle.Original);
+                    if (erkannt.Doppelt is { } vorhanden)
+                        doppelt.Add(Path.GetFileName(pfad) + " (" + vorhanden.Lieferant + " " + vorhanden.Rechnungsnummer + ")");
+                    else if (erkannt.Beleg is { } beleg)
                         neu.Add(beleg);
-                    }
-                    catch (InvalidOperationException ex)
-                    {
-                        // InvalidOperationException from AusErechnung is reported as a duplicate
-                        // and the file is skipped; the loop continues with the remaining files.
-                        doppelt.Add(Path.GetFileName(pfad) + " (" + ex.Message + ")");
-                    }
                 }
                 else
                     sonstige.Add(pfad);

@@ -3,6 +3,8 @@ using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Media;
+using System.IO;
 using BrataZa.App;
 using BrataZa.Core.Daten;
 using BrataZa.Core.Dienste;
@@ -204,7 +206,7 @@ public partial class EinstellungenSeite : UserControl, IVerlassbar
     /// <summary>Fragt den Server nach, unabhängig von der automatischen Prüfung einmal am Tag.</summary>
     private void Pruefen_Click(object sender, RoutedEventArgs e)
     {
-        App.ServerAbgleich(nachgefragt: true);
+        App.ServerAbgleich(erzwingen: true);
         LizenzZeigen();
     }
 
@@ -324,7 +326,7 @@ public partial class EinstellungenSeite : UserControl, IVerlassbar
             EtikettLayoutAuswahl.ItemsSource = Etiketten.Layouts;
             EtikettJustierAuswahl.ItemsSource = Etiketten.Layouts;
             EtikettDruckerAuswahl.ItemsSource = Etikettendruck.Drucker();
-            EtikettBarcodeAuswahl.ItemsSource = Strichcode.Arten.Select(a => Tuple.Create(a.Schluessel, a.Name)).ToList();
+            EtikettBarcodeAuswahl.ItemsSource = Strichcode.Arten.Select(a => Tuple.Create(a.Art, a.Worte)).ToList();
         }
         EtikettMaske.DataContext = einstellungen;
         EtikettPreisAuswahl.SelectedIndex = einstellungen.EtikettPreisEndkunde ? 0 : 1;
@@ -1040,7 +1042,7 @@ public partial class EinstellungenSeite : UserControl, IVerlassbar
         {
             // SendenAsync returns a text on failure. Null means the mail was sent.
             TestmailText.Text = await MailKonto.SendenAsync(an, "Testmail aus BrataZa",
-                "Diese E-Mail kommt direkt aus BrataZa. Der Versand funktioniert.")
+                "Diese E-Mail kommt direkt aus BrataZa. Der Versand funktioniert.", [])
                 ?? $"Gesendet an {an}. Bitte im Posteingang nachsehen.";
         }
         catch (Exception ex)

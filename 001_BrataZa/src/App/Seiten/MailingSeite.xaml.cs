@@ -208,7 +208,7 @@ public partial class MailingSeite : UserControl, IVerlassbar
 
     private void UebersichtVorschau_Click(object sender, RoutedEventArgs e)
     {
-        if (Gewaehlt is { } z && _mailings.Holen(z.Id) is { } m) MailVorschau.Zeigen(m, null, false, zurueck: true);
+        if (Gewaehlt is { } z && _mailings.Holen(z.Id) is { } m) MailVorschau.Zeigen(m, null, false, oeffnen: true);
     }
 
     private void Loeschen_Click(object sender, RoutedEventArgs e)
@@ -723,7 +723,7 @@ public partial class MailingSeite : UserControl, IVerlassbar
 
     // ---------- Vorschau, Test, Versand ----------
 
-    private void Vorschau_Click(object sender, RoutedEventArgs e) => MailVorschau.Zeigen(Aktuell(), Probe, NurMac, zurueck: true);
+    private void Vorschau_Click(object sender, RoutedEventArgs e) => MailVorschau.Zeigen(Aktuell(), Probe, NurMac, oeffnen: true);
 
     private bool Pruefen(bool senden)
     {

@@ -223,7 +223,7 @@ public partial class SicherungSeite : UserControl
         {
             return;
         }
-        App.Wiederherstellen(zip, macheFrisch: false);
+        App.Wiederherstellen(zip, mitgenommen: false);
     }
 
     // ---------- Daten am Tag mitnehmen ----------
@@ -347,7 +347,7 @@ public partial class SicherungSeite : UserControl
         }
         // macheFrisch is true only when data are brought back; restoring an ordinary backup passes
         // false.
-        App.Wiederherstellen(zip, macheFrisch: true);
+        App.Wiederherstellen(zip, mitgenommen: true);
     }
 
     private void Explorer_Click(object sender, RoutedEventArgs e)

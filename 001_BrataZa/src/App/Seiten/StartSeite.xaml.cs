@@ -210,17 +210,17 @@ public partial class StartSeite : UserControl
         var faellig = dienst.PaketFaellig(heute);
         PaketKarte.Visibility = faellig is null ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
         if (faellig is not { } f) return;
-        _paketMonat = f.Monat;
-        var monat = f.Monat.ToString("MMMM yyyy", System.Globalization.CultureInfo.GetCultureInfo("de-DE"));
+        _paketMonat = f.Von;
+        var monat = f.Von.ToString("MMMM yyyy", System.Globalization.CultureInfo.GetCultureInfo("de-DE"));
         // On the due date itself the package still counts as on time. It is shown as overdue only
         // from the next day.
-        PaketTitel.Text = heute <= f.Frist ? $"Paket für den Steuerberater: {monat}" : $"Paket für den Steuerberater überfällig: {monat}";
-        PaketText.Text = heute <= f.Frist
-            ? $"Bitte bis zum {f.Frist:dd.MM.yyyy} an Ihren Steuerberater geben. Prüfen Sie vorher, ob alle Belege des Monats erfasst sind."
-            : $"Es sollte bis zum {f.Frist:dd.MM.yyyy} bei Ihrem Steuerberater sein.";
+        PaketTitel.Text = heute <= f.Bis ? $"Paket für den Steuerberater: {monat}" : $"Paket für den Steuerberater überfällig: {monat}";
+        PaketText.Text = heute <= f.Bis
+            ? $"Bitte bis zum {f.Bis:dd.MM.yyyy} an Ihren Steuerberater geben. Prüfen Sie vorher, ob alle Belege des Monats erfasst sind."
+            : $"Es sollte bis zum {f.Bis:dd.MM.yyyy} bei Ihrem Steuerberater sein.";
 
         var warnung = new BrataZa.Core.Dienste.KontoabgleichDienst(App.Db)
-            .Warnung(f.Monat, f.Monat.AddMonths(1).AddDays(-1));
+            .Warnung(f.Von, f.Von.AddMonths(1).AddDays(-1));
         // An empty string means the account check found nothing to report.
         if (warnung != "")
             PaketText.Text += "\n⚠ Laut Kontoumsätzen: " + warnung + " Im Belegeingang unter „Kontoumsätze prüfen …“ klären.";
