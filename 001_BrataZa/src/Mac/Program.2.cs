@@ -16,5 +16,5 @@ internal static class Program
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>()
         .UsePlatformDetect()
         .With(new MacOSPlatformOptions { DisableDefaultApplicationMenuItems = false })
-        .LogToTextWriter(Console.Error, Avalonia.Logging.LogEventLevel.Warning, Avalonia.Logging.LogArea.Binding);
+        .LogToTrace();
 }
