@@ -89,22 +89,4 @@ public partial class BestellAuswahlDialog : Window
         if (Ergebnis.Count == 0) { Meldung.Info("Bitte bei mindestens einem Artikel eine Menge eintragen."); return; }
         DialogResult = true;
     }
-
-    /// <summary>Eine Zeile der Artikelliste – die Menge ist der einzige änderbare Wert.</summary>
-    public sealed class BestellZeile
-    {
-        public Artikel Artikel { get; }
-        public string Bestellnummer { get; }
-        public string Zuletzt { get; }
-        public decimal? Menge { get; set; }
-
-        public BestellZeile(Artikel artikel, string zuletzt)
-        {
-            Artikel = artikel;
-            // Uses the first supplier entry's order number, or an empty string when there is none,
-            // so the search's Contains never gets null.
-            Bestellnummer = artikel.LieferantenArtikelnummer;
-            Zuletzt = zuletzt;
-        }
-    }
 }

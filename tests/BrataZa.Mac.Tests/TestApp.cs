@@ -1,0 +1,54 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Headless;
+using Avalonia.Threading;
+
+[assembly: AvaloniaTestApplication(typeof(BrataZa.Mac.Tests.TestApp))]
+
+namespace BrataZa.Mac.Tests;
+
+/// <summary>
+/// Startet das Programm wie Program.Main mit „--demo“, nur ohne Bildschirm: App richtet vor jedem
+/// Test Datenbank, Musterdaten und Hauptfenster selbst ein. Der Datenordner liegt in einem Temp-Ordner.
+/// </summary>
+public static class TestApp
+{
+    public static readonly string Ordner = Directory.CreateTempSubdirectory("brataza-mac-test-").FullName;
+    private static ClassicDesktopStyleApplicationLifetime? _lebenszeit;
+
+    public static AppBuilder BuildAvaloniaApp()
+    {
+        // LocalApplicationData folgt unter Linux XDG_DATA_HOME; dort legt BrataZaDb.StandardPfad „BrataZa Demo“ an.
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Ordner);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(Ordner, true); } catch (IOException) { } };
+        App.Argumente = ["--demo"];
+        // Wie StartWithClassicDesktopLifetime: App findet beim Start eine Desktop-Lebenszeit vor.
+        return AppBuilder.Configure(() =>
+            {
+                _lebenszeit?.Dispose();
+                return new App { ApplicationLifetime = _lebenszeit = new ClassicDesktopStyleApplicationLifetime() };
+            })
+            .UseHeadless(new AvaloniaHeadlessPlatformOptions());
+    }
+
+    /// <summary>Das Hauptfenster, das App beim Start angelegt hat, gezeigt.</summary>
+    public static HauptFenster Hauptfenster()
+    {
+        var fenster = Assert.IsType<HauptFenster>(_lebenszeit!.MainWindow);
+        fenster.Show();
+        Dispatcher.UIThread.RunJobs();
+        return fenster;
+    }
+
+    /// <summary>Fenster außer dem Hauptfenster, etwa eine Fehlermeldung.</summary>
+    public static Window[] AndereFenster() => _lebenszeit!.Windows.Where(w => w is not HauptFenster).ToArray();
+
+    /// <summary>Ein Menüpunkt, wie angeklickt.</summary>
+    public static void Waehlen(HauptFenster f, string tag)
+    {
+        var menue = f.FindControl<ListBox>("Menue")!;
+        menue.SelectedItem = menue.Items.OfType<ListBoxItem>().First(i => (string?)i.Tag == tag);
+        Dispatcher.UIThread.RunJobs();
+    }
+}
