@@ -2,6 +2,7 @@ using System.Text;
 using BrataZa.Core.Daten;
 using BrataZa.Core.Import;
 using BrataZa.Core.Modelle;
+using Microsoft.EntityFrameworkCore;
 
 namespace BrataZa.Tests;
 
@@ -133,5 +134,35 @@ public class ImportTests
 
         var tabelle = new Tabelle { Kopf = ["KUNDNUM", "KUNNAME", "NEUEPLZ"] };
         Assert.Equal(["Kundennummer", "Name", "Plz"], FeldKatalog.Zuordnen(tabelle, ImportZiel.Kunden, Quellprogramme.Alle[0].Spalten));
+    }
+
+    [Fact]
+    public void Rechnungen_aus_Hyreka_uebernehmen()
+    {
+        using var t = new Testdatenbank();
+        var stamm = new BrataZa.Core.Dienste.StammdatenDienst(t.Db);
+        var kunde = stamm.NeuerKunde();
+        kunde.Kundennummer = "K-100"; kunde.Nachname = "Beispiel";
+        stamm.Speichern(kunde);
+        Dbf(Path.Combine(t.Ordner, "RECHNUNG.DBF"), ["RECHNUNGNR", "DATUM", "KUNDNUM", "KUNNAME"],
+            ["RE-2025-7", "20250310", "K-100", "Erika Beispiel"], ["RE-2023-1", "20230105", "K-100", "Erika Beispiel"]);
+        Dbf(Path.Combine(t.Ordner, "liefpos.dbf"), ["RECHNUNGNR", "ARTIKELNR", "ARTIKELBEZ", "MENGE", "NETTO", "MWST"],
+            ["RE-2025-7", "R-1", "Trauring Gelbgold", "2", "150.00", "19"], ["RE-2025-7", "", "Gravur", "1", "20.00", "19"],
+            ["RE-2023-1", "", "Reparatur", "1", "40.00", "19"]);
+
+        var hyreka = new HyrekaRechnungen(t.Db);
+        var ab = new DateOnly(2025, 1, 1);
+        var heute = new DateOnly(2025, 6, 30);
+        Assert.True(HyrekaRechnungen.OrdnerPasst(t.Ordner));
+        Assert.Equal(new RechnungsUebernahme(1, 0, 0, 0, 320m, new DateOnly(2025, 3, 10), new DateOnly(2025, 3, 10)),
+            hyreka.Vorschau(t.Ordner, ab, heute));
+        var lauf = hyreka.Ausfuehren(t.Ordner, ab, heute);
+        Assert.Equal((ImportZiel.Rechnungen, 1), (lauf.Ziel, lauf.Neu));
+
+        var b = t.Db.Belege.Include(x => x.Positionen).Single();
+        Assert.Equal((Belegart.Rechnung, "RE-2025-7", Belegstatus.Festgeschrieben, kunde.Id, lauf.Id, 320m, 380.80m),
+            (b.Art, b.Nummer, b.Status, b.KundeId!.Value, b.ImportLaufId!.Value, b.SummeNetto, b.SummeBrutto));
+        Assert.Equal(["Trauring Gelbgold", "Gravur"], b.Positionen.OrderBy(p => p.Nr).Select(p => p.Bezeichnung));
+        Assert.Equal(1, hyreka.Vorschau(t.Ordner, ab, heute).Vorhanden);
     }
 }
