@@ -294,7 +294,7 @@ public partial class HauptFenster : Window
         _wechselAbgebrochen = true;
         foreach (var rb in new[] { MenueStart, MenueKunden, MenueArtikel, MenueKatalog, MenueAuswahl,
                                    MenueKalkulation, MenueAngebote, MenueAuftraege, MenueLieferscheine,
-                                   MenueRechnungen, MenueBestellungen, MenueMahnungen, MenueAnkauf, MenueGutachten, MenueZertifikat, MenueInventur, MenueBriefe, MenueMailing,
+                                   MenueRechnungen, MenueBestellungen, MenueBelegeingang, MenueMahnungen, MenueAnkauf, MenueGutachten, MenueZertifikat, MenueInventur, MenueBriefe, MenueMailing,
                                    MenueAuswertungen, MenueAnbieter, MenueImport, MenueSicherung, MenueEinstellungen })
             rb.IsChecked = false;
         _wechselAbgebrochen = false;

@@ -18,4 +18,8 @@ public record ArtikelZeile(Artikel Artikel, decimal Brutto, bool NeuAuszeichnen 
 	/// </summary>
 	public string Schloss
 		=> NeuAuszeichnen ? "⚠" : (Artikel.PreisEingefroren ? "🔒" : "");
+
+	/// <summary>Tooltip zum <see cref="Schloss"/>-Zeichen.</summary>
+	public string KennzeichenHinweis
+		=> NeuAuszeichnen ? "neu auszuzeichnen" : (Artikel.PreisEingefroren ? "Preis eingefroren" : "");
 }
