@@ -124,7 +124,7 @@ newaliases
 # 6. (Re)start everything.
 mkdir -p /var/spool/postfix/private
 dovecot -c "$KONF/dovecot.conf" stop >/dev/null 2>&1 || true
-dovecot -c "$KONF/dovecot.conf"
+dovecot -c "$KONF/dovecot.conf" 2>>"$DIR/dovecot.log"
 if postfix status >/dev/null 2>&1; then postfix reload >/dev/null 2>&1; else postfix start >/dev/null 2>&1; fi
 for p in anbieter crl; do
   if [ -s "$DIR/$p.pid" ] && kill -0 "$(cat "$DIR/$p.pid")" 2>/dev/null; then kill "$(cat "$DIR/$p.pid")"; sleep 0.5; fi

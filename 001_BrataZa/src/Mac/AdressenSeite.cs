@@ -30,6 +30,8 @@ public partial class AdressenSeite : UserControl
         // Clearing first forces the bindings to refresh even when the same object is shown again.
         Maske.DataContext = null;
         Maske.DataContext = k;
+        var branche = k.Branche;                  // die AutoCompleteBox leert ihren Text nachträglich (Dispatcher) – danach zurücksetzen
+        Avalonia.Threading.Dispatcher.UIThread.Post(() => { if (_kunde == k) BrancheAuswahl.Text = branche; });
         _partner.Clear();
         foreach (var p in k.Ansprechpartner) _partner.Add(p);
         // FindIndex gives -1 when the stored value is not in the list. This leaves the selection

@@ -115,7 +115,12 @@ public partial class PreisAnpassungDialog : Window
         UebernehmenKnopf.IsEnabled = moeglich && zahl > 0;
     }
 
-    private void Eingabe_Changed(object sender, RoutedEventArgs e) => Vorschau();
+    private void Eingabe_Changed(object sender, RoutedEventArgs e)
+    {
+        // IsCheckedChanged kommt vor der Bindung an: den Haken selbst übernehmen.
+        if (sender is CheckBox { DataContext: PreisAnpassungGruppe g } k) g.Gewaehlt = k.IsChecked == true;
+        Vorschau();
+    }
     private void Zeile_Changed(object sender, RoutedEventArgs e) => SummeZeigen();
 
     private void Schnellwahl_Click(object sender, RoutedEventArgs e)

@@ -34,6 +34,7 @@ public static partial class BelegPdf
         info.Top = Unit.FromMillimeter(optionen.InfoblockObenMm);
         info.Width = Unit.FromMillimeter(65);
         info.WrapFormat.Style = WrapStyle.None;
+        info.WrapFormat.DistanceLeft = info.Left.Position;
         var itab = info.AddTable();
         itab.Format.Font.Size = Unit.FromPoint(9);
         itab.AddColumn(Unit.FromMillimeter(38));
@@ -360,6 +361,7 @@ public static partial class BelegPdf
         info.Top = Unit.FromMillimeter(optionen.InfoblockObenMm);
         info.Width = Unit.FromMillimeter(65);
         info.WrapFormat.Style = WrapStyle.None;
+        info.WrapFormat.DistanceLeft = info.Left.Position;
         var itab = info.AddTable();
         itab.Format.Font.Size = Unit.FromPoint(9);
         itab.AddColumn(Unit.FromMillimeter(38));

@@ -151,7 +151,11 @@ public static partial class BelegPdf
     /// <summary>„Seite x von y" als Absatz in der Fußzeile.</summary>
     static void Seitenzahl(HeaderFooter fuss, Firma f, bool nurWennMehrseitig = false)
     {
-        var p = fuss.AddParagraph();
+        // MigraDocCore draws every footer element from the footer's top edge, so below a footer
+        // table the number goes into a last row of that table, across all its columns.
+        var zeile = (fuss.Elements.LastObject as Table)?.AddRow();
+        if (zeile != null) { zeile.Cells[0].MergeRight = zeile.Table.Columns.Count - 1; zeile.Borders.Top.Visible = false; }
+        var p = zeile?.Cells[0].AddParagraph() ?? fuss.AddParagraph();
         p.Format.Alignment = ParagraphAlignment.Right;
         p.Format.Font.Size = 7.5; p.Format.Font.Color = Leise;
         p.Format.SpaceBefore = Unit.FromPoint(3);
@@ -178,6 +182,7 @@ public static partial class BelegPdf
         // WrapStyle.None lets body text flow under the page-anchored frames; their top positions
         // come from the options.
         tf.WrapFormat.Style = WrapStyle.None;
+        tf.WrapFormat.DistanceLeft = tf.Left.Position;
         // Without a sender line an empty paragraph is still added, so the recipient keeps the same
         // vertical position.
         var rs = tf.AddParagraph(mitAbsender ? string.Join(" · ",
@@ -197,6 +202,7 @@ public static partial class BelegPdf
         tf.Left = Unit.FromMillimeter(125); tf.Top = Unit.FromMillimeter(feldTopMm);
         tf.Width = Unit.FromMillimeter(65);
         tf.WrapFormat.Style = WrapStyle.None;
+        tf.WrapFormat.DistanceLeft = tf.Left.Position;
 
         var t = tf.AddTable();
         void Zeile(string name, string wert)

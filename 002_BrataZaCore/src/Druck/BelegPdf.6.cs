@@ -63,6 +63,7 @@ public static partial class BelegPdf
         it.Top = Unit.FromMillimeter(optionen.InfoblockObenMm);
         it.Width = Unit.FromMillimeter(65);
         it.WrapFormat.Style = WrapStyle.None;
+        it.WrapFormat.DistanceLeft = it.Left.Position;
         var infotab = it.AddTable();
         infotab.Format.Font.Size = Unit.FromPoint(9);
         infotab.AddColumn(Unit.FromMillimeter(35));

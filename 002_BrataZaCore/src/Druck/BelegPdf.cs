@@ -51,6 +51,8 @@ public static partial class BelegPdf
         ib.Width = Unit.FromMillimeter(65);
         ib.Top = Unit.FromMillimeter(optionen.InfoblockObenMm);
         ib.WrapFormat.Style = WrapStyle.None;
+        // MigraDocCore places a page-relative frame at its left wrap distance, not at Left.
+        ib.WrapFormat.DistanceLeft = ib.Left.Position;
         var it = ib.AddTable();
         it.Format.Font.Size = 9;
         it.AddColumn(Unit.FromMillimeter(35));
