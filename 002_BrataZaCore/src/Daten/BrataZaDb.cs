@@ -493,7 +493,7 @@ public class BrataZaDb : DbContext
 
     public static string StandardPfad()
     {
-        var ordner = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Ordnername);
+        var ordner = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), Ordnername);
         // CreateDirectory does nothing when the folder already exists, so the returned path can
         // always be opened.
         Directory.CreateDirectory(ordner);
