@@ -17,8 +17,9 @@ public class HauptFensterTests
         var f = TestApp.Hauptfenster();
         var seiten = ((Panel)f.FindControl<Control>("Start")!.Parent!).Children;
         var punkte = f.FindControl<ListBox>("Menue")!.Items.OfType<ListBoxItem>().ToList();
-        // Die Musterdaten sind eine Goldschmiede: alle Seiten stehen im Menü.
-        Assert.All(punkte, p => Assert.True(p.IsVisible));
+        // Die Musterdaten sind eine Goldschmiede: alle Seiten stehen im Menü, die Mahnungen nur mit Mahnwesen.
+        var mahnwesen = App.Db.HoleEinstellungen().MahnwesenAktiv;
+        Assert.All(punkte, p => Assert.Equal((string)p.Tag! != "Mahnungen" || mahnwesen, p.IsVisible));
         foreach (var punkt in punkte)
         {
             var tag = (string)punkt.Tag!;

@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.Json;
 using BrataZa.Core.Dienste;
 using BrataZa.Core.Lizenz;
 using BrataZa.Core.Modelle;
@@ -107,6 +108,34 @@ public class LizenzTests
         e.TestBis = Heute;
         Assert.False(dienst.Status(Heute).AboNoetig);
         Assert.Null(dienst.FristAktualisieren(Heute).SperreAb);
+    }
+
+    [Fact]
+    public async Task Anbieter_uebernimmt_Registrierung_und_schaltet_die_Installation_frei()
+    {
+        using var kunde = new Testdatenbank();
+        using var anbieter = new Testdatenbank();
+        using var rsa = RSA.Create(2048);
+        var dienst = new LizenzDienst(kunde.Db, rsa.ExportSubjectPublicKeyInfoPem());
+        dienst.Registrieren(dienst.Vorbereiten(Gueltig, "1.0"));
+        var umschlag = kunde.Db.HoleEinstellungen().RegistrierungAusstehend;
+        using var server = new LokalerServer(k =>
+        {
+            if (k.Request.HttpMethod == "GET")
+                k.Response.OutputStream.Write(JsonSerializer.SerializeToUtf8Bytes(new[] { new BrataZaServer.Eingang("a1", umschlag) }));
+        });
+        var verlag = new AnbieterDienst(anbieter.Db, rsa.ExportPkcs8PrivateKeyPem());
+
+        var u = Assert.Single(await verlag.AbholenAsync(new BrataZaServer(server.Adresse), "token"));
+        var k = Assert.Single(verlag.Installationen());
+        Assert.Equal((true, dienst.InstallationsId(), "Erika", "Beispiel", "50667", "erika@goldschmiede-beispiel.de", $"Test bis {Heute.AddDays(30):dd.MM.yyyy}"),
+            (u.Neu, k.WkInstallationsId, k.Vorname, k.Nachname, k.Plz, k.Email, k.WkStatus));
+        Assert.EndsWith("{\"loeschen\":[\"a1\"]}", server.Anfragen[1]);
+
+        var daten = dienst.Eintragen(verlag.Freischalten(k, Edition.Goldschmiede, Heute.AddYears(1)));
+        Assert.Equal((Edition.Goldschmiede, Heute.AddYears(1), "Erika Beispiel"), (daten.Edition, daten.GueltigBis, daten.Name));
+        Assert.Equal((Edition.Goldschmiede, true), (dienst.Status(Heute).Edition, dienst.Status(Heute).Bezahlt));
+        Assert.False(LizenzCode.SchluesselPasst(rsa.ExportPkcs8PrivateKeyPem()));
     }
 
     [Theory]

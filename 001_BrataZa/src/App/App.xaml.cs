@@ -103,7 +103,7 @@ public partial class App : Application
             Mouse.OverrideCursor = null;
             MessageBox.Show(
                 "Das Wiederherstellen hat nicht geklappt, Ihre bisherigen Daten bleiben unverändert.\n\n"
-                + ex.Message + "\n\nWerk Kontor startet neu.",
+                + ex.Message + "\n\nBrataZa startet neu.",
                 "BrataZa", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
         // This is set before Shutdown so the exit path knows to skip any final backup. The

@@ -81,7 +81,7 @@ public static class LizenzMac
             // version.
             if (erzwingen && neu is null)
                 await Meldung.Info("Abgefragt. Stand: " + dienst.Status(Heute).Text + "." +
-                    (LizenzDienst.IstNeuer(App.Db.HoleEinstellungen().NeueVersion, Version) ? "\n\nWerk Kontor " + App.Db.HoleEinstellungen().NeueVersion + " für Mac ist da (Hinweis auf der Startseite)." : ""), "BrataZa");
+                    (LizenzDienst.IstNeuer(App.Db.HoleEinstellungen().NeueVersion, Version) ? "\n\nBrataZa " + App.Db.HoleEinstellungen().NeueVersion + " für Mac ist da (Hinweis auf der Startseite)." : ""), "BrataZa");
         }
         catch (Exception e) when (e is HttpRequestException or TaskCanceledException or System.Text.Json.JsonException or InvalidOperationException)
         {

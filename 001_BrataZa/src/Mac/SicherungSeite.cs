@@ -269,7 +269,7 @@ public partial class SicherungSeite : UserControl
         try { SicherungDienst.Pruefen(zip); }
         catch (InvalidOperationException x) { await Meldung.Info(x.Message); return; }
 
-        var antwort = await Meldung.Frage("Die Sicherung " + bezeichnung + " wiederherstellen?\n\nAlle Änderungen seit dieser Sicherung gehen dabei verloren. Ihr jetziger Stand wird vorher aufgehoben.\n\nWerk Kontor startet danach neu.",
+        var antwort = await Meldung.Frage("Die Sicherung " + bezeichnung + " wiederherstellen?\n\nAlle Änderungen seit dieser Sicherung gehen dabei verloren. Ihr jetziger Stand wird vorher aufgehoben.\n\nBrataZa startet danach neu.",
             "Wiederherstellen", "Abbrechen");
         if (!antwort) return;
     

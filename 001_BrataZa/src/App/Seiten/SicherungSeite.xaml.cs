@@ -219,7 +219,7 @@ public partial class SicherungSeite : UserControl
             return;
         }
 
-        if (!Meldung.Frage($"Die Sicherung {bezeichnung} wiederherstellen?\n\nAlle Änderungen seit dieser Sicherung gehen dabei verloren. Ihr jetziger Stand wird vorher aufgehoben.\n\nWerk Kontor startet danach neu."))
+        if (!Meldung.Frage($"Die Sicherung {bezeichnung} wiederherstellen?\n\nAlle Änderungen seit dieser Sicherung gehen dabei verloren. Ihr jetziger Stand wird vorher aufgehoben.\n\nBrataZa startet danach neu."))
         {
             return;
         }
