@@ -55,7 +55,7 @@ public partial class MailingSeite : UserControl
             }
         };
 
-        BausteinArt[] erster = [BausteinArt.Ueber, BausteinArt.Text, BausteinArt.ImLayout, BausteinArt.Zeile, BausteinArt.Spalten, BausteinArt.Trenner, BausteinArt.Freiraum, BausteinArt.Fuss];
+        BausteinArt[] erster = [BausteinArt.Ueberschrift, BausteinArt.Text, BausteinArt.Bild, BausteinArt.Bilder, BausteinArt.Knopf, BausteinArt.Kasten, BausteinArt.Liste, BausteinArt.Logo];
         foreach (BausteinArt art in erster)
         {
             Button knopf = new() { Content = "+ " + MailBaustein.Bezeichnung(art), Margin = new Thickness(0, 0, 6, 6), Padding = new Thickness(10, 4) };
