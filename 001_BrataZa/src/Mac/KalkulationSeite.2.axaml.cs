@@ -355,6 +355,7 @@ public partial class KalkulationSeite : UserControl
     private async void Vorlagen_Click(object? sender, RoutedEventArgs e)
     {
         await KalkVorlagenDialog.Bearbeiten(Fenster);
+        foreach (var v in App.Db.ChangeTracker.Entries().Where(x => x.Entity is KalkVorlage or KalkVorlagePosten).ToList()) v.State = EntityState.Detached;
         VorlagenLaden();
     }
 

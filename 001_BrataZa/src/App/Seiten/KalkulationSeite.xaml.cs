@@ -734,6 +734,7 @@ public partial class KalkulationSeite : UserControl, IVerlassbar
     private void Vorlagen_Click(object sender, RoutedEventArgs e)
     {
         new VorlagenDialog { Owner = Window.GetWindow(this) }.ShowDialog();
+        foreach (var v in App.Db.ChangeTracker.Entries().Where(x => x.Entity is KalkVorlage or KalkVorlagePosten).ToList()) v.State = EntityState.Detached;
         VorlagenLaden();
     }
 }
