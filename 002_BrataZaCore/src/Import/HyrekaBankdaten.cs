@@ -95,7 +95,7 @@ public class HyrekaBankdaten
         return zeilen.OrderByDescending(z => z.Uebernehmen).ThenBy(z => z.Kundennummer).ToList();
     }
 
-    private static DateOnly? Datum(string s)
+    internal static DateOnly? Datum(string s)
         => DateOnly.TryParseExact(s, "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture,
             System.Globalization.DateTimeStyles.None, out DateOnly d) ? d : null;
 

@@ -20,7 +20,7 @@ public class HyrekaPreise(BrataZaDb db)
     public static bool OrdnerPasst(string ordner) =>
         Datei(ordner, "artikelpreis.dbf") != null && Datei(ordner, "artikel.dbf") != null;
 
-    private static string? Datei(string ordner, string name)
+    internal static string? Datei(string ordner, string name)
     {
         if (!Directory.Exists(ordner)) return null;
         return Directory.EnumerateFiles(ordner)
@@ -30,7 +30,7 @@ public class HyrekaPreise(BrataZaDb db)
     /// <summary>
     /// Unparsable or empty text counts as 0, using a dot as the decimal separator.
     /// </summary>
-    private static decimal Zahl(string s) =>
+    internal static decimal Zahl(string s) =>
         decimal.TryParse(s.Trim(), NumberStyles.Number, CultureInfo.InvariantCulture, out var z) ? z : 0M;
 
     public PreisVorschau Vorschau(string ordner)

@@ -1,4 +1,3 @@
-using System.Globalization;
 using BrataZa.Core.Daten;
 using BrataZa.Core.Dienste;
 using BrataZa.Core.Modelle;
@@ -15,20 +14,7 @@ public class HyrekaRechnungen(BrataZaDb db)
     public const string Quelle = "Hyreka II Rechnungen";
 
     public static bool OrdnerPasst(string ordner) =>
-        Datei(ordner, "rechnung.dbf") != null && Datei(ordner, "liefpos.dbf") != null;
-
-    private static string? Datei(string ordner, string name)
-    {
-        if (!Directory.Exists(ordner)) return null;
-        return Directory.EnumerateFiles(ordner)
-            .FirstOrDefault(f => string.Equals(Path.GetFileName(f), name, StringComparison.OrdinalIgnoreCase));
-    }
-
-    private static decimal Zahl(string s) =>
-        decimal.TryParse(s.Trim(), NumberStyles.Number, CultureInfo.InvariantCulture, out var z) ? z : 0M;
-
-    private static DateOnly? Datum(string s)
-        => DateOnly.TryParseExact(s, "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var d) ? d : null;
+        HyrekaPreise.Datei(ordner, "rechnung.dbf") != null && HyrekaPreise.Datei(ordner, "liefpos.dbf") != null;
 
     public RechnungsUebernahme Vorschau(string ordner, DateOnly ab, DateOnly heute)
     {
@@ -66,9 +52,9 @@ public class HyrekaRechnungen(BrataZaDb db)
     private (List<Beleg> Neu, int Vorhanden) Lesen(string ordner, DateOnly ab, DateOnly heute)
     {
         var rechnungen = DbaseLeser.Lesen(
-            Datei(ordner, "rechnung.dbf") ?? throw new FileNotFoundException("rechnung.dbf fehlt.", ordner), 437);
+            HyrekaPreise.Datei(ordner, "rechnung.dbf") ?? throw new FileNotFoundException("rechnung.dbf fehlt.", ordner), 437);
         var positionen = DbaseLeser.Lesen(
-            Datei(ordner, "liefpos.dbf") ?? throw new FileNotFoundException("liefpos.dbf fehlt.", ordner), 437)
+            HyrekaPreise.Datei(ordner, "liefpos.dbf") ?? throw new FileNotFoundException("liefpos.dbf fehlt.", ordner), 437)
             .ToLookup(p => p.GetValueOrDefault("RECHNUNGNR", ""));
 
         // As in the bank data: customers without a number are left out, duplicates match the first.
@@ -84,7 +70,7 @@ public class HyrekaRechnungen(BrataZaDb db)
         foreach (var r in rechnungen)
         {
             var nummer = r.GetValueOrDefault("RECHNUNGNR", "");
-            if (nummer == "" || Datum(r.GetValueOrDefault("DATUM", "")) is not { } datum || datum < ab || datum > heute) continue;
+            if (nummer == "" || HyrekaBankdaten.Datum(r.GetValueOrDefault("DATUM", "")) is not { } datum || datum < ab || datum > heute) continue;
             if (!vergeben.Add(nummer)) { vorhanden++; continue; }
 
             var b = new Beleg
@@ -108,8 +94,8 @@ public class HyrekaRechnungen(BrataZaDb db)
                 {
                     Nr = b.Positionen.Count + 1, Typ = artikelId != null ? Positionstyp.Artikel : Positionstyp.Frei,
                     ArtikelId = artikelId, Artikelnummer = artikelnummer, Bezeichnung = p.GetValueOrDefault("ARTIKELBEZ", ""),
-                    Menge = Zahl(p.GetValueOrDefault("MENGE", "1")), Einheit = p.GetValueOrDefault("MENGENEINH", "Stk"),
-                    Einzelpreis = Zahl(p.GetValueOrDefault("NETTO", "")), MwStSatz = Zahl(p.GetValueOrDefault("MWST", "19"))
+                    Menge = HyrekaPreise.Zahl(p.GetValueOrDefault("MENGE", "1")), Einheit = p.GetValueOrDefault("MENGENEINH", "Stk"),
+                    Einzelpreis = HyrekaPreise.Zahl(p.GetValueOrDefault("NETTO", "")), MwStSatz = HyrekaPreise.Zahl(p.GetValueOrDefault("MWST", "19"))
                 });
             }
             BelegDienst.SummenSetzen(b);
