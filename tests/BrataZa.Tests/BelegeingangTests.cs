@@ -9,18 +9,25 @@ namespace BrataZa.Tests;
 /// <summary>Eine festgeschriebene Rechnung über die Dienste, wie die Belegseite sie anlegt.</summary>
 internal static class FesteRechnung
 {
-    public static Beleg Anlegen(BrataZaDb db, decimal einzelpreis, string kunde = "Erika Beispiel")
+    public static Beleg Anlegen(BrataZaDb db, decimal einzelpreis, string kunde = "Erika Beispiel",
+        Zahlungsart zahlungsart = Zahlungsart.Ueberweisung)
     {
-        var f = db.HoleFirma();
-        (f.Name, f.Strasse, f.Plz, f.Ort, f.Steuernummer) = ("Goldschmiede Test", "Ringstraße 1", "50667", "Köln", "214/5678/1234");
-        db.SaveChanges();
+        FirmaEintragen(db);
         var dienst = new BelegDienst(db);
         var b = dienst.Neu(Belegart.Rechnung);
-        (b.Kundenname, b.Anschrift) = (kunde, "Hauptstraße 5\n50667 Köln");
+        (b.Kundenname, b.Anschrift, b.Zahlungsart) = (kunde, "Hauptstraße 5\n50667 Köln", zahlungsart);
         b.Positionen.Add(new Belegposition { Bezeichnung = "Trauring 585 Gelbgold", Menge = 1, Einzelpreis = einzelpreis });
         dienst.Speichern(b);
         dienst.Festschreiben(b);
         return b;
+    }
+
+    /// <summary>Die Pflichtangaben der Firma, ohne die keine Rechnung festgeschrieben wird.</summary>
+    public static void FirmaEintragen(BrataZaDb db)
+    {
+        var f = db.HoleFirma();
+        (f.Name, f.Strasse, f.Plz, f.Ort, f.Steuernummer) = ("Goldschmiede Test", "Ringstraße 1", "50667", "Köln", "214/5678/1234");
+        db.SaveChanges();
     }
 
     public static int Seiten(byte[] pdf) =>

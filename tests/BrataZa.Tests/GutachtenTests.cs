@@ -48,8 +48,7 @@ public class GutachtenTests
     public void Zertifikat_aus_Artikel_und_Verkauf_als_pdf()
     {
         using var t = new Testdatenbank();
-        var firma = t.Db.HoleFirma();
-        (firma.Name, firma.Strasse, firma.Plz, firma.Ort, firma.Steuernummer) = ("Goldschmiede Test", "Ringstraße 1", "50667", "Köln", "214/5678/1234");
+        FesteRechnung.FirmaEintragen(t.Db);
         var kunde = new Kunde { Vorname = "Erika", Nachname = "Mustermann", Strasse = "Hauptstraße 5", Plz = "50667", Ort = "Köln" };
         var stamm = new StammdatenDienst(t.Db);
         stamm.Speichern(kunde);

@@ -6,32 +6,11 @@ namespace BrataZa.Tests;
 
 public class MahnungTests
 {
-    private static Beleg Rechnung(Testdatenbank t, Zahlungsart zahlungsart = Zahlungsart.Ueberweisung)
-    {
-        var firma = t.Db.HoleFirma();
-        firma.Name = "Goldschmiede Test";
-        firma.Strasse = "Ringstraße 1";
-        firma.Plz = "50667";
-        firma.Ort = "Köln";
-        firma.Steuernummer = "214/5678/1234";
-        t.Db.SaveChanges();
-        var dienst = new BelegDienst(t.Db);
-        var rechnung = dienst.Neu(Belegart.Rechnung);
-        rechnung.Kundenname = "Erika Mustermann";
-        rechnung.Anschrift = "Hauptstraße 5\n50667 Köln";
-        rechnung.Zahlungsart = zahlungsart;
-        rechnung.ZahlungszielTage = 14;
-        rechnung.Positionen.Add(new Belegposition { Bezeichnung = "Trauring 585 Gelbgold", Menge = 1, Einzelpreis = 200m });
-        dienst.Speichern(rechnung);
-        dienst.Festschreiben(rechnung);
-        return rechnung;
-    }
-
     [Fact]
     public void Mahnung_schreiben_durchlaeuft_drei_Stufen_mit_Frist_und_Gebuehr()
     {
         using var t = new Testdatenbank();
-        var r = Rechnung(t);
+        var r = FesteRechnung.Anlegen(t.Db, 200m);
         var mahn = new MahnDienst(t.Db);
         var frist = t.Db.HoleEinstellungen().MahnFristTage;
 
@@ -73,7 +52,7 @@ public class MahnungTests
     public void Bezahlte_Rechnung_wird_nicht_gemahnt_und_laesst_sich_wieder_oeffnen()
     {
         using var t = new Testdatenbank();
-        var r = Rechnung(t);
+        var r = FesteRechnung.Anlegen(t.Db, 200m);
         var mahn = new MahnDienst(t.Db);
         var spaeter = r.Faellig.AddDays(30);
 
@@ -96,7 +75,7 @@ public class MahnungTests
     public void Lastschrift_nur_auf_Wunsch_und_Barzahlung_nie_offen(Zahlungsart art, bool mitLastschrift, int erwartet)
     {
         using var t = new Testdatenbank();
-        var r = Rechnung(t, art);
+        var r = FesteRechnung.Anlegen(t.Db, 200m, zahlungsart: art);
         Assert.Equal(erwartet, new MahnDienst(t.Db).Offene(r.Faellig.AddDays(5), mitLastschrift).Count);
     }
 }

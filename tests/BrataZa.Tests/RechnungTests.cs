@@ -10,13 +10,7 @@ public class RechnungTests
     public void Rechnung_anlegen_festschreiben_und_als_pdf_ausgeben()
     {
         using var t = new Testdatenbank();
-        var firma = t.Db.HoleFirma();
-        firma.Name = "Goldschmiede Test";
-        firma.Strasse = "Ringstraße 1";
-        firma.Plz = "50667";
-        firma.Ort = "Köln";
-        firma.Steuernummer = "214/5678/1234";
-        t.Db.SaveChanges();
+        FesteRechnung.FirmaEintragen(t.Db);
 
         var dienst = new BelegDienst(t.Db);
         var rechnung = dienst.Neu(Belegart.Rechnung);
