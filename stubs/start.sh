@@ -3,7 +3,9 @@
 #  - the vendor server stand-in (anbieter_server.py),
 #  - mail: Postfix (SMTP 587 STARTTLS, 465 TLS, login) and Dovecot (IMAP 993 TLS), with a
 #    certificate from a local CA that this machine trusts. Every mail is delivered to the user
-#    brataza, readable in /home/brataza/Maildir (new/ = inbox, .Gesendet/ = sent folder).
+#    brataza, readable in /home/brataza/Maildir (new/ = inbox, .Gesendet/ = sent folder),
+#  - the label printer: Debian's CUPS with one raw queue, Zebra_Etiketten, whose device writes
+#    each job to a file of its own in $DIR/etiketten.
 set -euo pipefail
 HIER=$(cd "$(dirname "$0")" && pwd)
 PORT=${BRATAZA_STUB_PORT:-8471}
@@ -21,6 +23,10 @@ if ! command -v postfix >/dev/null || ! command -v dovecot >/dev/null || [ ! -e 
   apt-get update -q >/dev/null
   DEBIAN_FRONTEND=noninteractive apt-get install -y -q --no-install-recommends \
     postfix dovecot-core dovecot-imapd ca-certificates openssl python3 >/dev/null
+fi
+if ! command -v cupsd >/dev/null || ! command -v lp >/dev/null; then
+  apt-get update -q >/dev/null
+  DEBIAN_FRONTEND=noninteractive apt-get install -y -q --no-install-recommends cups cups-client >/dev/null
 fi
 
 # 2. Local CA (trusted by the machine) and the server certificate for localhost / 127.0.0.1.
@@ -134,6 +140,20 @@ echo $! > "$DIR/crl.pid"
 BRATAZA_STUB_PORT=$PORT BRATAZA_STUB_DIR=$DIR/anbieter BRATAZA_STUB_TOKEN=$TOKEN \
   setsid nohup python3 "$HIER/anbieter_server.py" > "$DIR/anbieter.log" 2>&1 < /dev/null &
 echo $! > "$DIR/anbieter.pid"
+# 7. The label printer: a CUPS backend that writes each job, unfiltered, to its own file.
+cat > /usr/lib/cups/backend/brataza-datei <<'BACKEND'
+#!/bin/sh
+# CUPS backend of BrataZa's stand-in label printer: each job into a file of its own in the
+# folder that the device URI names (brataza-datei:/folder).
+[ $# -eq 0 ] && { echo 'direct brataza-datei "Unknown" "BrataZa Etiketten-Datei"'; exit 0; }
+umask 022
+if [ $# -ge 6 ]; then cat "$6"; else cat; fi > "${DEVICE_URI#brataza-datei:}/auftrag-$1.zpl"
+BACKEND
+chmod 755 /usr/lib/cups/backend/brataza-datei
+mkdir -p "$DIR/etiketten"; chown lp "$DIR/etiketten"
+lpstat -r >/dev/null 2>&1 || cupsd
+lpadmin -p Zebra_Etiketten -E -v "brataza-datei:$DIR/etiketten" -m raw 2>/dev/null
+
 python3 -c "import time,urllib.request as u
 for _ in range(50):
     try: u.urlopen('http://127.0.0.1:$PORT/version.json'); break
@@ -145,5 +165,6 @@ Stand-ins laufen auf 127.0.0.1.
   E-Mail (Einstellungen → E-Mail): SMTP-Server 127.0.0.1, Port 587 (STARTTLS) oder 465 (TLS),
                     IMAP-Server 127.0.0.1 (Port 993, TLS), Benutzer $BENUTZER, Passwort $PASSWORT
   Post lesen:       $HEIM/Maildir/new/ + cur/ (Posteingang), $HEIM/Maildir/.Gesendet/cur/ (Gesendet)
+  Etikettendrucker: Zebra_Etiketten (CUPS), jeder Auftrag als Datei in $DIR/etiketten/
   CA-Zertifikat:    /usr/local/share/ca-certificates/brataza-stand-in-ca.crt (Sperrliste: http://127.0.0.1:8472/ca.crl)
 EOF

@@ -28,6 +28,8 @@ public class GutachtenTests
             Fotos = [new() { Daten = StammdatenTests.Foto() }],
         });
         Assert.Equal(951m, GutachtenDienst.Gesamtwert(g));
+        // Weiß- und Rotgold gelten zum Goldkurs.
+        Assert.Equal([60m, 60m], new[] { "Weißgold", "Rotgold" }.Select(m => GutachtenDienst.Kurs(g, m)));
         g.Stuecke[0].Arbeitswert = -1m;
         Assert.Throws<InvalidOperationException>(() => dienst.Speichern(g));
         g.Stuecke[0].Arbeitswert = 100m;

@@ -1,3 +1,4 @@
+using BrataZa.Core.Daten;
 using BrataZa.Core.Dienste;
 using BrataZa.Core.Druck;
 using BrataZa.Core.Modelle;
@@ -72,6 +73,16 @@ public class StammdatenTests
         Assert.Equal((1, 1), (entfernt, gesperrt));
         Assert.True(t.Db.Kunden.Single().Gesperrt);
         Assert.Empty(stamm.SucheKunden("Beleg"));
+    }
+
+    [Fact]
+    public void Musterdaten_Artikel_behalten_ihren_Lieferanten_fuer_die_Bestellung()
+    {
+        using var t = new Testdatenbank();
+        DemoDaten.Anlegen(t.Db, datenordner: t.Ordner);
+        var stamm = new StammdatenDienst(t.Db);
+        var lieferant = stamm.Lieferanten().Single(l => l.Anzeigename == "Musterscheideanstalt GmbH");
+        Assert.Equal(3, stamm.SucheArtikel("", lieferantId: lieferant.Id).Count);
     }
 
     [Fact]

@@ -35,7 +35,7 @@ public partial class BelegeingangSeite : UserControl {
         GrundFeld.ItemsSource = Gruende;
         OriginalHinweis.Text = "Papierbelege bitte im Original aufbewahren, einfach nach Monaten abgelegt. Ob die Fotos die Originale ersetzen dürfen (ersetzendes Scannen), klären Sie bitte mit Ihrem Steuerberater.";
 
-        ArtFeld.PropertyChanged += (_, e) => { if (e.Property == ComboBox.TextProperty && !_laedt) BewirtungZeigen(null); };
+        ArtFeld.PropertyChanged += ArtFeld_PropertyChanged;
 
         // Dateien ziehen
         AddHandler(DragDrop.DragOverEvent, Seite_DragOver, RoutingStrategies.Direct | RoutingStrategies.Bubble);

@@ -481,7 +481,7 @@ public static class DemoDaten
             // one have GkPreisManuell false.
             var a = new Artikel { Bezeichnung = bez, Warengruppe = g, Einheit = einheit, Beschreibung = beschreibung,
                 PreisGeschaeftskunde = gk, GkPreisManuell = ek is null, Einkaufspreis = ek,
-                LieferantId = lieferant?.Id, LieferantenArtikelnummer = lieferNr,
+                LieferantId = lieferant?.Id, Lieferant = lieferant?.Anzeigename ?? "", LieferantenArtikelnummer = lieferNr,
                 GewichtGold = gold, LegierungGold = goldLegierung, GewichtSilber = silber, GewichtPlatin = platin,
                 GkOhneMetall = gkOhneMetall };
             // Sets the fine-metal values from weight and alloy before saving.

@@ -75,7 +75,7 @@ public class GutachtenDienst(Daten.BrataZaDb db)
     /// <summary>Marktkurs für ein Metall (EUR/g) am Stichtag.</summary>
     public static decimal Kurs(Gutachten g, string metall) => metall switch
     {
-        "Gold" => g.KursGold,
+        "Gold" or "Weißgold" or "Rotgold" => g.KursGold,
         "Silber" => g.KursSilber,
         "Platin" => g.KursPlatin,
         "Palladium" => g.KursPalladium,
