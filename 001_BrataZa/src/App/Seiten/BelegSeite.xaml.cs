@@ -34,12 +34,13 @@ public partial class BelegSeite : UserControl, IVerlassbar
         };
         AusgangKnopf.Visibility = LastschriftKnopf.Visibility = art == Belegart.Rechnung ? Visibility.Visible : Visibility.Collapsed;
         SammelKnopf.Visibility = art is Belegart.Rechnung or Belegart.Lieferschein ? Visibility.Visible : Visibility.Collapsed;
+        ZahlungsartAuswahl.ItemsSource = Auswahllisten.Zahlungsarten;
         Laden(null);
         Anzeigen(null);
     }
 
-    /// <summary>Der Eintrag der Fotogrößen-Auswahl (30, 40, 50 mm) zu einer Größe in Millimetern.</summary>
-    internal static int FotoGroesseIndex(int mm) => mm >= 50 ? 2 : mm >= 40 ? 1 : 0;
+    /// <summary>Der Eintrag der Fotogrößen-Auswahl (klein, mittel, groß: 30/40/50 mm oder im Katalog 25/35/50 mm) zu einer Größe in Millimetern.</summary>
+    internal static int FotoGroesseIndex(int mm) => mm >= 50 ? 2 : mm >= 35 ? 1 : 0;
 
     // --- Liste ----------------------------------------------------------------------------------
 
@@ -99,15 +100,37 @@ public partial class BelegSeite : UserControl, IVerlassbar
             KundeText.Text = b.Kundenname == "" ? "noch kein Kunde gewählt" : b.Kundenname;
             DatumFeld.SelectedDate = b.Datum.ToDateTime(TimeOnly.MinValue);
             BetreffFeld.Text = b.Betreff;
+            ZahlungsartAuswahl.SelectedValue = b.Zahlungsart;
+            ZielFeld.Text = b.ZahlungszielTage.ToString();
+            RabattFeld.Text = b.Rabatt == 0 ? "" : b.Rabatt.ToString("0.##");
+            LeistungVonFeld.SelectedDate = b.LeistungVon?.ToDateTime(TimeOnly.MinValue);
+            LeistungBisFeld.SelectedDate = b.LeistungBis?.ToDateTime(TimeOnly.MinValue);
+            RatenAnzahlFeld.Text = b.RatenAnzahl > 0 ? b.RatenAnzahl.ToString() : "";
+            RatenZinsFeld.Text = b.RatenZins == 0 ? "" : b.RatenZins.ToString("0.##");
+            RatenBeginnFeld.SelectedDate = b.RatenBeginn?.ToDateTime(TimeOnly.MinValue);
+            KopftextFeld.Text = b.Kopftext;
+            FusstextFeld.Text = b.Fusstext;
             Positionen.ItemsSource = b.Positionen;
             Positionen.IsReadOnly = !b.Aenderbar;
             KundeWaehlenKnopf.IsEnabled = DatumFeld.IsEnabled = BetreffFeld.IsEnabled = PositionKnoepfe.IsEnabled = b.Aenderbar;
+            ZahlungFelder.IsEnabled = LeistungFelder.IsEnabled = RatenFelder.IsEnabled = KopftextFeld.IsEnabled = FusstextFeld.IsEnabled = b.Aenderbar;
+            RatenName.Visibility = RatenFelder.Visibility = b.Art == Belegart.Rechnung ? Visibility.Visible : Visibility.Collapsed;
             SpeichernKnopf.Visibility = b.Aenderbar ? Visibility.Visible : Visibility.Collapsed;
             FestschreibenKnopf.Visibility = b.Aenderbar && b.Art == Belegart.Rechnung ? Visibility.Visible : Visibility.Collapsed;
             WeiterAbKnopf.Visibility = b.Art == Belegart.Angebot ? Visibility.Visible : Visibility.Collapsed;
             WeiterLsKnopf.Visibility = b.Art is Belegart.Angebot or Belegart.Auftragsbestaetigung ? Visibility.Visible : Visibility.Collapsed;
             WeiterReKnopf.Visibility = b.Art is Belegart.Angebot or Belegart.Auftragsbestaetigung or Belegart.Lieferschein
                 ? Visibility.Visible : Visibility.Collapsed;
+            KorrigierenKnopf.Visibility = StornierenKnopf.Visibility = b.Art == Belegart.Rechnung && b.Status == Belegstatus.Festgeschrieben
+                ? Visibility.Visible : Visibility.Collapsed;
+            AboKnopf.Visibility = b.Art == Belegart.Rechnung && b.Status == Belegstatus.Festgeschrieben && b.KundeId.HasValue
+                ? Visibility.Visible : Visibility.Collapsed;
+            // The goods receipt belongs to a purchase order and is booked only once.
+            WareneingangKnopf.Visibility = b.Art == Belegart.Bestellung && (App.Db.HoleEinstellungen().LagerAktiv || b.WareneingangAm is not null)
+                ? Visibility.Visible : Visibility.Collapsed;
+            WareneingangKnopf.IsEnabled = b.WareneingangAm is null;
+            WareneingangKnopf.Content = b.WareneingangAm is DateTime we ? $"Wareneingang gebucht am {we:dd.MM.yyyy}" : "Wareneingang buchen";
+            LoeschenKnopf.Visibility = b.Aenderbar && b.Id != 0 ? Visibility.Visible : Visibility.Collapsed;
             SummenZeigen();
         }
         _laedt = false;
@@ -201,6 +224,17 @@ public partial class BelegSeite : UserControl, IVerlassbar
         if (b.Id == 0 && App.Gesperrt()) return false;
         if (DatumFeld.SelectedDate is { } d) b.Datum = DateOnly.FromDateTime(d);
         b.Betreff = BetreffFeld.Text.Trim();
+        // Values out of range reach the document, so the service's check names them.
+        if (ZahlungsartAuswahl.SelectedValue is Zahlungsart za) b.Zahlungsart = za;
+        if (int.TryParse(ZielFeld.Text.Trim(), out var ziel)) b.ZahlungszielTage = ziel;
+        b.Rabatt = Dialoge.Zahl(RabattFeld.Text) ?? 0;
+        b.LeistungVon = LeistungVonFeld.SelectedDate is { } von ? DateOnly.FromDateTime(von) : null;
+        b.LeistungBis = LeistungBisFeld.SelectedDate is { } bis ? DateOnly.FromDateTime(bis) : null;
+        b.RatenAnzahl = int.TryParse(RatenAnzahlFeld.Text.Trim(), out var raten) && raten > 0 ? raten : 0;
+        b.RatenZins = Dialoge.Zahl(RatenZinsFeld.Text) ?? 0;
+        b.RatenBeginn = RatenBeginnFeld.SelectedDate is { } beginn ? DateOnly.FromDateTime(beginn) : null;
+        b.Kopftext = KopftextFeld.Text;
+        b.Fusstext = FusstextFeld.Text;
         try { _dienst.Speichern(b); }
         catch (Exception ex) when (ex is InvalidOperationException or DbUpdateException)
         {
@@ -276,6 +310,57 @@ public partial class BelegSeite : UserControl, IVerlassbar
         }
     }
 
+    // --- Korrigieren, Stornieren, Löschen -------------------------------------------------------
+
+    /// <summary>
+    /// Fragt, storniert oder korrigiert, zeigt den Beleg, den <paramref name="tun"/> nennt, und archiviert die Stornorechnung.
+    /// </summary>
+    private void Stornieren(string frage, Func<Beleg, (Beleg Storno, Beleg Zeigen)> tun)
+    {
+        // A warning when the invoice already went to the bank in a direct-debit file.
+        if (App.Db.SepaLaufPosten.Any(p => p.BelegId == _beleg!.Id))
+            frage += "\n\nAchtung: Diese Rechnung war schon in einer Lastschriftdatei für die Bank. Wurde der Betrag bereits eingezogen, "
+                     + "erstatten Sie ihn bitte per Überweisung (oder ziehen nach der Korrektur nur den Unterschied ein).";
+        if (!Meldung.Frage(frage)) return;
+        (Beleg Storno, Beleg Zeigen) neu;
+        try { neu = tun(_beleg!); }
+        catch (Exception ex) when (ex is InvalidOperationException or DbUpdateException)
+        {
+            FehlerText.Text = ex.InnerException?.Message ?? ex.Message;
+            return;
+        }
+        Laden(neu.Zeigen.Id);
+        Anzeigen(neu.Zeigen);
+        try { App.Ausgabe.Archivieren(neu.Storno); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
+        {
+            FehlerText.Text = "Die Stornorechnung ist erstellt, das PDF konnte aber nicht archiviert werden: " + ex.Message;
+        }
+    }
+
+    private void Korrigieren_Click(object sender, RoutedEventArgs e)
+        => Stornieren($"Rechnung {_beleg!.Nummer} korrigieren?\n\nDafür wird automatisch eine Stornorechnung erstellt (sie hebt die Rechnung auf). "
+                      + "Danach öffnet sich eine Kopie als neuer Entwurf, den Sie ändern und wieder festschreiben können.", _dienst.Korrigieren);
+
+    private void Stornieren_Click(object sender, RoutedEventArgs e)
+        => Stornieren($"Rechnung {_beleg!.Nummer} stornieren?\n\nEs wird eine Stornorechnung mit eigener Nummer erstellt. "
+                      + "Beide bleiben im Archiv und in der Rechnungsausgangsliste, werden aber in der Liste ausgeblendet.",
+                      r => { var storno = _dienst.Stornieren(r); return (storno, storno); });
+
+    private void Loeschen_Click(object sender, RoutedEventArgs e)
+    {
+        var bezeichnung = _beleg!.Nummer == "" ? "diesen Entwurf" : $"{BelegDienst.Bezeichnung(_beleg.Art)} {_beleg.Nummer}";
+        if (!Meldung.Frage($"Wirklich {bezeichnung} löschen?")) return;
+        try { _dienst.Loeschen(_beleg); }
+        catch (Exception ex) when (ex is InvalidOperationException or DbUpdateException)
+        {
+            FehlerText.Text = ex.InnerException?.Message ?? ex.Message;
+            return;
+        }
+        Laden(null);
+        Anzeigen(null);
+    }
+
     // --- Ausgabe --------------------------------------------------------------------------------
 
     private void Pdf_Click(object sender, RoutedEventArgs e)
@@ -331,6 +416,38 @@ public partial class BelegSeite : UserControl, IVerlassbar
     private void WeiterAb_Click(object sender, RoutedEventArgs e) => Weiter(Belegart.Auftragsbestaetigung);
     private void WeiterLs_Click(object sender, RoutedEventArgs e) => Weiter(Belegart.Lieferschein);
     private void WeiterRe_Click(object sender, RoutedEventArgs e) => Weiter(Belegart.Rechnung);
+
+    /// <summary>Macht aus der festgeschriebenen Rechnung ein Abo und öffnet es in der Abo-Liste.</summary>
+    private void Abo_Click(object sender, RoutedEventArgs e)
+    {
+        int aboId;
+        try { aboId = new AboDienst(App.Db).AusRechnung(_beleg!).Id; }
+        catch (InvalidOperationException ex) { FehlerText.Text = ex.Message; return; }
+        new AboDialog(aboId) { Owner = Window.GetWindow(this) }.ShowDialog();
+        // The dialog may have written invoices from the subscription.
+        Laden(_beleg!.Id);
+    }
+
+    private void Wareneingang_Click(object sender, RoutedEventArgs e)
+    {
+        if (_beleg!.Aenderbar && (_geaendert || _beleg.Id == 0) && !Speichern()) return;
+        // Only lines with an article from the article list have a stock.
+        var anzahl = _beleg.Positionen.Count(p => p.ArtikelId != null && p.Typ != Positionstyp.Text && p.Menge != 0m);
+        if (anzahl == 0)
+        {
+            Meldung.Info("Diese Bestellung enthält keine Artikel aus Ihrem Artikelstamm. Es gibt nichts ins Lager zu buchen.");
+            return;
+        }
+        if (!Meldung.Frage($"Ist die Ware da? BrataZa bucht {anzahl} Artikel mit den bestellten Mengen ins Lager.\n\n"
+                           + "Kam weniger oder mehr, ändern Sie vorher die Mengen in der Bestellung.")) return;
+        try { new LagerDienst(App.Db).WareneingangBuchen(_beleg, DateOnly.FromDateTime(DateTime.Today)); }
+        catch (Exception ex) when (ex is InvalidOperationException or DbUpdateException)
+        {
+            FehlerText.Text = ex.InnerException?.Message ?? ex.Message;
+            return;
+        }
+        Anzeigen(_beleg);
+    }
 
     private void Sammel_Click(object sender, RoutedEventArgs e)
     {
