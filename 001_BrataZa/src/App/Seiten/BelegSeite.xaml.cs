@@ -235,18 +235,24 @@ public partial class BelegSeite : UserControl, IVerlassbar
         b.RatenBeginn = RatenBeginnFeld.SelectedDate is { } beginn ? DateOnly.FromDateTime(beginn) : null;
         b.Kopftext = KopftextFeld.Text;
         b.Fusstext = FusstextFeld.Text;
-        try { _dienst.Speichern(b); }
-        catch (Exception ex) when (ex is InvalidOperationException or DbUpdateException)
-        {
-            FehlerText.Text = ex.InnerException?.Message ?? ex.Message;
-            return false;
-        }
+        if (!Ausfuehren(() => _dienst.Speichern(b))) return false;
         Laden(b.Id);
         Anzeigen(b);
         return true;
     }
 
     private void Speichern_Click(object sender, RoutedEventArgs e) => Speichern();
+
+    /// <summary>Führt einen Schritt des Dienstes aus; scheitert er, steht der Grund in der Fehlerzeile.</summary>
+    private bool Ausfuehren(Action schritt)
+    {
+        try { schritt(); return true; }
+        catch (Exception ex) when (ex is InvalidOperationException or DbUpdateException)
+        {
+            FehlerText.Text = ex.InnerException?.Message ?? ex.Message;
+            return false;
+        }
+    }
 
     /// <summary>Ungespeicherte Änderungen: erst fragen, dann speichern oder verwerfen.</summary>
     public bool DarfVerlassen()
@@ -289,12 +295,7 @@ public partial class BelegSeite : UserControl, IVerlassbar
         if (!Meldung.Frage($"Rechnung über {BelegDienst.Berechnen(b).Brutto:N2} € jetzt {wozu}?\n\n"
                            + "Dabei bekommt sie ihre endgültige Rechnungsnummer und kann danach nicht mehr geändert werden."))
             return false;
-        try { _dienst.Festschreiben(b); }
-        catch (Exception ex) when (ex is InvalidOperationException or DbUpdateException)
-        {
-            FehlerText.Text = ex.InnerException?.Message ?? ex.Message;
-            return false;
-        }
+        if (!Ausfuehren(() => _dienst.Festschreiben(b))) return false;
         Laden(b.Id);
         Anzeigen(b);
         return true;
@@ -322,13 +323,8 @@ public partial class BelegSeite : UserControl, IVerlassbar
             frage += "\n\nAchtung: Diese Rechnung war schon in einer Lastschriftdatei für die Bank. Wurde der Betrag bereits eingezogen, "
                      + "erstatten Sie ihn bitte per Überweisung (oder ziehen nach der Korrektur nur den Unterschied ein).";
         if (!Meldung.Frage(frage)) return;
-        (Beleg Storno, Beleg Zeigen) neu;
-        try { neu = tun(_beleg!); }
-        catch (Exception ex) when (ex is InvalidOperationException or DbUpdateException)
-        {
-            FehlerText.Text = ex.InnerException?.Message ?? ex.Message;
-            return;
-        }
+        (Beleg Storno, Beleg Zeigen) neu = (null!, null!);
+        if (!Ausfuehren(() => neu = tun(_beleg!))) return;
         Laden(neu.Zeigen.Id);
         Anzeigen(neu.Zeigen);
         try { App.Ausgabe.Archivieren(neu.Storno); }
@@ -351,12 +347,7 @@ public partial class BelegSeite : UserControl, IVerlassbar
     {
         var bezeichnung = _beleg!.Nummer == "" ? "diesen Entwurf" : $"{BelegDienst.Bezeichnung(_beleg.Art)} {_beleg.Nummer}";
         if (!Meldung.Frage($"Wirklich {bezeichnung} löschen?")) return;
-        try { _dienst.Loeschen(_beleg); }
-        catch (Exception ex) when (ex is InvalidOperationException or DbUpdateException)
-        {
-            FehlerText.Text = ex.InnerException?.Message ?? ex.Message;
-            return;
-        }
+        if (!Ausfuehren(() => _dienst.Loeschen(_beleg))) return;
         Laden(null);
         Anzeigen(null);
     }
@@ -440,12 +431,7 @@ public partial class BelegSeite : UserControl, IVerlassbar
         }
         if (!Meldung.Frage($"Ist die Ware da? BrataZa bucht {anzahl} Artikel mit den bestellten Mengen ins Lager.\n\n"
                            + "Kam weniger oder mehr, ändern Sie vorher die Mengen in der Bestellung.")) return;
-        try { new LagerDienst(App.Db).WareneingangBuchen(_beleg, DateOnly.FromDateTime(DateTime.Today)); }
-        catch (Exception ex) when (ex is InvalidOperationException or DbUpdateException)
-        {
-            FehlerText.Text = ex.InnerException?.Message ?? ex.Message;
-            return;
-        }
+        if (!Ausfuehren(() => new LagerDienst(App.Db).WareneingangBuchen(_beleg, DateOnly.FromDateTime(DateTime.Today)))) return;
         Anzeigen(_beleg);
     }
 
