@@ -151,7 +151,7 @@ if [ $# -ge 6 ]; then cat "$6"; else cat; fi > "${DEVICE_URI#brataza-datei:}/auf
 BACKEND
 chmod 755 /usr/lib/cups/backend/brataza-datei
 mkdir -p "$DIR/etiketten"; chown lp "$DIR/etiketten"
-lpstat -r >/dev/null 2>&1 || cupsd
+LC_ALL=C lpstat -r 2>/dev/null | grep -qx "scheduler is running" || cupsd
 lpadmin -p Zebra_Etiketten -E -v "brataza-datei:$DIR/etiketten" -m raw 2>/dev/null
 
 python3 -c "import time,urllib.request as u

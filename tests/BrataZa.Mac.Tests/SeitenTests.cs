@@ -3,11 +3,13 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using BrataZa.Core.Dienste;
+using BrataZa.Core.Modelle;
 
 namespace BrataZa.Mac.Tests;
 
-/// <summary>Artikel, Wertgutachten und Belegeingang: was die Seite aus einem Klick oder einer Eingabe macht.</summary>
+/// <summary>Artikel, Bestellung, Wertgutachten und Belegeingang: was die Seite aus einem Klick oder einer Eingabe macht.</summary>
 public class SeitenTests
 {
     private static void Klick(Control knopf, RoutedEvent ereignis)
@@ -33,6 +35,28 @@ public class SeitenTests
         var fenster = Assert.IsType<EtikettenFenster>(Assert.Single(f.OwnedWindows));
         Assert.Equal(3, fenster.FindControl<ListBox>("ArtikelListe")!.ItemCount);
         fenster.Close();
+    }
+
+    [AvaloniaFact]
+    public void Bestellung_getippte_Menge_bei_Artikel_des_Lieferanten_kommt_in_die_Bestellung()
+    {
+        var f = TestApp.Hauptfenster();
+        TestApp.Waehlen(f, "Bestellungen");
+        var seite = f.FindControl<BelegSeite>("Belege")!;
+        seite.Oeffnen(App.Db.Belege.Single(b => b.Art == Belegart.Bestellung));
+        Klick(seite.FindControl<Button>("LieferantenArtikelKnopf")!, Button.ClickEvent);
+
+        var dialog = Assert.IsType<BestellAuswahlDialog>(Assert.Single(f.OwnedWindows));
+        var liste = dialog.GetLogicalDescendants().OfType<DataGrid>().Single();
+        liste.SelectedItem = liste.ItemsSource!.Cast<BestellAuswahlDialog.BestellZeile>().Single(z => z.Bestellnummer == "GD-585-15");
+        liste.CurrentColumn = liste.Columns[0];
+        Assert.True(liste.BeginEdit());
+        Dispatcher.UIThread.RunJobs();
+        liste.GetVisualDescendants().OfType<TextBox>().Single().Text = "3";
+        Klick(Knopf(dialog, "In die Bestellung übernehmen"), Button.ClickEvent);
+
+        var zeile = Assert.IsType<PositionZeile>(seite.FindControl<DataGrid>("Positionen")!.SelectedItem);
+        Assert.Equal(("GD-585-15", 3m, 218.40m), (zeile.Position.Artikelnummer, zeile.Position.Menge, zeile.Position.Gesamt));
     }
 
     [AvaloniaFact]

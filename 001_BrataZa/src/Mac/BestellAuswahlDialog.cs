@@ -50,7 +50,7 @@ public class BestellAuswahlDialog : Window
 
     private readonly List<BestellZeile> _alle;
     private readonly TextBox _suche = new() { Watermark = "Bezeichnung oder Nummer" };
-    private readonly DataGrid _liste = BelegDialogHilfe.Tabelle();
+    private readonly DataGrid _liste = BelegDialogHilfe.Tabelle(false);
     private readonly TextBlock _anzahl;
     private List<(Artikel Artikel, decimal Menge)>? _ergebnis;
 

@@ -131,6 +131,7 @@ public partial class BelegSeite : UserControl, IVerlassbar
             WareneingangKnopf.IsEnabled = b.WareneingangAm is null;
             WareneingangKnopf.Content = b.WareneingangAm is DateTime we ? $"Wareneingang gebucht am {we:dd.MM.yyyy}" : "Wareneingang buchen";
             LoeschenKnopf.Visibility = b.Aenderbar && b.Id != 0 ? Visibility.Visible : Visibility.Collapsed;
+            LieferantenArtikelKnopf.Visibility = b.Art == Belegart.Bestellung ? Visibility.Visible : Visibility.Collapsed;
             SummenZeigen();
         }
         _laedt = false;
@@ -203,6 +204,20 @@ public partial class BelegSeite : UserControl, IVerlassbar
             };
         p.Einzelpreis = dialog.Preis;
         Hinzufuegen(p);
+    }
+
+    private void LieferantenArtikel_Click(object sender, RoutedEventArgs e)
+    {
+        // On a purchase order KundeId holds the supplier.
+        if (_beleg!.KundeId is not int lid || App.Db.Kunden.Find(lid) is not { } lieferant)
+        {
+            FehlerText.Text = "Bitte zuerst oben den Lieferanten wählen.";
+            return;
+        }
+        var dialog = new BestellAuswahlDialog(lieferant) { Owner = Window.GetWindow(this) };
+        if (dialog.ShowDialog() != true) return;
+        foreach (var (artikel, menge) in dialog.Ergebnis)
+            Hinzufuegen(_dienst.PositionAusArtikel(_beleg, artikel, menge));
     }
 
     private void Entfernen_Click(object sender, RoutedEventArgs e)
