@@ -270,13 +270,15 @@ public partial class AuswahlSeite : UserControl
 
     private void Bedingungen_LostFocus(object? sender, RoutedEventArgs e)
     {
-        // The terms are a shop-wide setting saved immediately, not part of the selection's unsaved
-        // changes. Unchanged text causes no write.
+        // The terms are a shop-wide setting, not part of the selection's unsaved changes. Unchanged
+        // text causes no write.
         var e2 = App.Db.HoleEinstellungen();
         var neu = BedingungenFeld.Text ?? "";
         if (e2.AuswahlBedingungen == neu) return;
         e2.AuswahlBedingungen = neu;
-        App.Db.SaveChanges();
+        // Saved at once only when no stored selection has pending edits, because SaveChanges would
+        // also write them.
+        if (_auswahl.Id == 0 || !_geaendert) App.Db.SaveChanges();
     }
 
     private void BedingungenStandard_Click(object? sender, RoutedEventArgs e)

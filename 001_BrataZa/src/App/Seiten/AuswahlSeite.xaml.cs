@@ -420,7 +420,9 @@ public partial class AuswahlSeite : System.Windows.Controls.UserControl, IVerlas
         var einst = App.Db.HoleEinstellungen();
         if (einst.AuswahlBedingungen == BedingungenFeld.Text) return;
         einst.AuswahlBedingungen = BedingungenFeld.Text;
-        App.Db.SaveChanges();
+        // Saved at once only when no stored selection has pending edits, because SaveChanges would
+        // also write them.
+        if (_auswahl.Id == 0 || !_geaendert) App.Db.SaveChanges();
     }
 
     private void BedingungenStandard_Click(object sender, RoutedEventArgs e)
@@ -428,8 +430,7 @@ public partial class AuswahlSeite : System.Windows.Controls.UserControl, IVerlas
         BedingungenFeld.Text = "Die Stücke bleiben bis zur vollständigen Bezahlung unser Eigentum. Bitte geben Sie alles, " +
             "was Sie nicht behalten möchten, bis zum genannten Datum unbeschädigt zurück; was Sie behalten, stellen wir Ihnen " +
             "in Rechnung. Für Verlust oder Beschädigung während der Auswahl haften Sie bis zur Höhe des angegebenen Preises.";
-        // The default text is saved right away, just like a manual edit when the field loses
-        // focus.
+        // The default text is saved just like a manual edit when the field loses focus.
         Bedingungen_LostFocus(sender, e);
     }
 
