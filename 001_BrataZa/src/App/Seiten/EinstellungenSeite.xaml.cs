@@ -476,7 +476,8 @@ public partial class EinstellungenSeite : UserControl, IVerlassbar
             var bytes = Fotos.LogoVerkleinern(dialog.FileName);
             // There is at most one logo row per layout key. An existing row is replaced, not
             // duplicated.
-            var vorhandenes = _db.EtikettLogos.FirstOrDefault(x => x.Layout == _justierLayout.Schluessel);
+            var vorhandenes = _db.EtikettLogos.Local.FirstOrDefault(x => x.Layout == _justierLayout.Schluessel)
+                              ?? _db.EtikettLogos.FirstOrDefault(x => x.Layout == _justierLayout.Schluessel);
             if (vorhandenes == null)
                 _db.EtikettLogos.Add(new EtikettLogo { Layout = _justierLayout.Schluessel, Daten = bytes });
             else
@@ -495,6 +496,7 @@ public partial class EinstellungenSeite : UserControl, IVerlassbar
         if (_justierLayout == null) return;
         // RemoveRange only marks the rows. They disappear from the database on the next save and
         // come back on discard.
+        _db.EtikettLogos.RemoveRange(_db.EtikettLogos.Local.Where(x => x.Layout == _justierLayout.Schluessel).ToList());
         _db.EtikettLogos.RemoveRange(_db.EtikettLogos.Where(x => x.Layout == _justierLayout.Schluessel));
         EtikettLogoZeigen();
     }
