@@ -765,7 +765,7 @@ public partial class GutachtenSeite : UserControl, IVerlassbar
         // Copying an unsaved report is refused; unsaved edits must be saved or discarded before
         // the copy replaces the view.
         if (_g.Id == 0 || !DarfWechseln()) return;
-        Gutachten kopie = _dienst.Kopie(_g);
+        Gutachten kopie = _dienst.Kopie(_dienst.Laden(_g.Id) ?? _g);
         Anzeigen(kopie);
         // The copy is new and unsaved, so it counts as changed and leaving asks to save it.
         _geaendert = true;
