@@ -290,6 +290,11 @@ public partial class KalkulationSeite : UserControl
                 return;
             }
 
+            // Saving may have reloaded the list with the previous calculation selected, so the
+            // chosen row is selected again.
+            _auswahlWirdGesetzt = true;
+            Liste.SelectedItem = (Liste.ItemsSource as List<KalkListenZeile>)?.FirstOrDefault(x => x.Kalk.Id == zeile.Kalk.Id);
+            _auswahlWirdGesetzt = false;
             Anzeigen(Holen(zeile.Kalk.Id) ?? zeile.Kalk);
         }
     }

@@ -659,6 +659,11 @@ public partial class KalkulationSeite : UserControl, IVerlassbar
             _auswahlWirdGesetzt = false;
             return;
         }
+        // Saving may have reloaded the list with the previous Kalkulation selected, so the chosen
+        // row is selected again.
+        _auswahlWirdGesetzt = true;
+        Liste.SelectedItem = (Liste.ItemsSource as List<KalkZeile>)?.FirstOrDefault(x => x.Kalk.Id == z.Kalk.Id);
+        _auswahlWirdGesetzt = false;
         // It is read again through Holen to get its posts and customer; the row's own object is
         // only a fallback if it no longer exists.
         Anzeigen(Holen(z.Kalk.Id) ?? z.Kalk);
