@@ -323,7 +323,12 @@ public partial class KatalogSeite : UserControl, IVerlassbar
             e.KatalogObenFolgeMm = Math.Clamp(folge, 15, 120);
         ObenErsteFeld.Text = e.KatalogObenErsteMm.ToString();
         ObenFolgeFeld.Text = e.KatalogObenFolgeMm.ToString();
+        // Unsaved catalogue edits are held back from this save, so discarding them still works.
+        var katalogEintrag = _katalog is { Id: not 0 } ? App.Db.Entry(_katalog) : null;
+        var zustand = katalogEintrag?.State;
+        if (zustand == EntityState.Modified) katalogEintrag!.State = EntityState.Unchanged;
         App.Db.SaveChanges();
+        if (zustand == EntityState.Modified) katalogEintrag!.State = EntityState.Modified;
     }
 
 
@@ -367,6 +372,8 @@ public partial class KatalogSeite : UserControl, IVerlassbar
             KatalogeLaden(frueher);
             return;
         }
+        // Saving reloads the combo with the old catalogue selected; select the picked one again.
+        if (KatalogAuswahl.SelectedItem != k) KatalogeLaden(k.Id);
         Anzeigen(k);
     }
 
