@@ -392,7 +392,7 @@ public partial class MailingSeite : UserControl, IVerlassbar
         StandText.Text = $"Als Vorlage „{v.Name}“ gespeichert. Sie finden sie in der Übersicht unter „Vorlagen“.";
     }
 
-    private void ZurUebersicht_Click(object sender, RoutedEventArgs e) { if (EditorVerlassen()) ZurUebersicht(); }
+    private void ZurUebersicht_Click(object sender, RoutedEventArgs e) { if (DarfVerlassen()) ZurUebersicht(); }
 
     private void ZurUebersicht()
     {
