@@ -111,13 +111,13 @@ public static class EtikettDruckMac
             info.Environment["LANG"] = "C"; info.Environment["LC_ALL"] = "C";
             using var p = Process.Start(info);
             if (p == null) return null;
-            // Stderr is read in the background while stdout is read here, so neither pipe can fill
+            // Stderr and stdout are both read in the background, so neither pipe can fill
             // up and stall the child.
             var fehler = p.StandardError.ReadToEndAsync();
-            var ausgabe = p.StandardOutput.ReadToEnd();
+            var ausgabe = p.StandardOutput.ReadToEndAsync();
             // After 20 seconds the process is killed and reported with code -1.
             if (!p.WaitForExit(20000)) { try { p.Kill(); } catch (InvalidOperationException) { } return (-1, "keine Antwort vom Druckdienst"); }
-            return (p.ExitCode, ausgabe + fehler.Result);
+            return (p.ExitCode, ausgabe.Result + fehler.Result);
         }
         catch (System.ComponentModel.Win32Exception) { return null; }
     }
