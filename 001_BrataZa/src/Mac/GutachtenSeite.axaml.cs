@@ -480,7 +480,7 @@ public partial class GutachtenSeite : UserControl
     {
         // Only saved reports can be copied; unsaved changes are resolved first.
         if (_g.Id == 0 || !await DarfWechseln()) return;
-        var neu = _dienst.Kopie(_g);
+        var neu = _dienst.Kopie(_dienst.Laden(_g.Id) ?? _g);
         Anzeigen(neu);
         // The copy is not yet in the database; the flag makes leaving the page ask to save it.
         _geaendert = true;
