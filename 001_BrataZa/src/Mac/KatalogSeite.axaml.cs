@@ -256,7 +256,12 @@ public partial class KatalogSeite : UserControl
         ObenErsteFeld.Text = e.KatalogObenErsteMm.ToString();
         ObenFolgeFeld.Text = e.KatalogObenFolgeMm.ToString();
         // Saved immediately as a setting. It is independent of the catalogue and of _geaendert.
-        App.Db.SaveChanges();
+        // Unsaved catalogue values are held back during this save and put back afterwards.
+        var katalog = _katalog is { Id: not 0 } k && App.Db.Entry(k) is { State: not EntityState.Detached } x ? x : null;
+        var ungesichert = katalog?.CurrentValues.Clone();
+        katalog?.CurrentValues.SetValues(katalog.OriginalValues);
+        try { App.Db.SaveChanges(); }
+        finally { if (ungesichert is not null) katalog!.CurrentValues.SetValues(ungesichert); }
     }
 
     // ══ Kataloge wechseln, neu, löschen ═══════════════════════════════════════
@@ -289,6 +294,8 @@ public partial class KatalogSeite : UserControl
         if (_laedt || KatalogAuswahl.SelectedItem is not KatalogListenEintrag { Katalog: { } k } || k == _katalog) return;
         // On cancel, the combo goes back to the open catalogue, or to none for a new one.
         if (!await DarfVerlassen()) { KatalogeLaden(_katalog is { Id: not 0 } c ? c.Id : null); return; }
+        // Saving reloads the combo with the old catalogue selected; select the picked one again.
+        if ((KatalogAuswahl.SelectedItem as KatalogListenEintrag)?.Katalog != k) KatalogeLaden(k.Id);
         Anzeigen(k);
     }
 
