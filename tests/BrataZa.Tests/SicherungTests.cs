@@ -1,6 +1,8 @@
 using System.IO.Compression;
 using BrataZa.Core.Daten;
 using BrataZa.Core.Dienste;
+using BrataZa.Core.Modelle;
+using Microsoft.EntityFrameworkCore;
 
 namespace BrataZa.Tests;
 
@@ -51,6 +53,19 @@ public class SicherungTests
             File.WriteAllText(pfad, art);
         Assert.Equal(meldung, Assert.Throws<InvalidOperationException>(() => SicherungDienst.Wiederherstellen(pfad, t.Ordner)).Message);
         Assert.True(File.Exists(Path.Combine(t.Ordner, "brataza.db")));
+    }
+
+    [Fact]
+    public void Aeltere_Datenbank_bekommt_fehlende_Datumsspalte_mit_Wert()
+    {
+        using var t = new Testdatenbank();
+        t.Db.Kataloge.Add(new Katalog { Titel = "Trauringe" });
+        t.Db.SaveChanges();
+        t.Db.Database.ExecuteSqlRaw("ALTER TABLE \"Kataloge\" DROP COLUMN \"GeaendertAm\"");
+        t.Db.Dispose();
+
+        using var db = BrataZaDb.Oeffnen(Path.Combine(t.Ordner, "brataza.db"));
+        Assert.Equal(DateTime.Today, db.Kataloge.Single().GeaendertAm.Date);
     }
 
     [Fact]
