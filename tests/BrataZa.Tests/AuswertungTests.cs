@@ -26,7 +26,7 @@ public class AuswertungTests
         Assert.Equal((300m, 357m, 2, 2, 150m, (decimal?)null), (k.Netto, k.Brutto, k.Rechnungen, k.Kunden, k.Durchschnitt, k.VorjahrNetto));
         Assert.Equal([("Hans Muster", 200m), ("Erika Beispiel", 100m)], dienst.Kunden(von, bis).Select(r => (r.Name, r.Netto)));
         var artikel = Assert.Single(dienst.Artikel(von, bis));
-        Assert.Equal(("Trauring 585 Gelbgold", 300m, 2m), (artikel.Name, artikel.Netto, artikel.Menge));
+        Assert.Equal(("Trauring 585 Gelbgold", 300m, 2m, 2), (artikel.Name, artikel.Netto, artikel.Menge, artikel.Anzahl));
         var verlauf = Assert.Single(dienst.Verlauf(von, bis, Raster.Monat));
         Assert.Equal((300m, 2), (verlauf.Netto, verlauf.Rechnungen));
         Assert.Equal(Raster.Tag, AuswertungDienst.RasterFuer(von, bis));

@@ -142,7 +142,7 @@ public class AuswertungDienst
                     : p0.Bezeichnung.Trim();
                 return new Rangeintrag(name == "" ? "(ohne Bezeichnung)" : name,
                     g.Sum(p => p.Netto), g.Sum(p => p.Menge), p0.Einheit,
-                    g.Select(p => p.BelegId).Distinct().Count(), p0.ArtikelId);
+                    g.Where(p => p.Zaehlt).Select(p => p.BelegId).Distinct().Count(), p0.ArtikelId);
             })
             .Where(r => r.Netto != 0)
             .OrderByDescending(r => r.Netto)
