@@ -93,6 +93,9 @@ public class BelegTests
         Assert.Equal((80m, 95.20m), (b.SummeNetto, b.SummeBrutto));
         Assert.StartsWith("BE-", b.Nummer);
         Assert.Equal(BelegDienst.KopftextBestellung, b.Kopftext);
+
+        dienst.KundeSetzen(b, null);
+        Assert.Equal((Steuerfall.Inland, false, 40m), (b.Steuerfall, b.Bruttopreise, b.Positionen[0].Einzelpreis));
     }
 
     [Fact]

@@ -286,6 +286,12 @@ public class BelegDienst(BrataZaDb db)
                 : (k.Skonto ?? db.HoleEinstellungen().StandardSkontoLastschrift);
         }
         TexteAnredeAnpassen(b);
+        if (b.Art == Belegart.Bestellung)
+        {
+            b.Steuerfall = Steuerfall.Inland;              // Bestellung an Lieferant – immer gesetzliche MwSt
+            PreismodusSetzen(b, false);                    // Bestellung immer netto
+            return;
+        }
         b.Steuerfall = SteuerfallErmitteln(db.HoleFirma(), k);
         // Only end customers with taxed or small-business invoices get gross prices. Business, EU
         // and export customers see net prices, and the unit prices are converted to match.
