@@ -152,6 +152,14 @@ public static partial class DuForm
         // "Kontaktieren Sie" → "Kontaktiere", "können Sie" → "kannst du".
         if (prev >= 0 && !anfang && IstVerb(t[prev]))
         {
+            // Mit "wir" vor dem Verb ist "Sie" das Objekt: "wir kontaktieren Sie" → "wir kontaktieren dich".
+            int vor_verb = VorigesWort(t, prev);
+            if (vor_verb >= 0 && t[vor_verb].Equals("wir", StringComparison.OrdinalIgnoreCase))
+            {
+                t[i] = "dich";
+                return;
+            }
+
             // Only a verb that starts the sentence or is lowercase counts, so a capitalised noun
             // ending in -en before "Sie" is not turned into a verb.
             if (Satzanfang(t, prev) || char.IsLower(t[prev][0]))
@@ -241,6 +249,11 @@ public static partial class DuForm
         // "Sie" is always capitalised, so only the sentence start decides whether "Du" is
         // capitalised.
         t[i] = Gross("du", anfang);
+
+        // "sich" mitnehmen: "wenn Sie sich melden" → "wenn du dich meldest"
+        int naechstes = NaechstesWort(t, i);
+        if (naechstes >= 0 && t[naechstes] == "sich")
+            t[naechstes] = "dich";
 
         if (verb >= 0)
             t[verb] = ZweitePerson(t[verb]);
