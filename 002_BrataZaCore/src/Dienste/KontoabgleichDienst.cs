@@ -128,10 +128,14 @@
 			// vom Monatsende kann noch zur Abbuchung im nächsten Monat gehören.
 			DateOnly belegVon = von.AddDays( -35 );
 			DateOnly belegBis = bis.AddDays( TageVorher );
+			// dazu Belege, deren Bezahlt-Datum höchstens fünf Tage vom Zeitraum weg liegt
+			DateOnly bezahltVon = von.AddDays( -5 );
+			DateOnly bezahltBis = bis.AddDays( 5 );
 
 			var belege = _db.Eingangsbelege
 				.Where( b => b.Quelle != Belegquelle.Kontoauszug && b.Betrag > 0
-					&& b.Datum >= belegVon && b.Datum <= belegBis )
+					&& ( ( b.Datum >= belegVon && b.Datum <= belegBis )
+						|| ( b.BezahltAm >= bezahltVon && b.BezahltAm <= bezahltBis ) ) )
 				.ToList();
 
 			// Ankäufe gehören dazu: deren Gutschrift wird direkt aufs Konto überwiesen.
