@@ -403,6 +403,10 @@ public class StammdatenDienst
     public void LieferantZuordnen(Artikel a)
     {
         string name = a.Lieferant.Trim();
+        Kunde bisher = a.LieferantId is { } bisherId ? _db.Kunden.Find(bisherId) : null;
+        if (name != "" && bisher is not null &&
+            string.Equals(bisher.Anzeigename, name, StringComparison.CurrentCultureIgnoreCase))
+            return;
         a.LieferantId = name == ""
             ? null
             : Lieferanten().FirstOrDefault(l =>
