@@ -95,7 +95,7 @@ public class BelegAusgabe(BrataZaDb db, string datenordner)
         };
         // The e-invoice note is only for invoice types sent to business customers. The wording
         // depends on whether the XML is also attached.
-        string xHinweis = b.IstRechnungsart && b.Kundentyp == Kundentyp.Geschaeftskunde
+        string xHinweis = WirdArchiviert(b) && b.Kundentyp == Kundentyp.Geschaeftskunde
             ? (mitXml
                 ? " Die Rechnung ist eine E-Rechnung nach EN 16931: Die Rechnungsdaten sind im PDF (ZUGFeRD) enthalten und zusätzlich als XML-Datei angehängt."
                 : " Die Rechnung ist eine E-Rechnung im ZUGFeRD-Format; die Rechnungsdaten sind im PDF enthalten.")
@@ -245,9 +245,11 @@ public class BelegAusgabe(BrataZaDb db, string datenordner)
                     $"{Path.GetFileNameWithoutExtension(datei)} (alt {File.GetLastWriteTime(datei):yyyy-MM-dd HH-mm}).pdf"), true);
             }
             // After the rename this is false and the final version is written. An existing final
-            // version is returned untouched and never regenerated.
-            if (File.Exists(datei)) return datei;
+            // version is returned untouched and never regenerated; a version from before the fixing
+            // is written anew.
+            if (File.Exists(datei) && a.FestgeschriebenAm != null) return datei;
             Directory.CreateDirectory(Path.GetDirectoryName(datei)!);
+            if (File.Exists(datei)) File.SetAttributes(datei, FileAttributes.Normal);
             File.WriteAllBytes(datei, Erzeugen());
             File.SetAttributes(datei, FileAttributes.ReadOnly);
             return datei;
