@@ -116,6 +116,13 @@ public class HyrekaBankdaten
         foreach (BankZeile z in uebernehmen)
         {
             Kunde k = z.Kunde!;
+            // A further account of the same customer with another IBAN in this run stays unapplied.
+            if (k.Iban != "" && k.Iban != z.Iban)
+            {
+                lauf.Uebersprungen++;
+                hinweise.AppendLine($"Kunde {z.Kundennummer}: Kunde hat schon eine andere IBAN, bleibt unverändert.");
+                continue;
+            }
             // The current values are copied before any change so the undo record keeps the old
             // state.
             vorher.Kunden.Add((Kunde)vx.Entry(k).CurrentValues.ToObject());
