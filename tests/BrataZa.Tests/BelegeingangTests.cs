@@ -2,6 +2,7 @@ using System.Net;
 using BrataZa.Core.Daten;
 using BrataZa.Core.Dienste;
 using BrataZa.Core.Druck;
+using BrataZa.Core.Import;
 using BrataZa.Core.Modelle;
 
 namespace BrataZa.Tests;
@@ -95,6 +96,11 @@ public class BelegeingangTests
 
         abgleich.KeinBeleg(liste[2], merken: true);
         Assert.Equal("", abgleich.Warnung(new(2026, 3, 1), new(2026, 3, 31)));
+
+        // A batch entry whose second line has no amount stays one entry with the entry total.
+        var sammel = KontoumsatzLeser.LeseCamt("<Document><BkToCstmrStmt><Stmt><Ntry><Amt>150.00</Amt><CdtDbtInd>CRDT</CdtDbtInd>" +
+            "<BookgDt><Dt>2026-03-09</Dt></BookgDt><NtryDtls><TxDtls><Amt>100.00</Amt></TxDtls><TxDtls/></NtryDtls></Ntry></Stmt></BkToCstmrStmt></Document>");
+        Assert.Equal(150m, Assert.Single(sammel).Betrag);
     }
 
     [Fact]

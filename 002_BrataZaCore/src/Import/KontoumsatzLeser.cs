@@ -322,6 +322,7 @@ public static class KontoumsatzLeser
                 // Sammelbuchung: je Einzelposten ein eigener Umsatz (mit eigenem
                 // Zahlungspflichtigen und Einzelbetrag) – sonst gingen die
                 // Referenzen der einzelnen Rechnungen verloren.
+                int anfang = umsaetze.Count;
                 foreach (var tx in txs)
                 {
                     var (n, i, z) = Partner(tx, cdi);
@@ -330,8 +331,9 @@ public static class KontoumsatzLeser
                     var einzelbetrag = Unter(tx, "AmtDtls", "TxAmt", "Amt") ?? Kind(tx, "Amt");
                     if (einzelbetrag == null || !decimal.TryParse(einzelbetrag.Value, NumberStyles.Number, CultureInfo.InvariantCulture, out var eb))
                     {
-                        // Lines already added are kept, so the entry total also appears next to
-                        // them.
+                        // Lines already added for this entry are dropped, so only the entry total
+                        // remains.
+                        umsaetze.RemoveRange(anfang, umsaetze.Count - anfang);
                         umsaetze.Add(Neu(datum, betrag, n, z, text, i));
                         break; // Summe nicht sicher aufteilbar – lieber ungeteilt
                     }
