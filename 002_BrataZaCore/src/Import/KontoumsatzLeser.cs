@@ -260,7 +260,7 @@ public static class KontoumsatzLeser
     /// <summary>Banken-Datumsformate: dd.MM.yyyy (DE), yyyy-MM-dd (CAMT.053), dd.MM.yy.</summary>
     private static bool Datum(string s, out DateOnly d)
         => DateOnly.TryParseExact(s.Trim(),
-            ["dd.MM.yyyy", "d.M.yyyy", "dd.MM.yy", "yyyy-MM-dd", "dd/MM/yyyy"],
+            ["dd.MM.yyyy", "d.M.yyyy", "dd.MM.yy", "yyyy-MM-dd", "dd'/'MM'/'yyyy"],
             De, DateTimeStyles.None, out d);
 
     /// <summary>Beträge auf Deutsch (1.234,56) oder mit Dezimalpunkt (1234.56):

@@ -17,7 +17,7 @@ public static partial class Werte
     private static readonly string[] Datumsformate =
     [
         "dd.MM.yyyy", "d.M.yyyy", "dd.MM.yy", "d.M.yy", "yyyy-MM-dd", "yyyy-MM-ddTHH:mm:ss", "dd.MM.yyyy HH:mm",
-        "dd.MM.yyyy HH:mm:ss", "yyyyMMdd", "dd/MM/yyyy", "MM/dd/yyyy",
+        "dd.MM.yyyy HH:mm:ss", "yyyyMMdd", "dd'/'MM'/'yyyy", "MM'/'dd'/'yyyy",
     ];
 
     /// <summary>
@@ -147,7 +147,7 @@ public static partial class Werte
         // these checks decides ties when a value names more than one method.
         if (s.StartsWith("ec") || s.Contains("karte") || s.Contains("girocard"))
             return Zahlungsart.EcKarte;
-        if (s.Contains("bar"))
+        if (s.Replace("zahlbar", "").Contains("bar"))
             return Zahlungsart.Bar;
         // Invoice and payment-term wording ("14 Tage", "Zahlungsziel") counts as bank transfer.
         // That is why this group comes last.
