@@ -245,6 +245,20 @@ public class BelegTests
     }
 
     [Fact]
+    public void Kunde_der_geduzt_wird_bekommt_den_Kopftext_in_der_Du_Form()
+    {
+        using var t = new Testdatenbank();
+        FirmaEintragen(t);
+        var dienst = new BelegDienst(t.Db);
+        var b = dienst.Neu(Belegart.Angebot);
+        b.Kopftext = "Wir beraten Sie gern. Wenn Sie sich melden, rufen wir zurück.";
+
+        dienst.KundeSetzen(b, KundeAnlegen(t, new Kunde { Vorname = "Max", Nachname = "Muster", PersoenlicheAnrede = "Lieber Max" }));
+
+        Assert.Equal("Wir beraten dich gern. Wenn du dich meldest, rufen wir zurück.", b.Kopftext);
+    }
+
+    [Fact]
     public void Rechnung_stornieren_und_korrigieren()
     {
         using var t = new Testdatenbank();
