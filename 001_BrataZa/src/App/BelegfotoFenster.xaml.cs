@@ -300,11 +300,11 @@ public partial class BelegfotoFenster : Window
                 Fotos.Jpeg(Belegbild.Anwenden(_original, bearbeitung, 2200)), bearbeitung.Text());
 
             // Zuletzt gewählter Modus ist der neue Vorschlag.
-            var e2 = App.Db.HoleEinstellungen();
+            var einst = App.Db.HoleEinstellungen();
             // Written only when the mode actually changed, which avoids a needless save.
-            if (e2.BelegfotoModus != (int)bearbeitung.Modus)
+            if (einst.BelegfotoModus != (int)bearbeitung.Modus)
             {
-                e2.BelegfotoModus = (int)bearbeitung.Modus;
+                einst.BelegfotoModus = (int)bearbeitung.Modus;
                 App.Db.SaveChanges();
             }
         }

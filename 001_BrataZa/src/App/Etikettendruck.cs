@@ -92,17 +92,17 @@ namespace BrataZa.App
 
                 foreach (var dev in key.GetSubKeyNames())
                 {
-                    using var dev_params = key.OpenSubKey(dev + @"\#\Device Parameters");
+                    using var geraetParameter = key.OpenSubKey(dev + @"\#\Device Parameters");
                     // Devices without an integer port number are skipped. The number becomes the
                     // port name USBnnn, for example 5 gives "USB005".
-                    if (dev_params?.GetValue("Port Number") is not int num)
+                    if (geraetParameter?.GetValue("Port Number") is not int portNummer)
                         continue;
 
-                    var name = (dev_params.GetValue("Port Description") as string ?? "").Trim();
+                    var name = (geraetParameter.GetValue("Port Description") as string ?? "").Trim();
                     if (Modell(name) is null)
                         continue;
 
-                    found.Add(($"USB{num:000}", name));
+                    found.Add(($"USB{portNummer:000}", name));
                 }
             }
             catch (Exception ex) when (ex is System.Security.SecurityException or UnauthorizedAccessException or IOException) { }
@@ -140,14 +140,14 @@ namespace BrataZa.App
 
             // Stop makes any failing cmdlet end the script. The generic text driver passes the
             // label commands through unchanged, and it is installed only if it is missing.
-            var connect_cmd = string.Concat(
+            var skript = string.Concat(
                 "$ErrorActionPreference='Stop'; if (-not (Get-PrinterDriver -Name 'Generic / Text Only' -ErrorAction SilentlyContinue)) { Add-PrinterDriver -Name 'Generic / Text Only' }; ",
                 $"Add-Printer -Name '{Esc(warteschlange)}' -DriverName 'Generic / Text Only' -PortName '{anschluss}'");
 
             // EncodedCommand expects Base64 of UTF-16LE text, which avoids quoting problems on the
             // command line.
             var cmd = new ProcessStartInfo("powershell.exe", "-NoProfile -ExecutionPolicy Bypass -WindowStyle Hidden -EncodedCommand "
-                + Convert.ToBase64String(System.Text.Encoding.Unicode.GetBytes(connect_cmd)));
+                + Convert.ToBase64String(System.Text.Encoding.Unicode.GetBytes(skript)));
             // Verb "runas" only works with shell execute and triggers the elevation prompt.
             // Refusing the prompt raises Win32Exception.
             cmd.UseShellExecute = true;
@@ -155,10 +155,10 @@ namespace BrataZa.App
             cmd.WindowStyle = ProcessWindowStyle.Hidden;
             try
             {
-                using var queue = Process.Start(cmd);
+                using var prozess = Process.Start(cmd);
                 // The wait is at most 60 seconds. The outcome is judged only by whether the queue
                 // now exists, not by the exit code.
-                queue?.WaitForExit(60_000);
+                prozess?.WaitForExit(60_000);
             }
             catch (System.ComponentModel.Win32Exception)
             {

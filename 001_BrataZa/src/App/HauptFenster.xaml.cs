@@ -118,22 +118,22 @@ public partial class HauptFenster : Window
 
     public void MenueAktualisieren()
     {
-        var fs = App.Db.HoleEinstellungen();
-        MenueMahnungen.Visibility = fs.MahnwesenAktiv ? Visibility.Visible : Visibility.Collapsed;
+        var einst = App.Db.HoleEinstellungen();
+        MenueMahnungen.Visibility = einst.MahnwesenAktiv ? Visibility.Visible : Visibility.Collapsed;
         MenueAnkauf.Visibility = MenueGutachten.Visibility = MenueZertifikat.Visibility
-            = fs.GoldschmiedeAktiv ? Visibility.Visible : Visibility.Collapsed;
-        MenueInventur.Visibility = fs.LagerAktiv ? Visibility.Visible : Visibility.Collapsed;
+            = einst.GoldschmiedeAktiv ? Visibility.Visible : Visibility.Collapsed;
+        MenueInventur.Visibility = einst.LagerAktiv ? Visibility.Visible : Visibility.Collapsed;
         MenueAnbieter.Visibility = LizenzDienst.IstAnbieter ? Visibility.Visible : Visibility.Collapsed;
     }
 
     private void BeimBeendenSichern()
     {
-        var fs = App.Db.HoleEinstellungen();
-        if (!fs.SicherungBeimBeenden || BrataZaDb.Demo) return;
+        var einst = App.Db.HoleEinstellungen();
+        if (!einst.SicherungBeimBeenden || BrataZaDb.Demo) return;
 
         // An empty target means none has been chosen yet. If the user says no or picks no folder,
         // nothing is backed up this time.
-        if (fs.SicherungZiel == "")
+        if (einst.SicherungZiel == "")
         {
             // Noch kein Ziel: einmalig fragen, dann ist die Automatik scharf
             if (MessageBox.Show(
@@ -150,12 +150,12 @@ public partial class HauptFenster : Window
         Title = "BrataZa – Datensicherung läuft …";
         Mouse.OverrideCursor = Cursors.Wait;
         var hinweis = new SicherungHinweis(this);
-        hinweis.Zeigen("Datensicherung läuft …", $"Ihre Daten werden gesichert nach:\n{fs.SicherungZiel}");
+        hinweis.Zeigen("Datensicherung läuft …", $"Ihre Daten werden gesichert nach:\n{einst.SicherungZiel}");
         try
         {
-            new SicherungDienst(App.Db, App.Datenordner).Erstellen(fs.SicherungZiel);
+            new SicherungDienst(App.Db, App.Datenordner).Erstellen(einst.SicherungZiel);
             hinweis.Zeigen("✓ Datensicherung erstellt",
-                $"Gesichert am {DateTime.Now:dd.MM.yyyy} um {DateTime.Now:HH:mm} Uhr nach:\n{fs.SicherungZiel}");
+                $"Gesichert am {DateTime.Now:dd.MM.yyyy} um {DateTime.Now:HH:mm} Uhr nach:\n{einst.SicherungZiel}");
             // This blocks the UI thread on purpose, so the success note stays visible before the
             // window closes.
             System.Threading.Thread.Sleep(1500);   // die Meldung kurz zeigen, dann weiter

@@ -545,14 +545,14 @@ public partial class ArtikelSeite : UserControl, IVerlassbar
         {
             // Overrides are keyed by layout key plus field key, so a text typed for one layout
             // does not leak into another.
-            var von_hand = ueberschrieben.TryGetValue(_etikettLayout.Schluessel + "." + feld.Schluessel, out var eigen);
-            var automatischer_text = von_hand ? eigen! : automatisch.GetValueOrDefault(feld.Schluessel, "");
+            var vonHand = ueberschrieben.TryGetValue(_etikettLayout.Schluessel + "." + feld.Schluessel, out var eigen);
+            var automatischerText = vonHand ? eigen! : automatisch.GetValueOrDefault(feld.Schluessel, "");
             // Das Feld mit dem Cursor wird nur bei „alle“ neu gefüllt, damit das Tippen nicht gestört wird.
-            if (alle || !eingabe.IsKeyboardFocusWithin) eingabe.Text = automatischer_text;
-            knopf.Visibility = von_hand ? Visibility.Visible : Visibility.Hidden;
+            if (alle || !eingabe.IsKeyboardFocusWithin) eingabe.Text = automatischerText;
+            knopf.Visibility = vonHand ? Visibility.Visible : Visibility.Hidden;
             // The focused field contributes its live text so the preview follows typing even
             // though its row was not refilled.
-            texte[feld.Schluessel] = eingabe.IsKeyboardFocusWithin ? eingabe.Text : automatischer_text;
+            texte[feld.Schluessel] = eingabe.IsKeyboardFocusWithin ? eingabe.Text : automatischerText;
         }
         _etikettWirdGesetzt = false;
         EtikettVorschauZeichnen(texte);

@@ -48,10 +48,10 @@ public partial class MahnungSeite : UserControl
         Liste.ItemsSource = zeilen;
         LeerText.Visibility = zeilen.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
         LeerText.Text = _bezahlte ? "Noch keine Rechnung als bezahlt markiert." : "Keine offenen Rechnungen. Alles bezahlt.";
-        var offen2 = !_bezahlte;
+        var offeneAnsicht = !_bezahlte;
         // Reminders and the payment date only make sense for open invoices, so they are hidden in
         // the paid view.
-        MahnKnopf.Visibility = AmText.Visibility = BezahltDatum.Visibility = offen2 ? Visibility.Visible : Visibility.Collapsed;
+        MahnKnopf.Visibility = AmText.Visibility = BezahltDatum.Visibility = offeneAnsicht ? Visibility.Visible : Visibility.Collapsed;
         // Hidden rather than Collapsed keeps the checkbox's space, so the summary line does not
         // jump when switching views.
         LastschriftCheck.Visibility = _bezahlte ? Visibility.Hidden : Visibility.Visible;

@@ -336,8 +336,8 @@ public partial class SicherungSeite : UserControl
         var stand = File.GetLastWriteTime(zip);
         // While data are away, that is while DatenUnterwegsSeit is set, the warning about
         // replacing the current data here is left out of the question.
-        var zulezt = App.Db.HoleEinstellungen().DatenUnterwegsSeit is not null;
-        var frage = $"Die Daten vom {stand:dd.MM.yyyy} um {stand:HH:mm} Uhr auf diesen Rechner holen?\n\n" + (zulezt
+        var unterwegs = App.Db.HoleEinstellungen().DatenUnterwegsSeit is not null;
+        var frage = $"Die Daten vom {stand:dd.MM.yyyy} um {stand:HH:mm} Uhr auf diesen Rechner holen?\n\n" + (unterwegs
             ? ""
             : "Die Daten, die jetzt auf diesem Rechner sind, werden dabei ersetzt. Der jetzige Stand wird vorher aufgehoben.\n\n")
             + "Die Datei auf dem Datenträger wird danach gelöscht. BrataZa startet neu.";

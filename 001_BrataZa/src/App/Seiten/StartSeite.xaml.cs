@@ -297,15 +297,15 @@ public partial class StartSeite : UserControl
 
     void Goldschmiede_Changed(object sender, System.Windows.RoutedEventArgs e)
     {
-        var e1 = App.Db.HoleEinstellungen();
+        var einst = App.Db.HoleEinstellungen();
         // Setting IsChecked in the constructor raises Checked. This guard stops that call, and any
         // call that changes nothing, from saving and rebuilding the menu.
-        if (e1.Goldschmiede == (GoldschmiedeHaken.IsChecked == true)) return;
-        e1.Goldschmiede = GoldschmiedeHaken.IsChecked == true;
+        if (einst.Goldschmiede == (GoldschmiedeHaken.IsChecked == true)) return;
+        einst.Goldschmiede = GoldschmiedeHaken.IsChecked == true;
         App.Db.SaveChanges();
 
         if (System.Windows.Window.GetWindow(this) is HauptFenster h) h.MenueAktualisieren();
-        KurseZeigen(e1);
+        KurseZeigen(einst);
     }
 
     void KurseZeigen(BrataZa.Core.Modelle.Einstellungen e)
