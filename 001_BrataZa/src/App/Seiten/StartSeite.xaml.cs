@@ -313,10 +313,10 @@ public partial class StartSeite : UserControl
         KursKarte.Visibility = e.GoldschmiedeAktiv
             ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
 
-        KursGold.Text = sv(e.KursGold);
-        KursSilber.Text = sv(e.KursSilber);
-        KursPlatin.Text = sv(e.KursPlatin);
-        KursPalladium.Text = sv(e.KursPalladium);
+        KursGold.Text = Kurs(e.KursGold);
+        KursSilber.Text = Kurs(e.KursSilber);
+        KursPlatin.Text = Kurs(e.KursPlatin);
+        KursPalladium.Text = Kurs(e.KursPalladium);
 
         // A missing timestamp counts as outdated, as does one 7 or more days old. The text shows
         // whole days only, so 8.9 days reads as "vor 8 Tagen".
@@ -335,7 +335,7 @@ public partial class StartSeite : UserControl
     /// Zero or negative rates show a dash instead of an amount, so unset rates never appear as
     /// "0,00 €". The N2 format follows the current culture.
     /// </summary>
-    internal static string sv(decimal k) => k > 0 ? $"{k:N2} €" : "–";
+    internal static string Kurs(decimal k) => k > 0 ? $"{k:N2} €" : "–";
 
     void Kunden_Click(object sender, System.Windows.Input.MouseButtonEventArgs e) => _fenster.Oeffne("Kunden");
     void Artikel_Click(object sender, System.Windows.Input.MouseButtonEventArgs e) => _fenster.Oeffne("Artikel");
