@@ -345,7 +345,7 @@ public partial class SicherungSeite : UserControl
         {
             return;
         }
-        // macheFrisch is true only when data are brought back; restoring an ordinary backup passes
+        // mitgenommen is true only when data are brought back; restoring an ordinary backup passes
         // false.
         App.Wiederherstellen(zip, mitgenommen: true);
     }
