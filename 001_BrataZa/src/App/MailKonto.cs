@@ -60,10 +60,9 @@ public static class MailKonto
     public static Task<string> SendenAsync(string an, string betreff, string text, IEnumerable<MailAnhang> anhaenge)
     {
         var einst = App.Db.HoleEinstellungen();
-        var (an2, betreff2, text2, anhaenge2) = (an, betreff, text, anhaenge);
         // The settings decide whether a copy is sent to oneself and whether the mail is filed in
         // the Sent folder.
-        return MailVersand.SendenAsync(Zugang(einst), App.Db.HoleFirma().Name, Absender(), an2, betreff2, text2, anhaenge2,
+        return MailVersand.SendenAsync(Zugang(einst), App.Db.HoleFirma().Name, Absender(), an, betreff, text, anhaenge,
             kopieAnMich: einst.MailKopieAnMich, inGesendetAblegen: einst.MailInGesendetAblegen);
     }
 
