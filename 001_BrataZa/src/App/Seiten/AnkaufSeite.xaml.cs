@@ -61,19 +61,19 @@ public partial class AnkaufSeite : UserControl, IVerlassbar
     private static string Zahl(decimal x) => x.ToString("0.00##", De);
     /// <summary>
     /// An empty analysis value shows as an empty field, so a blank field later reads back as null
-    /// through pm.
+    /// through AnalyseWert.
     /// </summary>
     private static string Zahl(decimal? x) => x?.ToString("0.###", De) ?? "";
     /// <summary>
     /// Text that does not parse, or a value of zero or below, becomes 0. Prices and the deduction
     /// are never negative.
     /// </summary>
-    internal static decimal pl(TextBox t)  => Dialoge.Zahl(t.Text) is > 0 and var z ? z : 0;
+    internal static decimal PositivWert(TextBox t)  => Dialoge.Zahl(t.Text) is > 0 and var z ? z : 0;
     /// <summary>
     /// Blank means "no analysis" (null). A trailing "g" is stripped first, so "12,5 g" reads as
     /// 12.5. A negative value also becomes null rather than 0.
     /// </summary>
-    internal static decimal? pm(TextBox t) => t.Text.Trim() == "" ? null : Dialoge.Zahl(t.Text.Replace("g", "")) is >= 0 and var z ? z : null;
+    internal static decimal? AnalyseWert(TextBox t) => t.Text.Trim() == "" ? null : Dialoge.Zahl(t.Text.Replace("g", "")) is >= 0 and var z ? z : null;
 
     // --- Modus: Übersicht oder Bearbeiten --------------------------------------------------------
 
@@ -275,15 +275,15 @@ public partial class AnkaufSeite : UserControl, IVerlassbar
         a.Ausweis = AusweisFeld.Text.Trim();
         // If no date is picked, the Ankauf default date is kept.
         if (DatumFeld.SelectedDate is { } d) a.Datum = DateOnly.FromDateTime(d);
-        a.KursGold = pl(KursGoldFeld);   a.KursSilber = pl(KursSilberFeld);
-        a.KursPlatin = pl(KursPlatinFeld); a.KursPalladium = pl(KursPalladiumFeld);
+        a.KursGold = PositivWert(KursGoldFeld);   a.KursSilber = PositivWert(KursSilberFeld);
+        a.KursPlatin = PositivWert(KursPlatinFeld); a.KursPalladium = PositivWert(KursPalladiumFeld);
         a.KurseStand = _kurseStand;
         // The deduction is capped at 100 percent. An entry of 150 becomes 100, which gives a
         // payout of zero instead of a negative one.
-        a.Abzug = Math.Min(100, pl(AbzugFeld));
-        a.AnalyseGold = pm(AnalyseGoldFeld);   a.AnalyseSilber = pm(AnalyseSilberFeld);
-        a.AnalysePlatin = pm(AnalysePlatinFeld);
-        a.AnalysePalladium = pm(AnalysePalladiumFeld);
+        a.Abzug = Math.Min(100, PositivWert(AbzugFeld));
+        a.AnalyseGold = AnalyseWert(AnalyseGoldFeld);   a.AnalyseSilber = AnalyseWert(AnalyseSilberFeld);
+        a.AnalysePlatin = AnalyseWert(AnalysePlatinFeld);
+        a.AnalysePalladium = AnalyseWert(AnalysePalladiumFeld);
         a.AnalyseHinweis = AnalyseHinweisFeld.Text.Trim();
         // Any state other than "transfer" checked counts as cash, including when neither option is
         // checked.
