@@ -425,7 +425,7 @@ public partial class ArtikelSeite : UserControl, IVerlassbar
         VorschauMetall.Text = $"{metall:N2} €";
         VorschauMetallName.Visibility = VorschauMetall.Visibility = edelmetall ? Visibility.Visible : Visibility.Collapsed;
         GkAufschlagName.Text = $"Aufschlag auf Einkauf in % (leer = Standard {PreisRechner.VorgabeGkAufschlag(art, _einstellungen):0.#} %)";
-        VorschauEk.Text = ek is { } e2 ? $"{e2:N2} €" : "–";
+        VorschauEk.Text = ek is { } einkaufspreis ? $"{einkaufspreis:N2} €" : "–";
         var faktor = PreisRechner.WirksamerFaktor(art, _einstellungen);
         var standard = PreisRechner.VorgabeFaktor(art, _einstellungen);
         // Der Haken „einfrieren“ gilt ab dem Speichern; in der Vorschau zählt er schon mit.
