@@ -384,9 +384,9 @@ public partial class ArtikelSeite : UserControl, IVerlassbar
         // An empty price field, or one the price rule treats as a zero next to a purchase price,
         // counts as no manual business price. The business price is then derived from purchase
         // price plus markup.
-        var kundenstueck = PreisFeld.Text.Trim() == "" || PreisRechner.GkNullNebenEinkauf(true, handNetto, ek);
-        if (kundenstueck) handNetto = null;
-        art.GkPreisManuell = !kundenstueck;
+        var ohneHandpreis = PreisFeld.Text.Trim() == "" || PreisRechner.GkNullNebenEinkauf(true, handNetto, ek);
+        if (ohneHandpreis) handNetto = null;
+        art.GkPreisManuell = !ohneHandpreis;
         var gk = handNetto is null && ek is { } einkauf ? PreisRechner.GeschaeftskundenpreisAusEinkauf(einkauf, vorgabeAufschlag) : (decimal?)null;
         // With a manual price the entry is the price without metal. Otherwise the metal is backed
         // out of the derived price, e.g. derived 300 with metal 120 gives 180. With neither price
@@ -396,7 +396,7 @@ public partial class ArtikelSeite : UserControl, IVerlassbar
         // price gets the metal value added, e.g. manual 180 plus metal 120 gives 300.
         art.PreisGeschaeftskunde = gk ?? ohneMetall + metall;
         GkName.Text = edelmetall ? "Geschäftskundenpreis netto ohne Edelmetall (€)" : "Geschäftskundenpreis netto (€)";
-        GkHinweis.Text = kundenstueck
+        GkHinweis.Text = ohneHandpreis
             ? (ek is { } handEk ? $"berechnet: Einkauf {handEk:N2} € + {vorgabeAufschlag:0.#} % = {art.PreisGeschaeftskunde:N2} € Geschäftskundenpreis" + (edelmetall ? $"\nDer Einkaufspreis enthält das Edelmetall ({metall:N2} €), es wird nicht zusätzlich gerechnet." : "") : (edelmetall ? $"leer lassen, wenn der Artikel nur aus Edelmetall besteht\n+ Edelmetall {metall:N2} € = {art.PreisGeschaeftskunde:N2} € Geschäftskundenpreis" : "eigenes Produkt: Preis hier eintragen; Zukaufteil: leer lassen und Einkaufspreis eintragen"))
             : "von Hand eingegeben – leeren, um aus dem Einkaufspreis zu rechnen" + (edelmetall ? $"\n+ Edelmetall {metall:N2} € = {art.PreisGeschaeftskunde:N2} € Geschäftskundenpreis" : "");
 
