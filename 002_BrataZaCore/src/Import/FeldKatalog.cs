@@ -28,35 +28,35 @@ public static class FeldKatalog
     /// <summary>Spaltennamen vergleichen: ohne Leerzeichen/Sonderzeichen, ä→ae, ö→oe, ü→ue, ß→ss.</summary>
     public static string Normalisieren(string text)
     {
-        System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder();
+        System.Text.StringBuilder ergebnis = new System.Text.StringBuilder();
         // Case folding happens before the umlaut switch, so "Ä" becomes "ae" as well. Example:
         // "Straße / Nr." becomes "strassenr".
-        string text2 = text.Trim().ToLowerInvariant();
-        for (int i = 0; i < text2.Length; i++)
+        string klein = text.Trim().ToLowerInvariant();
+        for (int i = 0; i < klein.Length; i++)
         {
-            switch (text2[i])
+            switch (klein[i])
             {
                 case 'ä':
-                    stringBuilder.Append("ae");
+                    ergebnis.Append("ae");
                     continue;
                 case 'ö':
-                    stringBuilder.Append("oe");
+                    ergebnis.Append("oe");
                     continue;
                 case 'ü':
-                    stringBuilder.Append("ue");
+                    ergebnis.Append("ue");
                     continue;
                 case 'ß':
-                    stringBuilder.Append("ss");
+                    ergebnis.Append("ss");
                     continue;
             }
             // Every character that is not a letter or digit is dropped. Because of this the
             // synonym "e-mail" normalises to "email", and "art.nr" to "artnr".
-            if (char.IsLetterOrDigit(text2[i]))
+            if (char.IsLetterOrDigit(klein[i]))
             {
-                stringBuilder.Append(text2[i]);
+                ergebnis.Append(klein[i]);
             }
         }
-        return stringBuilder.ToString();
+        return ergebnis.ToString();
     }
 
     /// <summary>
@@ -80,38 +80,36 @@ public static class FeldKatalog
     public static string[] Zuordnen(
         Tabelle tabelle, ImportZiel ziel, IReadOnlyDictionary<string, string>? vorlage = null)
     {
-        Feld[] array = Fuer(ziel);
+        Feld[] felder = Fuer(ziel);
         // One entry per header cell, all starting as Ignorieren. The length is taken from the
         // header even when there is no header row.
-        string[] array2 = Enumerable.ToArray(Enumerable.Repeat("", tabelle.Kopf.Count));
-        HashSet<string> hashSet = new HashSet<string>();
-        string[] array3 = Enumerable.ToArray(Enumerable.Select<string, string>(tabelle.Kopf, Normalisieren));
+        string[] zuordnung = Enumerable.ToArray(Enumerable.Repeat("", tabelle.Kopf.Count));
+        HashSet<string> vergeben = new HashSet<string>();
+        string[] spalten = Enumerable.ToArray(Enumerable.Select<string, string>(tabelle.Kopf, Normalisieren));
 
         // Vorlage: gemerkte Übernahme des letzten Imports in dieses Ziel (Spaltenname → Feld)
         if (vorlage != null)
         {
-            for (int i = 0; i < array3.Length; i++)
+            for (int i = 0; i < spalten.Length; i++)
             {
-                foreach (KeyValuePair<string, string> item in vorlage)
+                foreach (KeyValuePair<string, string> eintrag in vorlage)
                 {
-                    item.Deconstruct(out var text, out var feld);
-                    string spaltenname = text;
-                    string text3 = feld;
+                    eintrag.Deconstruct(out var spaltenname, out var schluessel);
                     // A remembered mapping is applied only while its field key still exists in the
                     // catalogue for this target. Stale keys are skipped and the column stays open
                     // for the later passes.
-                    if (!(Normalisieren(spaltenname) != array3[i] ||
-                          !Enumerable.Any(array, (Feld f) => f.Schluessel == text3) ||
-                          !(array2[i] == "")))
+                    if (!(Normalisieren(spaltenname) != spalten[i] ||
+                          !Enumerable.Any(felder, (Feld f) => f.Schluessel == schluessel) ||
+                          !(zuordnung[i] == "")))
                     {
                         // Template entries are written directly, not through Zuweisen. As a
                         // result, the same field can end up on several columns if several columns
                         // match the remembered names. Only an empty column is filled. The first
                         // matching template entry in dictionary order wins.
-                        array2[i] = text3;
+                        zuordnung[i] = schluessel;
                         // The field is recorded so that the later synonym and content passes
                         // cannot give it to another column.
-                        hashSet.Add(text3);
+                        vergeben.Add(schluessel);
                     }
                 }
             }
@@ -123,19 +121,19 @@ public static class FeldKatalog
         {
             // This is the number of synonym ranks to walk. It throws on an empty field array,
             // which neither catalogue is.
-            int num = Enumerable.Max<Feld>(array, (Feld f) => f.Synonyme.Length);
-            for (int j = 0; j < num; j++)
+            int raenge = Enumerable.Max<Feld>(felder, (Feld f) => f.Synonyme.Length);
+            for (int rang = 0; rang < raenge; rang++)
             {
-                foreach (Feld feld2 in array)
+                foreach (Feld feld in felder)
                 {
-                    if (j >= feld2.Synonyme.Length)
+                    if (rang >= feld.Synonyme.Length)
                     {
                         continue;
                     }
-                    string text4 = Normalisieren(feld2.Synonyme[j]);
-                    for (int k = 0; k < array3.Length; k++)
+                    string synonym = Normalisieren(feld.Synonyme[rang]);
+                    for (int i = 0; i < spalten.Length; i++)
                     {
-                        if (array3[k] == text4)
+                        if (spalten[i] == synonym)
                         {
                             // Duplicate synonyms in the table get resolved by rank, not by field
                             // order. The outer loop walks synonym positions, so every field's
@@ -143,7 +141,7 @@ public static class FeldKatalog
                             // "nummer" sits at index 5 of Kundennummer; "gruppe" is at index 5 of
                             // Typ but index 1 of Warengruppe. An earlier-listed synonym therefore
                             // beats a later one in another field.
-                            Zuweisen(k, feld2.Schluessel);
+                            Zuweisen(i, feld.Schluessel);
                         }
                     }
                 }
@@ -152,89 +150,89 @@ public static class FeldKatalog
             // Artikel: zusätzliche Bezeichnungszeilen (Bezeichnung3/4, Text3/4 ...) gehören an die Beschreibung
             if (ziel == ImportZiel.Artikel)
             {
-                for (int l = 0; l < array3.Length; l++)
+                for (int i = 0; i < spalten.Length; i++)
                 {
-                    if (array2[l] == "" && Zusatzzeilen.Contains(array3[l]))
+                    if (zuordnung[i] == "" && Zusatzzeilen.Contains(spalten[i]))
                     {
                         // Written directly, so any number of extra text columns can all become
                         // Beschreibung. This matches its entry in Mehrfach. Only columns still
                         // empty after the synonym pass are taken.
-                        array2[l] = "Beschreibung";
-                        hashSet.Add("Beschreibung");
+                        zuordnung[i] = "Beschreibung";
+                        vergeben.Add("Beschreibung");
                     }
                 }
             }
 
             // unbekannte Spalten: Exporte benennen ihre Felder oft abweichend ("Firma-Kunde-Anrede").
             // Ein Anfangs-Treffer mit mindestens 4 Zeichen erkennt diese Spalten wieder, ohne Kurzwörter zu verschlucken.
-            for (int i = 0; i < array3.Length; i++)
+            for (int i = 0; i < spalten.Length; i++)
             {
-                foreach (Feld feld3 in array)
+                foreach (Feld feld in felder)
                 {
                     // Prefix match on the column name. A synonym must have at least 4 characters,
                     // so short ones like "nr", "ek" or "ct" never match as prefixes. Example:
                     // "firmakundeanrede" starts with "firma", so it becomes Firma if that field is
                     // still free. Fields are tried in catalogue order, and the first one with a
                     // hit takes the column.
-                    if (Enumerable.Any(Enumerable.Select<string, string>(feld3.Synonyme, Normalisieren),
-                        (string s) => s.Length >= 4 && array3[i].StartsWith(s)))
+                    if (Enumerable.Any(Enumerable.Select<string, string>(feld.Synonyme, Normalisieren),
+                        (string s) => s.Length >= 4 && spalten[i].StartsWith(s)))
                     {
-                        Zuweisen(i, feld3.Schluessel);
+                        Zuweisen(i, feld.Schluessel);
                     }
                 }
             }
 
             // lange Spaltennamen, mit denen ein Synonym beginnt
-            for (int i = 0; i < array3.Length; i++)
+            for (int i = 0; i < spalten.Length; i++)
             {
-                foreach (Feld feld4 in array)
+                foreach (Feld feld in felder)
                 {
                     // The reverse direction: a truncated column name of at least 8 characters that
                     // is the beginning of a synonym. Example: "kalkulati" (9 characters) is the
                     // start of "kalkulationsfaktor". The length limit stops short headers from
                     // matching many synonyms.
-                    if (array3[i].Length >= 8 && Enumerable.Any(Enumerable.Select<string, string>(feld4.Synonyme, Normalisieren),
-                        (string s) => s.StartsWith(array3[i])))
+                    if (spalten[i].Length >= 8 && Enumerable.Any(Enumerable.Select<string, string>(feld.Synonyme, Normalisieren),
+                        (string s) => s.StartsWith(spalten[i])))
                     {
-                        Zuweisen(i, feld4.Schluessel);
+                        Zuweisen(i, feld.Schluessel);
                     }
                 }
             }
         }
 
-        for (int m = 0; m < array2.Length; m++)
+        for (int i = 0; i < zuordnung.Length; i++)
         {
-            if (!(array2[m] != ""))
+            if (!(zuordnung[i] != ""))
             {
                 // erst hier lesen — Stichprobe über bis zu 50 Datenzeilen, aber nur in leeren Spalten
                 List<string> werte = Enumerable.ToList(
                     Enumerable.Where(
-                        Enumerable.Select(Enumerable.Take(tabelle.Zeilen, 50), (string[] z) => tabelle.Wert(z, m)),
+                        Enumerable.Select(Enumerable.Take(tabelle.Zeilen, 50), (string[] z) => tabelle.Wert(z, i)),
                         (string w) => w.Length > 0));
                 // A column with no non-empty sample stays on Ignorieren.
                 if (werte.Count != 0)
                 {
-                    string? text2 = InhaltErkennen(werte, ziel);
-                    if (text2 != null)
+                    string? erkannt = InhaltErkennen(werte, ziel);
+                    if (erkannt != null)
                     {
                         // A content guess still goes through Zuweisen, so a field already taken by
                         // a header is not assigned twice.
-                        Zuweisen(m, text2);
+                        Zuweisen(i, erkannt);
                     }
                 }
             }
         }
 
-        return array2;
+        return zuordnung;
         void Zuweisen(int spalte, string feld)
         {
             // This is the only place where the two rules of the mapping are kept. A column that
             // already has a field is never overwritten. A field already in the set is never given
             // to a second column, because the set is checked before the column is written. Direct
             // writes elsewhere in the method bypass both checks.
-            if (array2[spalte] == "" && hashSet.Add(feld))
+            if (zuordnung[spalte] == "" && vergeben.Add(feld))
             {
-                array2[spalte] = feld;
+                zuordnung[spalte] = feld;
             }
         }
     }
