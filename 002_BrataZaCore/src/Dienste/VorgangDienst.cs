@@ -18,16 +18,16 @@ public sealed record Vorgang(DateTime Zeitpunkt, string Art, string Titel, strin
 /// </summary>
 public class VorgangDienst
 {
-    private readonly BrataZaDb akb;
+    private readonly BrataZaDb _db;
 
-    public VorgangDienst(BrataZaDb db) => akb = db;
+    public VorgangDienst(BrataZaDb db) => _db = db;
 
     public List<Vorgang> Fuer(int kundeId, int hoechstens = 100)
     {
         var vorg = new List<Vorgang>();
 
         // Belege
-        var belege = akb.Belege
+        var belege = _db.Belege
             .Where(b => b.KundeId == kundeId)
             .OrderByDescending(b => b.Datum)
             .Take(hoechstens)
@@ -57,7 +57,7 @@ public class VorgangDienst
         var bez = belege.ToDictionary(b => b.Id, b => (BelegDienst.Bezeichnung(b.Art), b.Nummer));
         // Protocol lines are only read for the documents already loaded, so mail deliveries of
         // older documents beyond the cap never appear.
-        var protokolle = akb.Belegprotokolle
+        var protokolle = _db.Belegprotokolle
             .Where(p => belegIds.Contains(p.BelegId) && p.Text.StartsWith("Per E-Mail"))
             .ToList();
         foreach (var p in protokolle)
@@ -73,7 +73,7 @@ public class VorgangDienst
         }
 
         // Briefe
-        var briefe = akb.Briefe
+        var briefe = _db.Briefe
             .Where(b => b.KundeId == kundeId)
             .OrderByDescending(b => b.Datum)
             .Take(hoechstens)
@@ -91,7 +91,7 @@ public class VorgangDienst
         }
 
         // Kundenvorgänge ohne Brief (E-Mails, Abmeldungen, Rundmails)
-        var kvs = akb.Kundenvorgaenge
+        var kvs = _db.Kundenvorgaenge
             .Where(v => v.KundeId == kundeId && v.BriefId == null)
             .OrderByDescending(v => v.Zeitpunkt)
             .Take(hoechstens)

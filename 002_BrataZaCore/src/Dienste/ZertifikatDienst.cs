@@ -7,11 +7,11 @@ namespace BrataZa.Core.Dienste;
 /// <summary>Schmuckzertifikate: anlegen, aus Artikel oder Verkauf übernehmen, laden und speichern.</summary>
 public class ZertifikatDienst
 {
-    private readonly BrataZaDb lorretra;
+    private readonly BrataZaDb _db;
 
     public ZertifikatDienst(BrataZaDb db)
     {
-        lorretra = db;
+        _db = db;
     }
 
     /// <summary>Anfertigungsarten — hier festlegen, dann sind sie überall auswählbar.</summary>
@@ -86,7 +86,7 @@ public class ZertifikatDienst
 
     private IQueryable<Zertifikat> MitAllem()
     {
-        return lorretra.Zertifikate.Include(z => z.Metalle).Include(z => z.Steine).Include(z => z.Fotos).AsSplitQuery();
+        return _db.Zertifikate.Include(z => z.Metalle).Include(z => z.Steine).Include(z => z.Fotos).AsSplitQuery();
     }
 
     // ------------------------------------------------------------------
@@ -98,7 +98,7 @@ public class ZertifikatDienst
     {
         // Sorting runs in memory on DayNumber, after the rows are loaded, rather than in the
         // SQLite query.
-        return lorretra.Zertifikate.AsNoTracking().Include(z => z.Metalle).Include(z => z.Steine).AsSplitQuery()
+        return _db.Zertifikate.AsNoTracking().Include(z => z.Metalle).Include(z => z.Steine).AsSplitQuery()
             .AsEnumerable().OrderByDescending(z => z.Datum.DayNumber).ThenByDescending(z => z.Id).ToList();
     }
 
@@ -121,7 +121,7 @@ public class ZertifikatDienst
     {
         // The text and making type of the highest Id are offered again; with no certificate yet,
         // or an empty text, the standard text is used.
-        var letztes = lorretra.Zertifikate.AsNoTracking().OrderByDescending(z => z.Id).Select(z => new { z.Text, z.Anfertigung }).FirstOrDefault();
+        var letztes = _db.Zertifikate.AsNoTracking().OrderByDescending(z => z.Id).Select(z => new { z.Text, z.Anfertigung }).FirstOrDefault();
         var z = new Zertifikat
         {
             Text = string.IsNullOrWhiteSpace(letztes?.Text) ? StandardText : letztes.Text,
@@ -176,7 +176,7 @@ public class ZertifikatDienst
     /// <summary>Übernimmt die Angaben eines Artikels — Edelmetalle und Fotos kommen mit.</summary>
     public bool ArtikelUebernehmen(Zertifikat z, int artikelId)
     {
-        var a = lorretra.Artikel.AsNoTracking().FirstOrDefault(x => x.Id == artikelId);
+        var a = _db.Artikel.AsNoTracking().FirstOrDefault(x => x.Id == artikelId);
         if (a == null)
         {
             return false;
@@ -221,7 +221,7 @@ public class ZertifikatDienst
         }
 
         // Die ersten Fotos des Artikels in ihrer Reihenfolge
-        var fotos = ArtikelFotoHilfe.Sortieren(lorretra.ArtikelFotos.AsNoTracking().Where(f => f.ArtikelId == a.Id).ToList()).Take(HoechstFotos).ToList();
+        var fotos = ArtikelFotoHilfe.Sortieren(_db.ArtikelFotos.AsNoTracking().Where(f => f.ArtikelId == a.Id).ToList()).Take(HoechstFotos).ToList();
         if (fotos.Count > 0)
         {
             z.Fotos = fotos.Select((f, i) => new ZertifikatFoto { Daten = f.Daten, Sortierung = i }).ToList();
@@ -237,8 +237,8 @@ public class ZertifikatDienst
     public List<ZertifikatQuelle> SucheVerkaeufe(string text, int hoechstens = 200)
     {
         var t = (text ?? "").Trim();
-        var abfrage = from p in lorretra.Belegpositionen.AsNoTracking()
-                      join b in lorretra.Belege.AsNoTracking() on p.BelegId equals b.Id
+        var abfrage = from p in _db.Belegpositionen.AsNoTracking()
+                      join b in _db.Belege.AsNoTracking() on p.BelegId equals b.Id
                       where b.Art == Belegart.Rechnung && b.Status != Belegstatus.Entwurf && p.Typ != Positionstyp.Text
                       select new { p, b };
         if (t != "")
@@ -272,8 +272,8 @@ public class ZertifikatDienst
     /// <summary>Übernimmt eine verkaufte Position: Artikel, Kunde, Bezeichnung, Preis, Zahlen und das Foto.</summary>
     public bool AusRechnung(Zertifikat z, int positionId)
     {
-        var p = lorretra.Belegpositionen.AsNoTracking().FirstOrDefault(x => x.Id == positionId);
-        var b = p == null ? null : lorretra.Belege.AsNoTracking().FirstOrDefault(x => x.Id == p.BelegId);
+        var p = _db.Belegpositionen.AsNoTracking().FirstOrDefault(x => x.Id == positionId);
+        var b = p == null ? null : _db.Belege.AsNoTracking().FirstOrDefault(x => x.Id == p.BelegId);
         if (p == null || b == null)
         {
             return false;
@@ -281,7 +281,7 @@ public class ZertifikatDienst
 
         // With a customer still in the customer master, its current address is used; otherwise the
         // name stored on the invoice is taken.
-        if (b.KundeId.HasValue && lorretra.Kunden.AsNoTracking().FirstOrDefault(k => k.Id == b.KundeId.Value) is Kunde kunde)
+        if (b.KundeId.HasValue && _db.Kunden.AsNoTracking().FirstOrDefault(k => k.Id == b.KundeId.Value) is Kunde kunde)
         {
             KundeSetzen(z, kunde);
         }
@@ -338,7 +338,7 @@ public class ZertifikatDienst
             if (z.Id == 0)
             {
                 ziel = new Zertifikat { AngelegtAm = DateTime.Now };
-                lorretra.Zertifikate.Add(ziel);
+                _db.Zertifikate.Add(ziel);
             }
             else
             {
@@ -348,15 +348,15 @@ public class ZertifikatDienst
                        ?? throw new InvalidOperationException("Das Zertifikat wurde inzwischen gelöscht.");
                 foreach (var x in ziel.Metalle.ToList())
                 {
-                    lorretra.Remove(x);
+                    _db.Remove(x);
                 }
                 foreach (var x in ziel.Steine.ToList())
                 {
-                    lorretra.Remove(x);
+                    _db.Remove(x);
                 }
                 foreach (var x in ziel.Fotos.ToList())
                 {
-                    lorretra.Remove(x);
+                    _db.Remove(x);
                 }
                 ziel.Metalle.Clear();
                 ziel.Steine.Clear();
@@ -414,7 +414,7 @@ public class ZertifikatDienst
                 ziel.Fotos.Add(new ZertifikatFoto { Sortierung = i, Daten = fotos[i].Daten });
             }
 
-            lorretra.SaveChanges();
+            _db.SaveChanges();
             // The assigned number is written back so the caller can show it.
             z.Nummer = ziel.Nummer;
             return ziel.Id;
@@ -444,8 +444,8 @@ public class ZertifikatDienst
             }
             // The children are loaded with the certificate so that they are tracked and removed
             // together with it.
-            lorretra.Zertifikate.Remove(z);
-            lorretra.SaveChanges();
+            _db.Zertifikate.Remove(z);
+            _db.SaveChanges();
         }
         finally
         {
@@ -455,7 +455,7 @@ public class ZertifikatDienst
 
     private void Loslassen()
     {
-        foreach (var e in lorretra.ChangeTracker.Entries().Where(e => e.Entity is Zertifikat or ZertifikatMetall or ZertifikatStein or ZertifikatFoto).ToList())
+        foreach (var e in _db.ChangeTracker.Entries().Where(e => e.Entity is Zertifikat or ZertifikatMetall or ZertifikatStein or ZertifikatFoto).ToList())
         {
             e.State = EntityState.Detached;
         }
@@ -465,7 +465,7 @@ public class ZertifikatDienst
     public string NaechsteNummer(DateOnly datum)
     {
         var anfang = $"{Praefix}{datum.Year}-";
-        var hoechste = lorretra.Zertifikate.Where(z => z.Nummer.StartsWith(anfang)).Select(z => z.Nummer).AsEnumerable()
+        var hoechste = _db.Zertifikate.Where(z => z.Nummer.StartsWith(anfang)).Select(z => z.Nummer).AsEnumerable()
             .Select(n => int.TryParse(n[anfang.Length..], out var x) ? x : 0).DefaultIfEmpty(0).Max();
         // "000" pads to at least three digits; from 1000 on the number simply gets longer.
         return anfang + (hoechste + 1).ToString("000");

@@ -13,10 +13,10 @@ namespace BrataZa.Core.Import;
 /// </summary>
 public class HyrekaBankdaten
 {
-    private readonly BrataZaDb vx;
+    private readonly BrataZaDb _db;
     public HyrekaBankdaten(BrataZaDb db)
     {
-        vx = db;
+        _db = db;
     }
 
     public const string Quelle = "Hyreka II Bankverbindungen";
@@ -43,7 +43,7 @@ public class HyrekaBankdaten
 
         // Customers with an empty number are left out, and for duplicate numbers only the first
         // one is matched.
-        Dictionary<string, Kunde> kunden = vx.Kunden
+        Dictionary<string, Kunde> kunden = _db.Kunden
             .Where(k => k.Kundennummer != "").ToList()
             .GroupBy(k => k.Kundennummer)
             .ToDictionary(g => g.Key, g => g.First());
@@ -104,7 +104,7 @@ public class HyrekaBankdaten
         List<BankZeile> uebernehmen = zeilen.Where(z => z.Uebernehmen && z.Kunde != null).ToList();
         if (uebernehmen.Count == 0) throw new InvalidOperationException("Es ist keine Bankverbindung zum Übernehmen ausgewählt.");
 
-        using var transaktion = vx.Database.BeginTransaction();
+        using var transaktion = _db.Database.BeginTransaction();
         Rueckgaengigdaten vorher = new();
         System.Text.StringBuilder hinweise = new();
         ImportLauf lauf = new()
@@ -125,7 +125,7 @@ public class HyrekaBankdaten
             }
             // The current values are copied before any change so the undo record keeps the old
             // state.
-            vorher.Kunden.Add((Kunde)vx.Entry(k).CurrentValues.ToObject());
+            vorher.Kunden.Add((Kunde)_db.Entry(k).CurrentValues.ToObject());
             // Nur leere Felder werden gefüllt, vorhandene Angaben bleiben.
             if (k.Iban == "") k.Iban = z.Iban;
             if (k.Bic == "") k.Bic = z.Bic;
@@ -155,8 +155,8 @@ public class HyrekaBankdaten
         lauf.Protokoll = $"{lauf.Aktualisiert} Kunden um Bankverbindung ergänzt, davon {uebernehmen.Count(z => z.HatMandat)} mit SEPA-Mandat.\n{hinweise}".Trim();
         // IgnoreCycles lets customers with navigation back-references be serialized.
         lauf.VorherJson = JsonSerializer.Serialize(vorher, new JsonSerializerOptions { ReferenceHandler = System.Text.Json.Serialization.ReferenceHandler.IgnoreCycles });
-        vx.ImportLaeufe.Add(lauf);
-        vx.SaveChanges();
+        _db.ImportLaeufe.Add(lauf);
+        _db.SaveChanges();
         // Without Commit the transaction rolls back on dispose, so an exception leaves no partial
         // changes.
         transaktion.Commit();

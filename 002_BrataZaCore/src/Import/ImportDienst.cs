@@ -16,11 +16,11 @@ namespace BrataZa.Core.Import;
 /// </summary>
 public class ImportDienst
 {
-    private readonly BrataZaDb wx;
+    private readonly BrataZaDb _db;
     private static readonly JsonSerializerOptions Json = new()
     { ReferenceHandler = ReferenceHandler.IgnoreCycles };
 
-    public ImportDienst(BrataZaDb db) => wx = db;
+    public ImportDienst(BrataZaDb db) => _db = db;
 
     // ------------------------------------------------------------------ Analyse
 
@@ -36,7 +36,7 @@ public class ImportDienst
             throw new ArgumentException("Die Zuordnung passt nicht zur Anzahl der Spalten.");
 
         var vorschau = new ImportVorschau { Ziel = ziel, Optionen = optionen };
-        var einstellungen = wx.HoleEinstellungen();
+        var einstellungen = _db.HoleEinstellungen();
 
         if (ziel == ImportZiel.Kunden)
             AnalysiereKunden(tabelle, zuordnung, optionen, vorschau);
@@ -49,7 +49,7 @@ public class ImportDienst
     private void AnalysiereKunden(Tabelle tabelle, string[] zuordnung,
         ImportOptionen optionen, ImportVorschau vorschau)
     {
-        var vorhandene = wx.Kunden.AsNoTracking().ToList();
+        var vorhandene = _db.Kunden.AsNoTracking().ToList();
         // Only the first customer per number, name key or e-mail is used for matching; empty
         // numbers and e-mails never match.
         var nachNummer = vorhandene.Where(k => k.Kundennummer != "")
@@ -136,7 +136,7 @@ public class ImportDienst
     private void AnalysiereArtikel(Tabelle tabelle, string[] zuordnung,
         ImportOptionen optionen, ImportVorschau vorschau, Einstellungen einstellungen)
     {
-        var vorhandene = wx.Artikel.AsNoTracking().ToList();
+        var vorhandene = _db.Artikel.AsNoTracking().ToList();
         var nachNummer = vorhandene.GroupBy(a => a.Artikelnummer)
             .ToDictionary(g => g.Key, g => g.First());
         var nachEan = vorhandene.Where(a => a.Ean != "")
@@ -149,7 +149,7 @@ public class ImportDienst
         var gesehen = new HashSet<string>();
         // Suppliers are looked up by normalised display name, so the name spelling in the file
         // need not match exactly.
-        var lieferanten = wx.Kunden.AsNoTracking().Where(k => k.IstLieferant).AsEnumerable()
+        var lieferanten = _db.Kunden.AsNoTracking().Where(k => k.IstLieferant).AsEnumerable()
             .GroupBy(k => FeldKatalog.Normalisieren(k.Anzeigename))
             .ToDictionary(g => g.Key, g => g.First());
 
@@ -738,16 +738,16 @@ public class ImportDienst
     {
         // Everything, from the run record to the last row, is one transaction; if any step throws,
         // the transaction is disposed without commit and no row of the run is kept.
-        using var transaktion = wx.Database.BeginTransaction();
+        using var transaktion = _db.Database.BeginTransaction();
         var lauf = new ImportLauf { Ziel = vorschau.Ziel, Dateiname = Path.GetFileName(dateiname), Quelle = quelle };
-        wx.ImportLaeufe.Add(lauf);
+        _db.ImportLaeufe.Add(lauf);
         // This save assigns the run its Id before the rows are handled, because every new customer
         // and article is stamped with it and undo finds them by that Id alone.
-        wx.SaveChanges();
+        _db.SaveChanges();
 
         var rueck = new Rueckgaengigdaten();
         var protokoll = new StringBuilder();
-        var stamm = new Dienste.StammdatenDienst(wx);
+        var stamm = new Dienste.StammdatenDienst(_db);
         // Zeilen ohne eigene Nummer bekommen ihre Nummer erst, wenn alle anderen
         // gespeichert sind und die Zähler stimmen
         var referenzOffen = new List<ImportZeile>();
@@ -763,7 +763,7 @@ public class ImportDienst
                 var wg = stamm.WarengruppeHolenOderAnlegen(zeile.WarengruppeName);
                 // An Id of 0 means the product group is not stored yet; the save gives it an Id,
                 // which undo needs so it can remove the group again.
-                if (wg.Id == 0) { wx.SaveChanges(); rueck.NeueWarengruppen.Add(wg.Id); }
+                if (wg.Id == 0) { _db.SaveChanges(); rueck.NeueWarengruppen.Add(wg.Id); }
                 zeile.Artikel!.WarengruppeId = wg.Id;
                 zeile.Artikel.Warengruppe = wg;
                 zeile.GesetzteFelder.Add(nameof(Artikel.WarengruppeId));
@@ -773,9 +773,9 @@ public class ImportDienst
             {
                 // Vorhanden laden, Änderungen nur an den gesetzten Feldern
                 object entity = vorschau.Ziel == ImportZiel.Kunden
-                    ? wx.Kunden.Find(((Kunde)zeile.Vorhanden!).Id)!
-                    : wx.Artikel.Find(((Artikel)zeile.Vorhanden!).Id)!;
-                var eintrag = wx.Entry(entity);
+                    ? _db.Kunden.Find(((Kunde)zeile.Vorhanden!).Id)!
+                    : _db.Artikel.Find(((Artikel)zeile.Vorhanden!).Id)!;
+                var eintrag = _db.Entry(entity);
                 // The values before the change are copied out and kept in the undo data; undo
                 // writes them back onto the same Id.
                 var vorher = eintrag.CurrentValues.ToObject();
@@ -787,15 +787,15 @@ public class ImportDienst
                 // object and the entity.
                 foreach (var feld in zeile.GesetzteFelder)
                     eintrag.Property(feld).CurrentValue = werte.GetType().GetProperty(feld)!.GetValue(werte);
-                if (entity is Kunde k) { k.GeaendertAm = DateTime.Now; wx.Entry(k).Collection(x => x.Ansprechpartner).Load();
+                if (entity is Kunde k) { k.GeaendertAm = DateTime.Now; _db.Entry(k).Collection(x => x.Ansprechpartner).Load();
                                          foreach (var ap in zeile.Kunde!.Ansprechpartner.Where(a => !k.Ansprechpartner.Any(v => string.Equals(v.Name.Trim(), a.Name.Trim(), StringComparison.OrdinalIgnoreCase))))
                                              k.Ansprechpartner.Add(new Ansprechpartner { Name = ap.Name, Funktion = ap.Funktion, Telefon = ap.Telefon, Email = ap.Email }); }
                 if (entity is Artikel art)
                 {
                     art.GeaendertAm = DateTime.Now;
-                    if (art.WarengruppeId is { } wgid) art.Warengruppe = wx.Warengruppen.Find(wgid);
+                    if (art.WarengruppeId is { } wgid) art.Warengruppe = _db.Warengruppen.Find(wgid);
                     // Geschäftskundenpreis neu rechnen
-                    PreisRechner.GeschaeftskundenpreisAktualisieren(art, wx.HoleEinstellungen());
+                    PreisRechner.GeschaeftskundenpreisAktualisieren(art, _db.HoleEinstellungen());
                 }
                 lauf.Aktualisiert++;
             }
@@ -805,35 +805,35 @@ public class ImportDienst
                 {
                     zeile.Kunde.ImportLaufId = lauf.Id;
                     if (zeile.Kunde.Kundennummer == "") { referenzOffen.Add(zeile); }
-                    else wx.Kunden.Add(zeile.Kunde);
+                    else _db.Kunden.Add(zeile.Kunde);
                 }
                 else
                 {
                     zeile.Artikel!.ImportLaufId = lauf.Id;
-                    PreisRechner.GeschaeftskundenpreisAktualisieren(zeile.Artikel, wx.HoleEinstellungen());
+                    PreisRechner.GeschaeftskundenpreisAktualisieren(zeile.Artikel, _db.HoleEinstellungen());
                     if (zeile.Artikel.Artikelnummer == "") referenzOffen.Add(zeile);
-                    else wx.Artikel.Add(zeile.Artikel);
+                    else _db.Artikel.Add(zeile.Artikel);
                 }
                 lauf.Neu++;
             }
         }
         // Every new row with a number is saved first; only then do the counters reflect what the
         // file brought in.
-        wx.SaveChanges();
-        Dienste.NummernDienst.ZaehlerNachImportAnpassen(wx);
+        _db.SaveChanges();
+        Dienste.NummernDienst.ZaehlerNachImportAnpassen(_db);
         // Rows that had no number of their own are only numbered now, after the first save and the
         // counter adjustment, so a fresh number cannot clash with a number the file brought in.
         foreach (var offen in referenzOffen)
         {
             if (offen.Kunde != null)
             {
-                offen.Kunde.Kundennummer = Dienste.NummernDienst.NaechsteKundennummer(wx);
-                wx.Kunden.Add(offen.Kunde);
+                offen.Kunde.Kundennummer = Dienste.NummernDienst.NaechsteKundennummer(_db);
+                _db.Kunden.Add(offen.Kunde);
             }
             else
             {
-                offen.Artikel!.Artikelnummer = Dienste.NummernDienst.NaechsteArtikelnummer(wx);
-                wx.Artikel.Add(offen.Artikel);
+                offen.Artikel!.Artikelnummer = Dienste.NummernDienst.NaechsteArtikelnummer(_db);
+                _db.Artikel.Add(offen.Artikel);
             }
         }
         // Neu angelegte Kunden bekommen ihre Mandatsreferenz
@@ -844,7 +844,7 @@ public class ImportDienst
         if (fotoLaden != null)
         {
             // Saving here gives new articles their Id, which each photo needs for its ArtikelId.
-            wx.SaveChanges();
+            _db.SaveChanges();
             var verzeichnis = Path.GetDirectoryName(Path.GetFullPath(dateiname)) ?? "";
             foreach (var zeile in vorschau.Zeilen.Where(z => z.Bild != null && z.Artikel != null && z.Fehler.Count == 0))
             {
@@ -856,21 +856,21 @@ public class ImportDienst
                 };
                 // An article that already has a photo keeps it; the catalogue photo is only added
                 // where there is none.
-                if (artikelId == 0 || wx.ArtikelFotos.Any(f => f.ArtikelId == artikelId)) continue;
+                if (artikelId == 0 || _db.ArtikelFotos.Any(f => f.ArtikelId == artikelId)) continue;
                 var pfad = zeile.Bild!.Replace('\\', Path.DirectorySeparatorChar).Replace('/', Path.DirectorySeparatorChar);
                 var voll = Path.GetFullPath(Path.Combine(verzeichnis, pfad));
                 // The image path comes from the file; a path that leads out of the catalogue
                 // folder, for example through "..", is not loaded.
                 if (!LiegtIn(verzeichnis, voll)) { protokoll.AppendLine($"Zeile {zeile.Zeilennummer}: Bild „{zeile.Bild}“ liegt außerhalb des Katalogordners und wird nicht übernommen."); continue; }
                 if (!File.Exists(voll)) { protokoll.AppendLine($"Zeile {zeile.Zeilennummer}: Bild „{zeile.Bild}“ nicht gefunden."); continue; }
-                try { wx.ArtikelFotos.Add(new ArtikelFoto { ArtikelId = artikelId, Daten = fotoLaden(voll) }); }
+                try { _db.ArtikelFotos.Add(new ArtikelFoto { ArtikelId = artikelId, Daten = fotoLaden(voll) }); }
                 catch (Exception ex) { protokoll.AppendLine($"Zeile {zeile.Zeilennummer}: Bild „{zeile.Bild}“ nicht lesbar ({ex.Message})."); continue; }
                 // Bei neuen Artikeln geht das Bild beim Rückgängigmachen mit dem Artikel weg
                 if (zeile.Aktion == ZeilenAktion.Aktualisieren) rueck.NeueFotos.Add(artikelId);
             }
         }
 
-        var e = wx.HoleEinstellungen();
+        var e = _db.HoleEinstellungen();
         // Kommen Lagerbestände mit, wird die Lagerführung eingeschaltet
         if (!e.LagerAktiv && vorschau.Zeilen.Any(z => z.Fehler.Count == 0 && z.GesetzteFelder.Contains(nameof(Artikel.Bestand))))
         {
@@ -883,7 +883,7 @@ public class ImportDienst
         // IgnoreCycles keeps serialisation from failing on back references between the entities
         // held in the undo data.
         lauf.VorherJson = JsonSerializer.Serialize(rueck, Json);
-        wx.SaveChanges();
+        _db.SaveChanges();
         transaktion.Commit();
         return lauf;
     }
@@ -908,15 +908,15 @@ public class ImportDienst
         if (lauf.RueckgaengigGemacht) { grund = "Dieser Import wurde schon rückgängig gemacht."; return false; }
         // Only the latest run per target that is not yet undone can be undone; otherwise restoring
         // the older values would overwrite what a later run changed.
-        if (wx.ImportLaeufe.Any(l => l.Ziel == lauf.Ziel && l.Id > lauf.Id && !l.RueckgaengigGemacht))
+        if (_db.ImportLaeufe.Any(l => l.Ziel == lauf.Ziel && l.Id > lauf.Id && !l.RueckgaengigGemacht))
         { grund = "Danach gab es einen weiteren Import. Bitte zuerst diesen rückgängig machen."; return false; }
 
         // Sind schon Belege gegen die Kunden gebucht, geht die Rückgabe nicht mehr
-        if (lauf.Ziel == ImportZiel.Kunden && wx.Belege.Any(b => b.ImportLaufId == null
+        if (lauf.Ziel == ImportZiel.Kunden && _db.Belege.Any(b => b.ImportLaufId == null
             && b.Kunde != null && b.Kunde.ImportLaufId == lauf.Id))
         { grund = "Einige der übernommenen Kunden stehen schon in Belegen. Der Import kann nicht mehr rückgängig gemacht werden."; return false; }
-        if (lauf.Ziel == ImportZiel.Artikel && wx.Belegpositionen.Any(p => p.ArtikelId != null
-            && wx.Artikel.Any(a => a.Id == p.ArtikelId && a.ImportLaufId == lauf.Id)))
+        if (lauf.Ziel == ImportZiel.Artikel && _db.Belegpositionen.Any(p => p.ArtikelId != null
+            && _db.Artikel.Any(a => a.Id == p.ArtikelId && a.ImportLaufId == lauf.Id)))
         { grund = "Einige der übernommenen Artikel stehen schon in Belegen. Der Import kann nicht mehr rückgängig gemacht werden."; return false; }
         return true;
     }
@@ -924,16 +924,16 @@ public class ImportDienst
     public void RueckgaengigMachen(ImportLauf lauf)
     {
         if (!KannRueckgaengig(lauf, out var grund)) throw new InvalidOperationException(grund);
-        using var transaktion = wx.Database.BeginTransaction();
+        using var transaktion = _db.Database.BeginTransaction();
 
         // Belege, die dieser Import angelegt hat, samt Positionen entfernen
-        wx.Belege.RemoveRange(wx.Belege.Include(b => b.Positionen)
+        _db.Belege.RemoveRange(_db.Belege.Include(b => b.Positionen)
             .Where(b => b.ImportLaufId == lauf.Id));
-        wx.SaveChanges();
+        _db.SaveChanges();
 
-        wx.Kunden.RemoveRange(wx.Kunden.Where(k => k.ImportLaufId == lauf.Id));
-        wx.Artikel.RemoveRange(wx.Artikel.Where(a => a.ImportLaufId == lauf.Id));
-        wx.SaveChanges();
+        _db.Kunden.RemoveRange(_db.Kunden.Where(k => k.ImportLaufId == lauf.Id));
+        _db.Artikel.RemoveRange(_db.Artikel.Where(a => a.ImportLaufId == lauf.Id));
+        _db.SaveChanges();
 
         var rueck = string.IsNullOrEmpty(lauf.VorherJson)
             ? new Rueckgaengigdaten() : JsonSerializer.Deserialize<Rueckgaengigdaten>(lauf.VorherJson, Json)!;
@@ -942,31 +942,31 @@ public class ImportDienst
         // values they had before the run.
         foreach (var alt in rueck.Kunden)
         {
-            var x = wx.Kunden.Find(alt.Id);
-            if (x != null) wx.Entry(x).CurrentValues.SetValues(alt);
+            var x = _db.Kunden.Find(alt.Id);
+            if (x != null) _db.Entry(x).CurrentValues.SetValues(alt);
         }
         foreach (var alt in rueck.Artikel)
         {
-            var x = wx.Artikel.Find(alt.Id);
-            if (x != null) wx.Entry(x).CurrentValues.SetValues(alt);
+            var x = _db.Artikel.Find(alt.Id);
+            if (x != null) _db.Entry(x).CurrentValues.SetValues(alt);
         }
 
         // Fotos, die der Import zu vorhandenen Artikeln gelegt hat
-        wx.ArtikelFotos.RemoveRange(wx.ArtikelFotos.Where(f => rueck.NeueFotos.Contains(f.ArtikelId)));
+        _db.ArtikelFotos.RemoveRange(_db.ArtikelFotos.Where(f => rueck.NeueFotos.Contains(f.ArtikelId)));
 
-        wx.SaveChanges();
+        _db.SaveChanges();
 
         // Warengruppen, die der Import neu angelegt hat, wieder entfernen – falls niemand sie benutzt
         foreach (var id in rueck.NeueWarengruppen)
         {
-            var wg = wx.Warengruppen.Find(id);
+            var wg = _db.Warengruppen.Find(id);
             // A product group the run created is kept if some article still uses it.
-            if (wg != null && !wx.Artikel.Any(a => a.WarengruppeId == id))
-                wx.Warengruppen.Remove(wg);
+            if (wg != null && !_db.Artikel.Any(a => a.WarengruppeId == id))
+                _db.Warengruppen.Remove(wg);
         }
 
         lauf.RueckgaengigGemacht = true;
-        wx.SaveChanges();
+        _db.SaveChanges();
         transaktion.Commit();
     }
 }
