@@ -185,9 +185,9 @@ public static class Belegbild
         // Ecken um höchstens anderthalb Pixel zur Mitte ziehen und als Anteile des Bildes liefern — besser einen
         // Pixel zu wenig herausschneiden.
         var mx = e.Average(p => p.X); var my = e.Average(p => p.Y);
-        return e.Select(bxt).ToArray();
+        return e.Select(Einziehen).ToArray();
 
-        Bildpunkt bxt(Bildpunkt p)
+        Bildpunkt Einziehen(Bildpunkt p)
         {
             var abst = Math.Max(1, Abstand(p, new Bildpunkt(mx, my)));
             // Pull-in factor: a corner 100 px from the centre moves 1.5 px and one 10 px away

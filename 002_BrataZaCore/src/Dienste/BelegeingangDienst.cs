@@ -462,9 +462,9 @@ public class BelegeingangDienst
                     Alle.Add((0, b.Datum, Dateititel, Daten));
                     Einnahmen++;
                 }
-                catch (Exception Fe) when (Fe is IOException or InvalidOperationException or UnauthorizedAccessException)
+                catch (Exception Fehler) when (Fehler is IOException or InvalidOperationException or UnauthorizedAccessException)
                 {
-                    Hinweise.Add($"Rechnung {b.Nummer} konnte nicht übernommen werden: {Fe.Message}");
+                    Hinweise.Add($"Rechnung {b.Nummer} konnte nicht übernommen werden: {Fehler.Message}");
                 }
             }
         }
@@ -478,19 +478,19 @@ public class BelegeingangDienst
                 try
                 {
                     byte[] Daten = File.ReadAllBytes(Beleglauf.AnkaufPdf(a, false));
-                    DateOnly bbf = a.GutschriftDatum ?? a.Datum;
-                    string Dateititel = $"{bbf:yyyy-MM-dd} Edelmetallankauf Gutschrift {a.GutschriftNummer} {a.Name} {a.Betrag.ToString("N2", De)} EUR";
+                    DateOnly Gutschriftdatum = a.GutschriftDatum ?? a.Datum;
+                    string Dateititel = $"{Gutschriftdatum:yyyy-MM-dd} Edelmetallankauf Gutschrift {a.GutschriftNummer} {a.Name} {a.Betrag.ToString("N2", De)} EUR";
                     string Relativ = Ablegen(OrdnerAusgaben, Dateititel, Daten);
                     // A cancelled buy-in still gets a file and a row, but with amount 0 so it does
                     // not count as an expense; otherwise the payout is shown as a negative amount.
-                    Uebersicht.Add(new UebersichtZeile(a.GutschriftNummer, bbf, "Ausgaben", "Gutschrift Edelmetallankauf", a.Name, a.GutschriftNummer, a.Status == AnkaufStatus.Storniert ? 0 : -a.Betrag, null,
+                    Uebersicht.Add(new UebersichtZeile(a.GutschriftNummer, Gutschriftdatum, "Ausgaben", "Gutschrift Edelmetallankauf", a.Name, a.GutschriftNummer, a.Status == AnkaufStatus.Storniert ? 0 : -a.Betrag, null,
                         a.Auszahlung == default ? "bar" : "Überweisung", a.Status == AnkaufStatus.Storniert ? "storniert" : "", Relativ));
-                    Alle.Add((1, bbf, Dateititel, Daten));
+                    Alle.Add((1, Gutschriftdatum, Dateititel, Daten));
                     Ausgaben++;
                 }
-                catch (Exception Fe) when (Fe is IOException or InvalidOperationException or UnauthorizedAccessException)
+                catch (Exception Fehler) when (Fehler is IOException or InvalidOperationException or UnauthorizedAccessException)
                 {
-                    Hinweise.Add($"Gutschrift {a.GutschriftNummer} konnte nicht übernommen werden: {Fe.Message}");
+                    Hinweise.Add($"Gutschrift {a.GutschriftNummer} konnte nicht übernommen werden: {Fehler.Message}");
                 }
         }
         // 2) Eingang: E-Rechnungen zuerst, dann die übrigen Belege, Kontoauszüge zuletzt.
@@ -519,9 +519,9 @@ public class BelegeingangDienst
                 // the stamp fixed for tests.
                 b.UebergebenAm = jetzt ?? DateTime.Now;
             }
-            catch (Exception Fe) when (Fe is IOException or InvalidOperationException or UnauthorizedAccessException or ArgumentException)
+            catch (Exception Fehler) when (Fehler is IOException or InvalidOperationException or UnauthorizedAccessException or ArgumentException)
             {
-                Hinweise.Add($"Beleg {b.Nummer} konnte nicht übernommen werden: {Fe.Message}");
+                Hinweise.Add($"Beleg {b.Nummer} konnte nicht übernommen werden: {Fehler.Message}");
             }
         }
         // One save for all UebergebenAm stamps; a receipt that failed in the catch keeps its old

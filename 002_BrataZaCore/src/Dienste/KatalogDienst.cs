@@ -30,9 +30,9 @@ public class KatalogDienst
 
     public Katalog Neu()
     {
-        var ej = _db.HoleEinstellungen();
+        var einstellungen = _db.HoleEinstellungen();
         // The photo size never drops below 40 mm, even if the settings hold a smaller value.
-        return new Katalog { Titel = "Neuer Katalog", FotoGroesseMm = System.Math.Max(ej.FotoGroesseMm, 40) };
+        return new Katalog { Titel = "Neuer Katalog", FotoGroesseMm = System.Math.Max(einstellungen.FotoGroesseMm, 40) };
     }
 
     /// <summary>Speichert den Katalog mit der übergebenen Artikelauswahl.</summary>
@@ -77,7 +77,7 @@ public class KatalogDienst
     public List<KatalogEintrag> Eintraege(Katalog k, IEnumerable<int> artikelIds)
     {
         var ids = artikelIds.ToHashSet();
-        var ej = _db.HoleEinstellungen();
+        var einstellungen = _db.HoleEinstellungen();
         var artikel = _db.Artikel.Include(a => a.Warengruppe).Where(a => ids.Contains(a.Id)).ToList();
 
         var fotos = ArtikelFotoHilfe.Hauptbilder(_db, ids);
@@ -95,7 +95,7 @@ public class KatalogDienst
                 var me = a.Einheit;
                 decimal? preis = k.Preis switch
                 {
-                    KatalogPreis.Endkunde => PreisRechner.EndkundenpreisBrutto(a, ej),
+                    KatalogPreis.Endkunde => PreisRechner.EndkundenpreisBrutto(a, einstellungen),
                     KatalogPreis.Haendler => a.PreisGeschaeftskunde,
                     _ => null
                 };

@@ -671,12 +671,12 @@ public static class Etiketten
             for (int bx = 0; bx < reiheBytes; bx++)
             {
                 int b = 0;
-                for (int biet = 0; biet < 8; biet++)
+                for (int bit = 0; bit < 8; bit++)
                 {
-                    int x = bx * 8 + biet;
+                    int x = bx * 8 + bit;
                     // The leftmost pixel goes into the highest bit (0x80). Pixels beyond the width
                     // in the last byte stay 0, which is white.
-                    if (x < m.Breite && m[x, y]) b |= 0x80 >> biet;
+                    if (x < m.Breite && m[x, y]) b |= 0x80 >> bit;
                 }
                 daten.Append(b.ToString("X2"));
             }

@@ -72,13 +72,13 @@ public static class KatalogLeser
             var nr = Wert(Kind(k, "GROUP_ID"));
             if (nr != "") gruppen[nr] = Wert(Kind(k, "GROUP_NAME"));
         }
-        var wgroup = new Dictionary<string, string>();
+        var gruppeJeArtikel = new Dictionary<string, string>();
         foreach (var zu in Alle(wurzel, "ARTICLE_TO_CATALOGGROUP_MAP").Concat(Alle(wurzel, "PRODUCT_TO_CATALOGGROUP_MAP")))
         {
             var art = Wert(Kind(zu, "ART_ID") ?? Kind(zu, "PROD_ID"));
             var gr = Wert(Kind(zu, "CATALOG_GROUP_ID"));
             // Only the first mapping per article is kept, and empty ids are ignored.
-            if (art != "" && gr != "" && !wgroup.ContainsKey(art)) wgroup[art] = gr;
+            if (art != "" && gr != "" && !gruppeJeArtikel.ContainsKey(art)) gruppeJeArtikel[art] = gr;
         }
 
         var zeilen = new List<string[]>();
@@ -116,7 +116,7 @@ public static class KatalogLeser
                 if (p == null) continue;
                 var zahl = Zahl(Wert(Kind(p, "PRICE_AMOUNT")));
                 if (zahl == null) continue;
-                var veins = zahl.Value;
+                var betrag = zahl.Value;
                 if (typ == "gros_list")
                 {
                     // Bruttopreis: die Umsatzsteuer (Feld TAX, sonst 19 %) wird herausgerechnet.
@@ -125,17 +125,17 @@ public static class KatalogLeser
                     // 0.19, while 0.19 stays as it is. For example, a gross price of 119 with TAX
                     // 19 gives 119 / 1.19 = 100.
                     if (ustz >= 1) ustz /= 100;
-                    veins /= 1 + ustz;
+                    betrag /= 1 + ustz;
                 }
                 // The price is per single unit. For example, 250 for a PRICE_QUANTITY of 100 gives
                 // 2.50.
-                preis = veins / menge;
+                preis = betrag / menge;
                 preisart = typ switch { "net_customer" => "Ihr Nettopreis", "net_list" => "Listenpreis netto", _ => "Listenpreis (MwSt. herausgerechnet)" };
                 break;
             }
 
             // A group id with no entry in the catalogue structure is shown as the id itself.
-            var gruppe = wgroup.TryGetValue(nummer, out var gr) ? gruppen.GetValueOrDefault(gr, gr) : "";
+            var gruppe = gruppeJeArtikel.TryGetValue(nummer, out var gr) ? gruppen.GetValueOrDefault(gr, gr) : "";
             // The long text is left empty when it repeats the short description.
             zeilen.Add([nummer, nummer, kurz, lang == kurz ? "" : lang, einheit, gruppe, Betrag(preis), preisart, ean, lieferant]);
         }
