@@ -234,11 +234,11 @@ public class BelegeingangDienst
         // edits keep the first original.
         if (!d.IstBearbeitet || !File.Exists(Path.Combine(_datenordner, d.Ursprung)))
         {
-            string Ordner = Path.GetDirectoryName(Ziel), Name = Path.GetFileNameWithoutExtension(Ziel) + " (Original)", EndUng = Path.GetExtension(Ziel);
-            string Sicherung = Path.Combine(Ordner, Name + EndUng);
+            string Ordner = Path.GetDirectoryName(Ziel), Name = Path.GetFileNameWithoutExtension(Ziel) + " (Original)", Endung = Path.GetExtension(Ziel);
+            string Sicherung = Path.Combine(Ordner, Name + Endung);
             // The backup name never overwrites a file: "Foto (Original).jpg", then "Foto
             // (Original) 2.jpg".
-            for (int i = 2; File.Exists(Sicherung); i++) Sicherung = Path.Combine(Ordner, $"{Name} {i}{EndUng}");
+            for (int i = 2; File.Exists(Sicherung); i++) Sicherung = Path.Combine(Ordner, $"{Name} {i}{Endung}");
             File.WriteAllBytes(Sicherung, original);
             d.Ursprung = Path.GetRelativePath(_datenordner, Sicherung);
         }
