@@ -126,7 +126,7 @@
 
 			// Belege von TageNachher Tagen vor dem Zeitraum bis TageVorher Tage danach: eine Rechnung
 			// vom Monatsende kann noch zur Abbuchung im nächsten Monat gehören.
-			DateOnly belegVon = von.AddDays( -35 );
+			DateOnly belegVon = von.AddDays( -TageNachher );
 			DateOnly belegBis = bis.AddDays( TageVorher );
 			// dazu Belege, deren Bezahlt-Datum höchstens fünf Tage vom Zeitraum weg liegt
 			DateOnly bezahltVon = von.AddDays( -5 );

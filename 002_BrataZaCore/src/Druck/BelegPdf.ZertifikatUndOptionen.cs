@@ -200,15 +200,15 @@ public static partial class BelegPdf
         /// <summary>
         /// Content moves down by as much as the address sits below 50 mm, never up: 60 gives 108.
         /// </summary>
-        public double InhaltObenMm => 98 + Math.Max(0, AnschriftObenMm - 50);
+        public double InhaltObenMm => 98 + Math.Max(0, AnschriftObenMm - StandardObenMm);
         public double FolgeObenMm => FolgeObenEinstellungMm is { } wert
             ? Math.Clamp(wert, 15, 150)
             : FolgeObenAutomatisch(Briefkopf != null, BriefkopfFolgeseite != null, InhaltObenMm, Quer);
         public double? FolgeObenEinstellungMm { get; set; }
         public double AbstandVorInhaltMm => Math.Max(0, InhaltObenMm - FolgeObenMm);
         public bool Quer { get; set; }
-        public double InfoblockObenMm { get; set; } = 50;
-        public double AnschriftObenMm { get; set; } = 50;
+        public double InfoblockObenMm { get; set; } = StandardObenMm;
+        public double AnschriftObenMm { get; set; } = StandardObenMm;
         public bool Absenderzeile { get; set; } = true;
         public Dictionary<int, byte[]> Fotos { get; set; } = new();
         public int RandLinks { get; set; } = 25;
