@@ -122,13 +122,12 @@ public class ZertifikatDienst
         // The text and making type of the highest Id are offered again; with no certificate yet,
         // or an empty text, the standard text is used.
         var letztes = _db.Zertifikate.AsNoTracking().OrderByDescending(z => z.Id).Select(z => new { z.Text, z.Anfertigung }).FirstOrDefault();
-        var z = new Zertifikat
+        return new Zertifikat
         {
             Text = string.IsNullOrWhiteSpace(letztes?.Text) ? StandardText : letztes.Text,
             Anfertigung = letztes?.Anfertigung ?? "",
             Metalle = new List<ZertifikatMetall> { new ZertifikatMetall() },
         };
-        return z;
     }
 
     /// <summary>Ein Zertifikat als Vorlage — ohne Nummer, Datum und Kunde, dafür mit allen Angaben und Fotos.</summary>

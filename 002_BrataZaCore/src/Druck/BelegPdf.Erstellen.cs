@@ -267,7 +267,7 @@ public static partial class BelegPdf
         // entered; otherwise they fall back to every end-customer setting, including positions.
         bool gk = typ == Kundentyp.Geschaeftskunde && e.BriefkopfGeschaeftskunde != "";
         string? briefkopf = Vorhanden(gk ? e.BriefkopfGeschaeftskunde : e.BriefkopfEndkunde);
-        var o = new Optionen
+        return new Optionen
         {
             Briefkopf = briefkopf,
             BriefkopfFolgeseite = Vorhanden(gk ? e.BriefkopfGeschaeftskundeFolgeseite
@@ -279,7 +279,6 @@ public static partial class BelegPdf
             Absenderzeile = briefkopf == null || e.AbsenderzeileMitBriefpapier,
             RandLinks = e.RandLinksMm,
         };
-        return o;
     }
 
     /// <summary>Oberkante des Infoblocks: der eingestellte Wert, sonst 50 mm und mit
