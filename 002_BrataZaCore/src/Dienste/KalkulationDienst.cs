@@ -192,15 +192,15 @@ public class KalkulationDienst
         // A purchase price counts only when it is positive. Otherwise the trade price is used, and
         // only when both are 0 does a time unit fall back to the hourly rate. For example, a rate
         // of 75 gives 1.25 per minute.
-        decimal der = a.Einkaufspreis is { } ek && ek > 0 ? ek : a.PreisGeschaeftskunde;
-        if (der == 0)
-            der = a.Einheit switch
+        decimal kosten = a.Einkaufspreis is { } ek && ek > 0 ? ek : a.PreisGeschaeftskunde;
+        if (kosten == 0)
+            kosten = a.Einheit switch
             {
                 "Std" => e.StandardStundensatz,
                 "Min" => Math.Round(e.StandardStundensatz / 60, 2, MidpointRounding.AwayFromZero),
-                _ => der
+                _ => kosten
             };
-        return der;
+        return kosten;
     }
 
     public static KalkPosten PostenAusArtikel(Artikel a, Einstellungen e) => new()
