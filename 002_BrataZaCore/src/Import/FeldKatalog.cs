@@ -241,7 +241,7 @@ public static class FeldKatalog
     {
         // The threshold is 80 percent of the non-empty samples, compared as a double. With 50
         // values, 40 must match; with 3 values, all 3 must match, since 2 is below 2.4.
-        bool Meist(Func<string, bool> p) => werte.Count(p) >= (double)werte.Count * 0.8;
+        bool Meist(Func<string, bool> p) => werte.Count(p) >= werte.Count * 0.8;
 
         // E-Mail zuerst: eindeutig am @
         if (Meist(w => w.Contains('@') && w.Contains('.')))
