@@ -272,10 +272,10 @@ public partial class AuswahlSeite : UserControl
     {
         // The terms are a shop-wide setting, not part of the selection's unsaved changes. Unchanged
         // text causes no write.
-        var e2 = App.Db.HoleEinstellungen();
+        var einstellungen = App.Db.HoleEinstellungen();
         var neu = BedingungenFeld.Text ?? "";
-        if (e2.AuswahlBedingungen == neu) return;
-        e2.AuswahlBedingungen = neu;
+        if (einstellungen.AuswahlBedingungen == neu) return;
+        einstellungen.AuswahlBedingungen = neu;
         // Saved at once only when no stored selection has pending edits, because SaveChanges would
         // also write them.
         if (_auswahl.Id == 0 || !_geaendert) App.Db.SaveChanges();

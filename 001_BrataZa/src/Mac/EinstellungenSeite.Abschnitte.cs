@@ -267,17 +267,17 @@ namespace BrataZa.Mac
             // While the flag is set, only the hint is updated and the stored server values stay
             // untouched.
             if (_anbieterWirdGesetzt) return;       // nur bewusste Wahl der Bedienerin trägt ein
-            var e2 = _db.HoleEinstellungen();
-            e2.SmtpServer = anbieter.Smtp; e2.SmtpPort = anbieter.Port; e2.ImapServer = anbieter.Imap;
-            e2.MailInGesendetAblegen = !anbieter.SelbstAblegen;
+            var einstellungen = _db.HoleEinstellungen();
+            einstellungen.SmtpServer = anbieter.Smtp; einstellungen.SmtpPort = anbieter.Port; einstellungen.ImapServer = anbieter.Imap;
+            einstellungen.MailInGesendetAblegen = !anbieter.SelbstAblegen;
             // The sender name is filled in only if it is still empty and the provider has an SMTP
             // server.
-            if (e2.SmtpBenutzer == "" && anbieter.Smtp != "") e2.SmtpBenutzer = _db.HoleFirma().Email;
+            if (einstellungen.SmtpBenutzer == "" && anbieter.Smtp != "") einstellungen.SmtpBenutzer = _db.HoleFirma().Email;
             // Anbieter, Server, Port und Anweisung hängen einzeln am Objekt: die Maske neu binden.
             MailMaske.DataContext = null;
-            MailMaske.DataContext = e2;
+            MailMaske.DataContext = einstellungen;
             // The port field is filled by hand; the rebind above does not refresh it.
-            SmtpPortFeld.Text = e2.SmtpPort.ToString();
+            SmtpPortFeld.Text = einstellungen.SmtpPort.ToString();
         }
 
         private async void NeueWarengruppe_Click(object? sender, RoutedEventArgs e)
