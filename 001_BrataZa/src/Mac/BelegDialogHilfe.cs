@@ -21,7 +21,7 @@ internal static class BelegDialogHilfe
     /// not a brush.
     /// </summary>
     private static IBrush Pinsel(string name) =>
-        (IBrush)((IResourceHost)Application.Current!).FindResource(name)!;
+        (IBrush)Application.Current!.FindResource(name)!;
 
     /// <summary>Einheitliche Fenstermaße.</summary>
     public static void Einrichten(Window w, string titel, double breite, double hoehe, double minBreite, double minHoehe)
@@ -42,7 +42,7 @@ internal static class BelegDialogHilfe
         Text = text,
         FontSize = 17,
         FontWeight = FontWeight.SemiBold,
-        FontFamily = (FontFamily)((IResourceHost)Application.Current!).FindResource("Ueberschrift")!,
+        FontFamily = (FontFamily)Application.Current!.FindResource("Ueberschrift")!,
     };
 
     public static TextBlock Leise(string text, Thickness? rand = null) => new()

@@ -26,7 +26,7 @@ public partial class BelegSeite : UserControl
             return;
         }
 
-        var datei = await ((TopLevel)Fenster).StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
+        var datei = await Fenster.StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
         {
             Title = "XRechnung speichern",
             SuggestedFileName = $"XRechnung {_beleg.Nummer}.xml",

@@ -32,7 +32,7 @@ public partial class MailingSeite : UserControl
         Avalonia.Media.Imaging.Bitmap bmp = MailingBilder.Anzeige(bild.Daten);
         Control inhalt = bmp != null
             ? new Avalonia.Controls.Image { Source = bmp, Stretch = Avalonia.Media.Stretch.Uniform }
-            : (Control)new TextBlock { Text = "Bild wählen …", Foreground = Pinsel("TextLeise"),
+            : new TextBlock { Text = "Bild wählen …", Foreground = Pinsel("TextLeise"),
                 HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center };
         Button schalter = new()
         {
