@@ -197,7 +197,7 @@ public class App : Application
         string pfad = BrataZaDb.StandardPfad();
         var db = BrataZaDb.Oeffnen(pfad);
         // Demo data is created in the database's own folder.
-        if (BrataZaDb.Demo) { var d = db; DemoDaten.Anlegen(d, null, Path.GetDirectoryName(pfad)!); }
+        if (BrataZaDb.Demo) DemoDaten.Anlegen(db, null, Path.GetDirectoryName(pfad)!);
         return db;
     }
 }
