@@ -30,17 +30,17 @@ public partial class AnkaufSeite : UserControl
         a.SteuerNrVerkaeufer = (SteuerNrFeld.Text ?? "").Trim();
         a.Ausweis = (AusweisFeld.Text ?? "").Trim();
         if (DatumFeld.SelectedDate is { } d) a.Datum = DateOnly.FromDateTime(d);
-        a.KursGold = Afv(KursGoldFeld);
-        a.KursSilber = Afv(KursSilberFeld);
-        a.KursPlatin = Afv(KursPlatinFeld);
-        a.KursPalladium = Afv(KursPalladiumFeld);
+        a.KursGold = Wert(KursGoldFeld);
+        a.KursSilber = Wert(KursSilberFeld);
+        a.KursPlatin = Wert(KursPlatinFeld);
+        a.KursPalladium = Wert(KursPalladiumFeld);
         a.KurseStand = _kurseStand;
         // Values above 100 are stored as 100.
-        a.Abzug = Math.Min(100, Afv(AbzugFeld));
-        a.AnalyseGold = Afw(AnalyseGoldFeld);
-        a.AnalyseSilber = Afw(AnalyseSilberFeld);
-        a.AnalysePlatin = Afw(AnalysePlatinFeld);
-        a.AnalysePalladium = Afw(AnalysePalladiumFeld);
+        a.Abzug = Math.Min(100, Wert(AbzugFeld));
+        a.AnalyseGold = Gramm(AnalyseGoldFeld);
+        a.AnalyseSilber = Gramm(AnalyseSilberFeld);
+        a.AnalysePlatin = Gramm(AnalysePlatinFeld);
+        a.AnalysePalladium = Gramm(AnalysePalladiumFeld);
         a.AnalyseHinweis = (AnalyseHinweisFeld.Text ?? "").Trim();
         a.Auszahlung = UeberweisungFeld.IsChecked == true ? AnkaufAuszahlung.Ueberweisung : AnkaufAuszahlung.Barauszahlung;
         a.Iban = IbanPruefer.Normalisieren(IbanFeld.Text);

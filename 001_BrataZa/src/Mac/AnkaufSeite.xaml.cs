@@ -18,19 +18,19 @@ public partial class AnkaufSeite : UserControl
     private AnkaufZeile NeueZeile(BrataZa.Core.Dienste.AnkaufSorte sorte)
         => new AnkaufZeile(sorte, new Action(ZeileGeaendert));
 
-    internal static decimal Afv(TextBox t)
+    internal static decimal Wert(TextBox t)
     {
         var w = PositionZeile.Zahl(t.Text);
         return w is null || w < 0 ? 0 : w.Value;
     }
 
-    internal static decimal? Afw(TextBox t)
+    internal static decimal? Gramm(TextBox t)
     {
         // Blank input counts as missing, not zero.
         if ((t.Text ?? "").Trim() == "") return null;
         // Removes every "g" so an amount typed with a gram sign still parses.
         var w = PositionZeile.Zahl((t.Text ?? "").Replace("g", ""));
-        // A null parse result or a negative value gives null here, whereas Afv returns zero.
+        // A null parse result or a negative value gives null here, whereas Wert returns zero.
         return w is null || w < 0 ? (decimal?)null : w;
     }
 
