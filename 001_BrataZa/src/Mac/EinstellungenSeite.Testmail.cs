@@ -9,7 +9,7 @@ namespace BrataZa.Mac;
 
 public partial class EinstellungenSeite : UserControl
 {
-    private async void Teilmailschicken_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    private async void Testmail_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
         // Unsaved changes are saved first so the test uses the stored settings; if saving fails,
         // nothing is sent.

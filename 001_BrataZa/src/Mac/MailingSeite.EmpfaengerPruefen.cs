@@ -6,7 +6,7 @@ namespace BrataZa.Mac;
 public partial class MailingSeite : UserControl
 {
     /// <summary>Zeigt Anschrift und E-Mail des Empfängers, damit man sie vor dem Versand prüfen kann.</summary>
-    private async void PruefeAusMail_Click(object? sender, RoutedEventArgs e)
+    private async void EmpfaengerPruefen_Click(object? sender, RoutedEventArgs e)
     {
         if ((sender as Control)?.DataContext is not MailingEmpfaengerZeile z) return;
         var k = z.Kunde;
