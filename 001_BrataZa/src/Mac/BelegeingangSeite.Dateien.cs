@@ -399,7 +399,7 @@ public partial class BelegeingangSeite : UserControl
         {
             var original = File.ReadAllBytes(Pfad(d));
             var (bild, bearbeitung) = Belegbild.Automatisch(
-                BelegeingangBilder.Raster(original, 0), (Bildmodus)einstellungen.BelegfotoModus, 2200);
+                BelegeingangBilder.Raster(original, 0), (Bildmodus)einstellungen.BelegfotoModus, BelegeingangBilder.BelegKante);
             // The original bytes are handed over together with the edited JPEG.
             _dienst.FotoBearbeitet(d, original, BelegeingangBilder.Jpeg(bild), bearbeitung.Text());
         }
