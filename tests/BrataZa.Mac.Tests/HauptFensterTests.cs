@@ -5,6 +5,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using BrataZa.Core.Modelle;
 
 namespace BrataZa.Mac.Tests;
@@ -97,6 +98,21 @@ public class HauptFensterTests
         Dispatcher.UIThread.RunJobs();
         var beleg = App.Db.Belege.Single(b => b.Positionen.Any(p => p.Bezeichnung == "Ring weiten"));
         Assert.Equal((Belegart.Rechnung, Belegstatus.Entwurf, 100m), (beleg.Art, beleg.Status, beleg.SummeBrutto));
+
+        // Discarding brings back what is stored: the edited line's text, no added line, and a
+        // removed line.
+        var positionen = seite.FindControl<DataGrid>("Positionen")!;
+        string[] Zeilen() => positionen.ItemsSource.Cast<PositionZeile>().Select(z => z.Bezeichnung).ToArray();
+        positionen.ItemsSource.Cast<PositionZeile>().Single().Bezeichnung = "Ring kürzen";
+        Klick("FreiKnopf");
+        Klick("VerwerfenKnopf");
+        Assert.Equal(["Ring weiten"], Zeilen());
+        positionen.SelectedItem = positionen.ItemsSource.Cast<PositionZeile>().Single();
+        seite.GetVisualDescendants().OfType<Button>().Single(b => b.Content as string == "Entfernen")
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.Empty(Zeilen());
+        Klick("VerwerfenKnopf");
+        Assert.Equal(["Ring weiten"], Zeilen());
         Assert.Empty(TestApp.AndereFenster());
     }
 }

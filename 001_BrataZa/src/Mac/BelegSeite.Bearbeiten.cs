@@ -125,15 +125,23 @@ public partial class BelegSeite : UserControl
     {
         // The entries are copied to a list first because changing states and reloading while
         // enumerating the tracker would alter the sequence being walked.
-        foreach (var e in App.Db.ChangeTracker.Entries().ToList())
+        var eintraege = App.Db.ChangeTracker.Entries().ToList();
+        var belege = eintraege.Select(x => x.Entity).OfType<Beleg>().ToList();
+        foreach (var e in eintraege)
         {
-            // Documents, their lines and deleted entries of any type are set back to Unchanged
-            // without a database round trip; other added or modified entities are reloaded from
-            // the database.
-            if (e.Entity is Beleg or Belegposition || e.State == EntityState.Deleted)
-                e.State = EntityState.Unchanged;
-            else if (e.State is EntityState.Added or EntityState.Modified)
+            // Added entries are dropped, a new line also from its document's list; changed or
+            // deleted ones are reread from the database, and a removed line goes back into its list.
+            if (e.State == EntityState.Added)
+            {
+                if (e.Entity is Belegposition p) belege.ForEach(b => b.Positionen.Remove(p));
+                e.State = EntityState.Detached;
+            }
+            else if (e.State is EntityState.Modified or EntityState.Deleted)
+            {
                 e.Reload();
+                if (e.Entity is Belegposition p)
+                    belege.Where(b => b.Id == p.BelegId && !b.Positionen.Contains(p)).ToList().ForEach(b => b.Positionen.Add(p));
+            }
         }
         return true;
     }
